@@ -1,0 +1,32 @@
+using Quavira.Sim.Godot;
+
+#pragma warning disable CS8601, CS8602, CS8603, CS8618
+
+namespace Quavira.Sim.Sim
+{
+    /// <summary>
+    /// Server-side simulator for "commands" — messages a client sends to the host.
+    /// </summary>
+    public partial class SimCommands
+    {
+        private static GdDict C(string type) => new GdDict() { { ait.akl.MT(), type } };
+
+		/// <summary>
+		/// Leading underscore sets these apart as server-only command types, used for disconnect,
+		/// abandon and computer takeover rather than anything a client sends.
+		/// </summary>
+		public const string SERVER_DISCONNECT	= "_disconnect";
+		public const string SERVER_ABANDON	= "_abandon";
+		public const string SERVER_AI_TAKEOVER	= "_ai_takeover";
+		
+		public const double MAX_COORD = 4096.0;
+		/// <summary>
+		/// Equals the largest signed 32-bit integer.
+		/// </summary>
+		public const long MAX_ID = 2147483647;
+		public const long MAX_WALL_CELLS = 64;
+		public const int GATE_MIN_SEGMENTS = 2;
+		public const double WALL_CONVERT_MAX_PROGRESS = 0.95;
+		public const double SPREAD_RADIUS = 48.0;
+    }
+}

@@ -1,0 +1,7 @@
+using Godot;
+
+namespace Quavira.Client;
+
+public partial class UnitCore : RefCounted
+{
+}
