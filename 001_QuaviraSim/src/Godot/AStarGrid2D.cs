@@ -973,6 +973,53 @@ public sealed partial class AStarGrid2D
 		closest = best;
 		return found_route;
 	}
+	///<summary>
+	///Sifts <paramref name="value"/> up from <paramref name="hole"/> towards <paramref name="top"/>: parents
+	///that rank after it move down. Every entry placed records its heap slot in its score.
+	///</summary>
+	static void HeapPush<TOrder>(ref OpenEntry heap, ref PathScore scores, int hole, int top, OpenEntry value) where TOrder : struct, IOpenOrder
+	{
+		int parent = (hole - 1) / 2;
+		while (hole > top && TOrder.Greater(Unsafe.Add(ref heap, parent).Packed, value.Packed))
+		{
+			OpenEntry moved = Unsafe.Add(ref heap, parent);
+			Unsafe.Add(ref heap, hole) = moved;
+			Unsafe.Add(ref scores, moved.Id).HeapIndex = hole;
+			hole = parent;
+			parent = (hole - 1) / 2;
+		}
+		Unsafe.Add(ref heap, hole) = value;
+		Unsafe.Add(ref scores, value.Id).HeapIndex = hole;
+	}
+	///<summary>
+	///Removes the root of a heap of <paramref name="size"/> entries: the hole left at the root walks down
+	///to a leaf along the better child, and the last entry is pushed back in from there.
+	///</summary>
+	static void HeapPop<TOrder>(ref OpenEntry heap, ref PathScore scores, int size) where TOrder : struct, IOpenOrder
+	{
+		int len = size - 1;
+		OpenEntry value = Unsafe.Add(ref heap, len);
+		int hole = 0;
+		int child = 2;
+		while (child < len)
+		{
+			if (TOrder.Greater(Unsafe.Add(ref heap, child).Packed, Unsafe.Add(ref heap, child - 1).Packed))
+				child--;
+			OpenEntry moved = Unsafe.Add(ref heap, child);
+			Unsafe.Add(ref heap, hole) = moved;
+			Unsafe.Add(ref scores, moved.Id).HeapIndex = hole;
+			hole = child;
+			child = 2 * (child + 1);
+		}
+		if (child == len)
+		{
+			OpenEntry moved = Unsafe.Add(ref heap, child - 1);
+			Unsafe.Add(ref heap, hole) = moved;
+			Unsafe.Add(ref scores, moved.Id).HeapIndex = hole;
+			hole = child - 1;
+		}
+		HeapPush<TOrder>(ref heap, ref scores, hole, 0, value);
+	}
 	interface IOpenOrder
 	{
 		// True when entry a ranks after entry b in the open list.

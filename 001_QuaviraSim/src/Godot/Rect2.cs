@@ -12,6 +12,8 @@ public struct Rect2 : System.IEquatable<Rect2>
 {
     public Vec2 position;
     public Vec2 size;
+    public readonly Vec2 Position => this.position;
+    public readonly Vec2 Size => this.size;
 
     public Rect2(Vec2 position, Vec2 size)
     {

@@ -10,6 +10,8 @@ namespace Quavira.Sim.Godot
     public struct Rect2i : IEquatable<Rect2i>
     {
         public Vec2i position, size;
+        public readonly Vec2i Position => position;
+        public readonly Vec2i Size => size;
         public Rect2i(Vec2i position, Vec2i size) { this.position = position; this.size = size; }
         public Rect2i(long x, long y, long w, long h) : this(new Vec2i(x, y), new Vec2i(w, h)) { }
         public readonly Vec2i end => position + size;
@@ -114,22 +116,22 @@ namespace Quavira.Sim.Godot
         public int Count => D.Count;
         public bool IsEmpty => D.Count == 0;
         /// <summary>
-        /// The setter normalizes the key through Variant.A before boxing, while the getter boxes
+        /// The setter normalizes the key through Variant.Canon before boxing, while the getter boxes
         /// the raw key, so reads and writes of the same value may take different paths.
         /// </summary>
-        public object this[object key] { get => D.TryGetValue(BoxKey(key), out var v) ? v : throw new KeyNotFoundException("Key not found: " + Variant.Str(key)); set => D[BoxKey(Variant.A(key))] = Variant.A(value); } 
-        public bool Has(object key) => D.ContainsKey(BoxKey(Variant.A(key)));
+        public object this[object key] { get => D.TryGetValue(BoxKey(key), out var v) ? v : throw new KeyNotFoundException("Key not found: " + Variant.Str(key)); set => D[BoxKey(Variant.Canon(key))] = Variant.Canon(value); } 
+        public bool Has(object key) => D.ContainsKey(BoxKey(Variant.Canon(key)));
         /// <summary>
-        /// Long keys skip Variant.A and are boxed with Variant.BoxL, so they compare equal only to
+        /// Long keys skip Variant.Canon and are boxed with Variant.BoxL, so they compare equal only to
         /// keys stored as boxed longs.
         /// </summary>
-        public object this[long key] { get => D.TryGetValue(Variant.BoxL(key), out var v) ? v : throw new KeyNotFoundException("Key not found: " + key); set => D[Variant.BoxL(key)] = Variant.A(value); }
+        public object this[long key] { get => D.TryGetValue(Variant.BoxL(key), out var v) ? v : throw new KeyNotFoundException("Key not found: " + key); set => D[Variant.BoxL(key)] = Variant.Canon(value); }
         public bool Has(long key) => D.ContainsKey(Variant.BoxL(key));
         public object Get(long key, object def = null) => D.TryGetValue(Variant.BoxL(key), out var v) ? v : def;        
         public bool Erase(long key) => D.Remove(Variant.BoxL(key));
-        public object Get(object key, object def = null) => D.TryGetValue(BoxKey(Variant.A(key)), out var v) ? v : def;
-        public bool TryGet(object key, out object value) => D.TryGetValue(BoxKey(Variant.A(key)), out value);
-        public bool Erase(object key) => D.Remove(BoxKey(Variant.A(key)));
+        public object Get(object key, object def = null) => D.TryGetValue(BoxKey(Variant.Canon(key)), out var v) ? v : def;
+        public bool TryGet(object key, out object value) => D.TryGetValue(BoxKey(Variant.Canon(key)), out value);
+        public bool Erase(object key) => D.Remove(BoxKey(Variant.Canon(key)));
         public void Clear() => D.Clear();
 
         // typed get helpers

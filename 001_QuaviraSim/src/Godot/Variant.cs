@@ -121,7 +121,7 @@ public static class Variant
 
     /// Content of a string-ish value (String or StringName); otherwise the print
     /// representation.
-    public static string S(object v) => v switch
+    public static string S(this object v) => v switch
     {
         string s => s,
         StringName sn => sn.Value,
@@ -131,8 +131,10 @@ public static class Variant
     /// <summary>
     /// A null input throws as well; the message then ends with no type name.
     /// </summary>
-    public static GdDict D(object v) => v as GdDict ?? throw new InvalidCastException(i18n.t("dyn.7") + v?.GetType());
+    public static GdDict D(this object v) => v as GdDict ?? throw new InvalidCastException(i18n.t("dyn.7") + v?.GetType());
     public static GdArray A(object v) => v as GdArray ?? throw new InvalidCastException(i18n.t("dyn.8") + v?.GetType());
+    public static GdArray ame(object v) => A(v);
+    public static GdArray Arr(this object v) => A(v);
 
     /// Integer of a string in Godot's string-to-int conversion: digits are
     /// collected, other characters skipped, a '.' ends the number.

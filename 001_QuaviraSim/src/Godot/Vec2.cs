@@ -29,6 +29,8 @@ public struct Vec2 : System.IEquatable<Vec2>
     /// </summary>
     public double x { readonly get => this.fx; set => this.fx = (float)value; }
     public double y { readonly get => this.fy; set => this.fy = (float)value; }
+    public readonly float X => this.fx;
+    public readonly float Y => this.fy;
 
     public Vec2(float x, float y)
     {

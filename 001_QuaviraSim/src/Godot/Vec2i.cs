@@ -33,6 +33,8 @@ public struct Vec2i : System.IEquatable<Vec2i>
     /// </summary>
     public long x { readonly get => this.ix; set => this.ix = (int)value; }
     public long y { readonly get => this.iy; set => this.iy = (int)value; }
+    public readonly int X => this.ix;
+    public readonly int Y => this.iy;
 
     public Vec2i(int x, int y)
     {

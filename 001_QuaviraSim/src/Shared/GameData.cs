@@ -34,7 +34,7 @@ public sealed class GameData
     public static GameData load_dir(string dir)
     {
         var mapFileNames = new List<string>();
-        string settingsDir = Path.Combine(dir, "map_settings");
+        string settingsDir = Path.Combine(dir, "maps");
         if (Directory.Exists(settingsDir))
             foreach (string f in Directory.GetFiles(settingsDir)) mapFileNames.Add(Path.GetFileName(f));
         return load_with(rel => { string p = Path.Combine(dir, rel); return File.Exists(p) ? File.ReadAllText(p, System.Text.Encoding.UTF8) : ""; }, mapFileNames);
