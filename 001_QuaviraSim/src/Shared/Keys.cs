@@ -8,7 +8,7 @@ public static class Keys
     // (snap_keys), so a decoded frame is read under the names it was written with.
     public const string T = "tick", RES = "res", POP = "pop", POP_CAP = "pop_cap", AGE = "age", FLAGS = "flags",
         SITES = "sites", REMOVED_CELLS = "removed_cells", REMOVED = "removed", ENTITIES = "dyn_state", FX = "baseline",
-        COUNT = "count", IDS = "ids", TYPES = "types", OWNERS = "owners", POSITIONS = "pos", FACING = "facing",
+        IDS = "ids", TYPES = "types", OWNERS = "owners", POSITIONS = "pos", FACING = "facing",
         HP_FRAC = "hp", STATE = "state", CEF = "extra";
     public const string ERROR = snap_keys.error, OVERRUN = snap_keys.snap_base_missing,
         ROWS = snap_keys.sn_rows, ROW_COUNT = snap_keys.sn_n;
@@ -18,9 +18,11 @@ public static class Keys
         CARRY_TYPE = "carry_type", FOOD = "food", MEAT = "meat", FISH = "fish", BERRY = "berry", HONEY = "honey",
         PROFILE = "profile", SOLDIER = "soldier";
 
-    // Resource setup.
-    public const string NIL = "", RESOURCE = "resource", AMOUNT = "amount", DENSITY = "density",
-        IS_NEUTRAL = "is_neutral", MAPRES = "map_resources", AMOUNT_SEP = "x", ENTRY_SEP = ",",
+    // Resource setup. The fields MapData, the sim and StartResources read through the string table
+    // are named by the same table here, so a value is read under the name it was written with.
+    public static readonly string COUNT = ait.akl.Ci(), AMOUNT = ait.akl.CJ(), DENSITY = ait.akl.Cj(),
+        RESOURCE = ait.akl.Ek(), IS_NEUTRAL = ait.akl.EM();
+    public const string NIL = "", MAPRES = "map_resources", AMOUNT_SEP = "x", ENTRY_SEP = ",",
         NEAR_EMPTY = "near_empty", POOR = "poor", RICH = "rich", EXTREME = "extreme";
 }
 
