@@ -16,4 +16,9 @@ sealed class BlobBuilder
 	public void Int8(byte x) { this.Require(1); buffer[length++] = x; }
 	public void Data(ReadOnlySpan<byte> x) { this.Require(x.Length); x.CopyTo(buffer.AsSpan(length)); length += x.Length; }
 	public void Int64(long x) { this.Require(8); System.Buffers.Binary.BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(length), x); length += 8; }
+	// The names the world saver (WorldState, as ByteBuffer) writes with.
+	public void Write(byte x) => Int8(x);
+	public void Write(ReadOnlySpan<byte> x) => Data(x);
+	public void WriteInt64(long x) => Int64(x);
+	public byte[] ToArray() => Bytes.ToArray();
 }

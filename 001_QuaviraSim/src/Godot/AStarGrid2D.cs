@@ -91,6 +91,10 @@ public sealed partial class AStarGrid2D
 		into.jump_target_idx = -1;
 		return into;
 	}
+	internal AStarGrid2D Clone() => Branch();
+	internal AStarGrid2D CloneReusing(AStarGrid2D? into) => ResyncWith(into);
+	internal object[] SaveState() => DumpState();
+	internal void LoadState(object[] s) => RestoreState(s);
 	// Copies every instance field from one grid to another through a generated method.
 	static readonly Action<AStarGrid2D, AStarGrid2D> Copier = CreateCopier();
 	static Action<AStarGrid2D, AStarGrid2D> CreateCopier()

@@ -23,6 +23,23 @@ public static class GdMath
     public static double Snapped(double v, double step) => step != 0 ? Math.Floor(v / step + 0.5) * step : v;
     public static double Lerpf(double a, double b, double w) => a + (b - a) * w;
     public static double DegToRad(double deg) => deg * (Math.PI / 180.0);
+    public static double RadToDeg(double rad) => rad * (180.0 / Math.PI);
+    public static double Absf(double v) => Math.Abs(v);
+    /// long.MinValue stays itself instead of overflowing.
+    public static long Absi(long v) => v < 0 ? -v : v;
+    /// 0 for 0, otherwise -1 or 1; NaN gives 1.
+    public static double Signf(double v) => v == 0 ? 0.0 : v < 0 ? -1.0 : 1.0;
+    /// Steps from towards to by at most delta, landing exactly on to.
+    public static double MoveToward(double from, double to, double delta) => Math.Abs(to - from) <= delta ? to : from + Signf(to - from) * delta;
+
+    /// The remainder takes the sign of y: posmod(-1, 3) = 2; y = 0 gives 0.
+    public static long Posmod(long x, long y)
+    {
+        if (y == 0) return 0;
+        long r = x % y;
+        if ((r < 0 && y > 0) || (r > 0 && y < 0)) r += y;
+        return r;
+    }
 
     /// The remainder takes the sign of y: fposmod(-1, 3) = 2.
     public static double Fposmod(double x, double y)

@@ -100,6 +100,8 @@ namespace Quavira.Sim.Godot
         /// </summary>
         private static object BoxKey(object key) => key ?? NullKey.Instance;
         internal static bool IsNullKey(object k) => k is NullKey;
+        internal static object Sentinel => NullKeyInstance;
+        internal static bool IsSentinel(object k) => IsNullKey(k);
         // Unbox a stored key for presentation: Keys() and iteration go through an
         // unboxed view, so the sentinel type never leaks to callers.
         private static object UnboxKey(object k) => k is NullKey ? null : k;
@@ -160,11 +162,14 @@ namespace Quavira.Sim.Godot
         public IEnumerator<KeyValuePair<object, object>> GetEnumerator() { foreach (var kv in D) yield return new KeyValuePair<object, object>(UnboxKey(kv.Key), kv.Value); }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public void Add(object key, object value) => this[key] = value;
+        /// A dictionary of alternating keys and values: Of(k1, v1, k2, v2).
+        public static GdDict Of(params object[] kv) { var d = new GdDict(kv.Length / 2); for (int i = 0; i + 1 < kv.Length; i += 2) d[kv[i]] = kv[i + 1]; return d; }
 
         /// <summary>
         /// Keys read through Raw are still boxed, so callers have to unbox the sentinel themselves.
         /// </summary>
         internal OrderedDictionary<object, object> Raw => D;   // internal escape hatch
+        internal OrderedDictionary<object, object> entries => D;
 
         /// <summary>
         /// This is a shared mutable instance; adding to it changes every user of Empty.

@@ -68,6 +68,8 @@ public static class Variant
         _ => throw new ArgumentException(i18n.t("dyn.4") + v.GetType()),
     };
 
+    public const long TYPE_DICTIONARY = (long)VType.Dictionary;
+
     public static bool IsNum(object v) => v is long or double or int;
 
     /// <summary>

@@ -12,6 +12,8 @@ namespace Quavira.Sim.Shared;
 public sealed class GameData
 {
     public const string LOOT_TYPE = "loot";
+    /// <summary>Class tags of unit defs: fire arrows go to archers and stack on units.</summary>
+    public const string TRIGGER_ARCHER = "archer", TRIGGER_UNIT = "unit";
     /// <summary>The literal salt mixed into <see cref="data_hash"/>.</summary>
     public static string generator_salt()
     {

@@ -138,18 +138,18 @@ public bool dodge_on()
 long _ticks(GdDict a, string c, double d){ return G.maxi(G.roundi(G.F(a.@get(c, d)) * this.w.tick_rate), (long)0); }
 public bool dodge_target(SimUnit u)
 	{
-		return u != null && u.alive && u.is_air && u.classes.has(ait.akl.gf()) && this.chainable(u) && (u.airborne() || u.low_pass) && this.dodge_on();
+		return u != null && u.alive && u.is_air && u.classes.has(ait.akl.gf()) && chainable(u) && (u.airborne() || u.low_pass) && this.dodge_on();
 	}
 public double bind_chance(SimUnit u, GdDict shot)
 	{
 		GdDict d = this.dodge_cfg();
-		return this.steered(u) ? G.F(d.@get(ait.akl.ir(), (double)0.45)) : G.F(d.@get(ait.akl.iS(), G.F(shot.@get(ait.akl.ID(), (double)0.2))));
+		return steered(u) ? G.F(d.@get(ait.akl.ir(), (double)0.45)) : G.F(d.@get(ait.akl.iS(), G.F(shot.@get(ait.akl.ID(), (double)0.2))));
 	}
 public void chain_launch(SimEntity src, SimEntity t, GdDict shot, GdDict bonus, double reach)
 	{
 		// Targets that cannot dodge, or that have no player steering and no AI dodge chance, get
 		// an ordinary immediate projectile and no lock window.
-		if (!((t is SimUnit) && this.dodge_target((t as SimUnit)) && (this.steered((t as SimUnit)) || this.ai_dodge_chance((t as SimUnit)) > (double)0))) {
+		if (!((t is SimUnit) && this.dodge_target((t as SimUnit)) && (steered((t as SimUnit)) || this.ai_dodge_chance((t as SimUnit)) > (double)0))) {
 			this.w.spawn_projectile(src, t, shot, bonus);
 			return;
 		}
@@ -199,7 +199,7 @@ public void dodge_update()
 			i -= (long)1;
 			SimEntity sc = this.w.entities.@get(win.src, null) as SimEntity;
 			SimUnit t = this.w.entities.@get(win.target, null) as SimUnit;
-			bool ok = sc != null && sc.alive && t != null && t.alive && (t.airborne() || t.low_pass) && !(t.air.has(ait.akl.gl())) && t.edge_distance(sc.pos) <= win.reach * eslack && (!((sc is SimUnit)) || this.chain_anchored((sc as SimUnit))) && (!((sc is SimBuilding)) || !(this.w.bsys.suppressed((sc as SimBuilding))));
+			bool ok = sc != null && sc.alive && t != null && t.alive && (t.airborne() || t.low_pass) && !(t.air.has(ait.akl.gl())) && t.edge_distance(sc.pos) <= win.reach * eslack && (!((sc is SimUnit)) || chain_anchored((sc as SimUnit))) && (!((sc is SimBuilding)) || !(this.w.bsys.suppressed((sc as SimBuilding))));
 			if (!(ok)) {
 				if (t != null && t.owner >= (long)0 && t.owner < this.w.players.Count) {
 					this.w.emit_slot(t.owner, new GdDict{[ait.akl.cX()] = ait.akl.iw(), [ait.akl.F()] = win.target, [ait.akl.iU()] = win.src});
@@ -251,16 +251,16 @@ public double dodge_roll(long src_id, long shot, long target_id)
 	{
 		// Every input is masked to 32 bits before mixing, so the seed and ids always hash the same
 		// way. Dividing by 2^32 maps a 32-bit hash into [0, 1).
-		long h = this._mix32((this.w.match_seed ^ (long)(625341585)) & (long)(4294967295));
-		h = this._mix32(h ^ src_id & (long)(4294967295));
-		h = this._mix32(h ^ shot & (long)(4294967295));
-		h = this._mix32(h ^ target_id & (long)(4294967295));
+		long h = _mix32((this.w.match_seed ^ (long)(625341585)) & (long)(4294967295));
+		h = _mix32(h ^ src_id & (long)(4294967295));
+		h = _mix32(h ^ shot & (long)(4294967295));
+		h = _mix32(h ^ target_id & (long)(4294967295));
 		return G.F(h) / (double)(4294967296);
 	}
 	// Dodge odds for a unit of an AI-controlled owner that is not steered, by the owner's AI level.
 public double ai_dodge_chance(SimUnit u)
 	{
-		if (!(u.owner >= (long)0 && u.owner < this.w.players.Count) || this.steered(u)) {
+		if (!(u.owner >= (long)0 && u.owner < this.w.players.Count) || steered(u)) {
 			return (double)0;
 		}
 		string lvl = this.w.players[(int)(u.owner)].ai_level;

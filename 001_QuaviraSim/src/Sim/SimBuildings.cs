@@ -6,7 +6,7 @@ using Quavira.Sim.Godot;
 using GD = Quavira.Sim.Godot.G;
 using GArr = Quavira.Sim.Godot.GdArray;
 using GDict = Quavira.Sim.Godot.GdDict;
-using K = Quavira.Sim.Godot.K;
+using K = ait.akl;
 
 namespace Quavira.Sim.Sim;
 
@@ -26,30 +26,30 @@ public class SimBuildings
 public SimBuildings(SimWorld world)
     {
         w = world;
-        _scan_interval = GD.I(w.rules[K.a.Gq()]);
+        _scan_interval = GD.I(w.rules[K.Gq()]);
         GDict pw = GD.Dn(w.rules.@get(
-            K.a.Bn(),
+            K.Bn(),
             new GDict()
         ));
         _staff_interval = GD.maxi(GD.I(pw.@get(
-            K.a.Jz(),
+            K.Jz(),
             20L
         )), 1L);
         _staff_radius = GD.F(pw.@get(
-            K.a.jA(),
+            K.jA(),
             50.0
         ));
         _stock_interval = GD.maxi(GD.I(pw.@get(
-            K.a.ja(),
+            K.ja(),
             10L
         )), 1L);
-        _interact = GD.F(w.rules[K.a.jB()]);
+        _interact = GD.F(w.rules[K.jB()]);
         _con = GD.Dn(w.rules.@get(
-            K.a.jb(),
+            K.jb(),
             new GDict()
         ));
         _idle_warn_ticks = GD.maxi(GD.I(GD.F(_con.@get(
-            K.a.jC(),
+            K.jC(),
             10.0
         )) * w.tick_rate), 1L);
     }
@@ -76,7 +76,7 @@ public void update()
             {
                 _update_tower(b);
             }
-            if (b.def.has(K.a.jc()))
+            if (b.def.has(K.jc()))
             {
                 SimRoofMounts.update(w, b);
             }
@@ -88,7 +88,7 @@ public void update()
             {
                 _update_training(b);
             }
-            if (b.research_age > 0L || b.research_tech != K.a.f())
+            if (b.research_age > 0L || b.research_tech != K.f())
             {
                 _update_research(b);
             }
@@ -96,7 +96,7 @@ public void update()
             {
                 SimTowerTiers.update(w, b);
             }
-            if (b.def.has(K.a.Bn()))
+            if (b.def.has(K.Bn()))
             {
                 _update_production(b);
             }
@@ -131,7 +131,7 @@ public void _update_construction(SimBuilding b)
             // counter resets only when work resumes.
             if (b.unattended_ticks == _idle_warn_ticks)
             {
-                w.emit_slot(b.owner, new GDict { { K.a.cX(), K.a.jD() }, { K.a.db(), b.id }, { K.a.Bh(), b.type_key }, { K.a.bx(), b.pos.x }, { K.a.gn(), b.pos.y } });
+                w.emit_slot(b.owner, new GDict { { K.cX(), K.jD() }, { K.db(), b.id }, { K.Bh(), b.type_key }, { K.bx(), b.pos.x }, { K.gn(), b.pos.y } });
             }
         }
         else
@@ -143,7 +143,7 @@ public void _update_construction(SimBuilding b)
             }
             // Speed is sites per second: build_rate(n) divided by the scaled build time, floored
             // at 0.1 so a zero or tiny time cannot divide by zero.
-            double bspeed = build_rate(n) / GD.maxf(GD.F(b.def[K.a.jd()]) * b.build_time_mult, 0.1);
+            double bspeed = build_rate(n) / GD.maxf(GD.F(b.def[K.jd()]) * b.build_time_mult, 0.1);
             if (!w.versus.heroes.build_boost.is_empty())
             {
                 bspeed *= w.versus.heroes.build_mult(b);
@@ -159,7 +159,7 @@ public void _update_construction(SimBuilding b)
             if (b.progress >= 1.0)
             {
                 w.on_building_complete(b, true);
-                w.emit_slot(b.owner, new GDict { { K.a.cX(), K.a.jE() }, { K.a.db(), b.id }, { K.a.Bh(), b.type_key } });
+                w.emit_slot(b.owner, new GDict { { K.cX(), K.jE() }, { K.db(), b.id }, { K.Bh(), b.type_key } });
             }
         }
     }
@@ -171,9 +171,9 @@ public double build_rate(long n)
             return 0.0;
         }
         if (GD.S(_con.@get(
-            K.a.je(),
-            K.a.jF()
-        )) == K.a.jf())
+            K.je(),
+            K.jF()
+        )) == K.jf())
         {
             return GD.F(n);
         }
@@ -186,7 +186,7 @@ public double build_rate(long n)
     {
         // Footprint area times two, clamped between 2 and the configured cap (8 by default): a 1x1
         // site allows 2 builders, a 3x3 site 8.
-        return GD.clampi(b.size.x * b.size.y * 2L, 2L, GD.I(_con.@get(K.a.jG(), 8L)));
+        return GD.clampi(b.size.x * b.size.y * 2L, 2L, GD.I(_con.@get(K.jG(), 8L)));
     }
     
     public void _update_training(SimBuilding b)
@@ -197,23 +197,23 @@ public double build_rate(long n)
             return;
         }
         GDict job = GD.D(b.queue[0]);
-        if (b.def.has(K.a.jg()) && !w.air.lair.incubate(b, job))
+        if (b.def.has(K.jg()) && !w.air.lair.incubate(b, job))
         {
             return;
         }
         // The training timer only counts down while the incubation check allows it and the owner
         // is not starving; both return before this line.
-        job[K.a.jH()] = GD.F(job[K.a.jH()]) - w.dt;
-        if (GD.F(job[K.a.jH()]) > 0.0)
+        job[K.jH()] = GD.F(job[K.jH()]) - w.dt;
+        if (GD.F(job[K.jH()]) > 0.0)
         {
             return;
         }
-        job[K.a.jH()] = 0.0;
-        GDict def = pl.unit_def(GD.S(job[K.a.en()]));
+        job[K.jH()] = 0.0;
+        GDict def = pl.unit_def(GD.S(job[K.en()]));
         // When the unit would exceed the population cap the timer stays at zero and the job stays
         // at the front, so it spawns on the first tick there is room.
         if (pl.pop + GD.I(def.@get(
-            K.a.EU(),
+            K.EU(),
             1L
         )) > pl.pop_cap)
         {
@@ -223,13 +223,13 @@ public double build_rate(long n)
         // lost.
         b.queue.pop_front();
         Vec2 sp = w.find_spawn_point(b, pl.team, w.tick);
-        SimUnit u = w.spawn_unit(b.owner, GD.S(job[K.a.en()]), sp);
-        if (u.has_class(K.a.gf()))
+        SimUnit u = w.spawn_unit(b.owner, GD.S(job[K.en()]), sp);
+        if (u.has_class(K.gf()))
         {
             w.air.lair.on_hatched(u, b);
         }
-        pl.stats[K.a.fZ()] = GD.vadd(pl.stats[K.a.fZ()], 1L);
-        GDict kStats = GD.D(pl.stats[K.a.GK()]);
+        pl.stats[K.fZ()] = GD.vadd(pl.stats[K.fZ()], 1L);
+        GDict kStats = GD.D(pl.stats[K.GK()]);
         kStats[u.type_key] = GD.I(kStats.@get(
             u.type_key,
             0L
@@ -240,9 +240,9 @@ public double build_rate(long n)
             // the node id.
             long rid = -w.nav.occupant(w.nav.to_cell(b.rally));
             GDict rn = rid > 0L && w.nodes.has(rid) ? GD.D(w.nodes[rid]) : new GDict();
-            if (u.is_worker && rn.is_empty() && b.rally_res != K.a.f())
+            if (u.is_worker && rn.is_empty() && b.rally_res != K.f())
             {
-                rn = w.find_nearest_node(b.rally_res, b.rally, GD.F(w.rules[K.a.jh()]));
+                rn = w.find_nearest_node(b.rally_res, b.rally, GD.F(w.rules[K.jh()]));
             }
             // Workers gather from the rally node, or the nearest node of the remembered resource,
             // when one is found and the order is accepted; every other case falls back to a plain
@@ -266,22 +266,22 @@ public void _update_research(SimBuilding b)
             return;
         }
         SimPlayer pl = w.players[(int)b.owner];
-        if (b.research_tech != K.a.f())
+        if (b.research_tech != K.f())
         {
             string k = b.research_tech;
-            b.research_tech = K.a.f();
+            b.research_tech = K.f();
             b.research_remaining = 0.0;
             pl.add_tech(k);
             w.apply_tech_defs(pl, k);
             SimFortress.on_tech(w, pl, k);
             SimLair.on_tech(w, pl, k);
             w.houses?.on_tech(pl.slot, k);
-            pl.stats[K.a.GI()] = GD.vadd(pl.stats[K.a.GI()], 1L);
-            w.emit_slot(pl.slot, new GDict { { K.a.cX(), K.a.jI() }, { K.a.jI(), k }, { K.a.l(), GD.S(GD.Dn(w.data.techs.@get(
+            pl.stats[K.GI()] = GD.vadd(pl.stats[K.GI()], 1L);
+            w.emit_slot(pl.slot, new GDict { { K.cX(), K.jI() }, { K.jI(), k }, { K.l(), GD.S(GD.Dn(w.data.techs.@get(
                 k,
                 GDict.Empty
             )).@get(
-                K.a.l(),
+                K.l(),
                 k
             )) } });
             // The finished tech is now owned, so queued entries that depended on it can start.
@@ -290,10 +290,10 @@ public void _update_research(SimBuilding b)
             return;
         }
         pl.age = b.research_age;
-        GD.A(pl.stats[K.a.Gk()]).append(w.tick);
+        GD.A(pl.stats[K.Gk()]).append(w.tick);
         b.research_age = 0L;
         b.research_remaining = 0.0;
-        w.emit_public(new GDict { { K.a.cX(), K.a.ji() }, { K.a.bP(), pl.slot }, { K.a.EV(), pl.age } });
+        w.emit_public(new GDict { { K.cX(), K.ji() }, { K.bP(), pl.slot }, { K.EV(), pl.age } });
         emit_queue(b);
     }
     
@@ -301,7 +301,7 @@ public void start_research(SimBuilding b, string key, GDict cost)
     {
         b.research_tech = key;
         b.research_total = GD.F(GD.D(w.data.techs[key]).@get(
-            K.a.jJ(),
+            K.jJ(),
             30.0
         ));
         b.research_remaining = b.research_total;
@@ -316,7 +316,7 @@ public void start_research(SimBuilding b, string key, GDict cost)
         }
         for (int i = 0; i < b.research_queue.Count; i++)
         {
-            if (GD.S(GD.D(b.research_queue[i])[K.a.jI()]) == key)
+            if (GD.S(GD.D(b.research_queue[i])[K.jI()]) == key)
             {
                 return true;
             }
@@ -334,7 +334,7 @@ public void next_research(SimBuilding b)
         GArr sim = new GArr();
         // sim holds techs that will exist once the current and earlier kept entries finish, so an
         // entry may depend on one queued ahead of it.
-        if (b.research_tech != K.a.f())
+        if (b.research_tech != K.f())
         {
             sim.append(b.research_tech);
         }
@@ -343,8 +343,8 @@ public void next_research(SimBuilding b)
         {
             GDict jb = GD.D(b.research_queue[i]);
             bool ok = true;
-            GArr need = GD.An(GD.D(w.data.techs[GD.S(jb[K.a.jI()])]).@get(
-                K.a.jj(),
+            GArr need = GD.An(GD.D(w.data.techs[GD.S(jb[K.jI()])]).@get(
+                K.jj(),
                 new GArr()
             ));
             for (int k = 0; k < need.Count; k++)
@@ -357,29 +357,29 @@ public void next_research(SimBuilding b)
             if (ok)
             {
                 keep.append(jb);
-                sim.append(GD.S(jb[K.a.jI()]));
+                sim.append(GD.S(jb[K.jI()]));
             }
             else
-                pl.refund(GD.D(jb[K.a.bd()]));
+                pl.refund(GD.D(jb[K.bd()]));
         }
         b.research_queue = keep;
         // A new tech starts only when the building is idle; an age advance in progress keeps the
         // queue waiting.
-        if (b.research_tech == K.a.f() && b.research_age == 0L && !b.research_queue.is_empty())
+        if (b.research_tech == K.f() && b.research_age == 0L && !b.research_queue.is_empty())
         {
             GDict jb = GD.D(b.research_queue.pop_front());
-            start_research(b, GD.S(jb[K.a.jI()]), GD.D(jb[K.a.bd()]));
+            start_research(b, GD.S(jb[K.jI()]), GD.D(jb[K.bd()]));
         }
     }
     
 public void _update_tower(SimBuilding b)
     {
-        if (b.def.has(K.a.jK()))
+        if (b.def.has(K.jK()))
         {
             SimFortress.update(w, b);
             return;
         }
-        if (b.attack.has(K.a.gE()))
+        if (b.attack.has(K.gE()))
         {
             w.air.update_aa(b);
             return;
@@ -392,7 +392,7 @@ public void _update_tower(SimBuilding b)
         b.cooldown = GD.maxf(b.cooldown - w.dt, 0.0);
         // Range is measured from the building edge, hence half the building width is added on top
         // of the attack range.
-        double rng = GD.F(b.attack[K.a.bE()]) * w.winter.range_mult + b.rect.size.x * 0.5;
+        double rng = GD.F(b.attack[K.bE()]) * w.winter.range_mult + b.rect.size.x * 0.5;
         if (b.tier > 0L)
         {
             rng += SimTowerTiers.range_add(b.def, b.tier);
@@ -441,7 +441,7 @@ public void _update_tower(SimBuilding b)
             }
             // The tower rate is floored at 0.05 so a zero rate cannot divide by zero; at that
             // floor cooldown is twenty times the base interval.
-            b.cooldown = GD.F(b.attack[K.a.gq()]) / GD.maxf(w.winter.tower_rate, 0.05);
+            b.cooldown = GD.F(b.attack[K.gq()]) / GD.maxf(w.winter.tower_rate, 0.05);
             if (b.tier_total > 0.0)
             {
                 b.cooldown /= SimTowerTiers.fire_mult(w, b);
@@ -450,30 +450,30 @@ public void _update_tower(SimBuilding b)
             double dm = b.tier > 0L ? SimTowerTiers.damage_mult(b.def, b.tier) : 1.0;
             if (b.owner < w.players.Count && !w.players[(int)b.owner].techs.is_empty())
             {
-                dm *= w.players[(int)b.owner].tech_value(b.classes, K.a.be(), w.data.techs);
+                dm *= w.players[(int)b.owner].tech_value(b.classes, K.be(), w.data.techs);
             }
             if (dm != 1.0)
             {
                 // The attack is copied before scaling damage so the building's own attack
                 // definition is never changed.
                 atk = atk.duplicate();
-                atk[K.a.be()] = GD.F(atk[K.a.be()]) * dm;
+                atk[K.be()] = GD.F(atk[K.be()]) * dm;
             }
             w.spawn_projectile(b, target, atk, b.bonus);
             long extra = w.shelter.extra_arrows(b);
             if (extra > 0L)
             {
-                GDict fd = GD.D(GD.D(b.def[K.a.FM()])[K.a.jk()]);
+                GDict fd = GD.D(GD.D(b.def[K.FM()])[K.jk()]);
                 GDict fatk = atk;
-                if (fd.has(K.a.be()))
+                if (fd.has(K.be()))
                 {
                     fatk = atk.duplicate();
                     // Extra arrow damage is base damage times a factor (0.5 by default) times the
                     // tower's fire interval.
-                    fatk[K.a.be()] = GD.F(fd[K.a.be()]) * GD.F(fd.@get(
-                        K.a.jL(),
+                    fatk[K.be()] = GD.F(fd[K.be()]) * GD.F(fd.@get(
+                        K.jL(),
                         0.5
-                    )) * GD.F(b.attack[K.a.gq()]);
+                    )) * GD.F(b.attack[K.gq()]);
                 }
                 for (long _j_ = 0L; _j_ < extra; _j_++)
                 {
@@ -488,9 +488,9 @@ public bool prio_allowed(SimBuilding b, SimEntity t)
         if (t is SimBuilding)
         {
             return GD.S(b.attack.@get(
-                K.a.jl(),
-                K.a.jM()
-            )) != K.a.aS() && SimWorld.can_damage(b.attack, t);
+                K.jl(),
+                K.jM()
+            )) != K.aS() && SimWorld.can_damage(b.attack, t);
         }
         if (!(t is SimUnit))
         {
@@ -506,7 +506,7 @@ public bool prio_allowed(SimBuilding b, SimEntity t)
             {
                 return false;
             }
-            return b.def.has(K.a.aY()) || SimFortress.has_feature(w, b, K.a.Ic()) || SimFortress.has_feature(w, b, K.a.jm());
+            return b.def.has(K.aY()) || SimFortress.has_feature(w, b, K.Ic()) || SimFortress.has_feature(w, b, K.jm());
         }
         return SimWorld.can_damage(b.attack, t);
     }
@@ -540,10 +540,10 @@ public void set_prio(SimBuilding b, long id)
     
 public void _update_production(SimBuilding b)
     {
-        GDict prod = GD.D(b.def[K.a.Bn()]);
+        GDict prod = GD.D(b.def[K.Bn()]);
         SimPlayer pl = w.players[(int)b.owner];
         long need = GD.maxi(GD.I(prod.@get(
-            K.a.jN(),
+            K.jN(),
             1L
         )), 1L);
         long present = 0L;
@@ -562,10 +562,10 @@ public void _update_production(SimBuilding b)
             }
         }
         b.prod_present = present;
-        string state = K.a.jn();
+        string state = K.jn();
         double fmult = 1.0;
         if (GD.B(prod.@get(
-            K.a.jO(),
+            K.jO(),
             false
         )))
         {
@@ -573,12 +573,12 @@ public void _update_production(SimBuilding b)
         }
         if (present == 0L)
         {
-            state = K.a.jo();
+            state = K.jo();
         }
         else if (!b.prod_active)
         {
             GDict cin = GD.Dn(prod.@get(
-                K.a.jP(),
+                K.jP(),
                 new GDict()
             ));
             bool can = true;
@@ -603,20 +603,20 @@ public void _update_production(SimBuilding b)
             }
             else
             {
-                state = K.a.jp();
+                state = K.jp();
             }
         }
-        if (state == K.a.jn() && fmult <= 0.0)
+        if (state == K.jn() && fmult <= 0.0)
         {
-            state = K.a.jQ();
+            state = K.jQ();
         }
-        if (state == K.a.jn())
+        if (state == K.jn())
         {
             // Progress scales with the share of required staff present: with a 10 second cycle, 2
             // of 4 staff finish it in 20 seconds. Extra staff beyond the requirement speed it up
             // further.
             b.prod_progress += w.dt / GD.maxf(GD.F(prod.@get(
-                K.a.jq(),
+                K.jq(),
                 10.0
             )), 0.1) * GD.F(present) / need * fmult;
             if (b.prod_progress >= 1.0)
@@ -624,13 +624,13 @@ public void _update_production(SimBuilding b)
                 b.prod_progress = 0.0;
                 b.prod_active = false;
                 GDict outp = GD.Dn(prod.@get(
-                    K.a.jR(),
+                    K.jR(),
                     new GDict()
                 ));
                 foreach (object kk3 in outp.keys())
                 {
                     pl.add_stock(GD.S(kk3), GD.F(outp[kk3]));
-                    GDict ps = GD.D(pl.stats[K.a.Gh()]);
+                    GDict ps = GD.D(pl.stats[K.Gh()]);
                     ps[kk3] = GD.F(ps.@get(
                         kk3,
                         0.0
@@ -638,7 +638,7 @@ public void _update_production(SimBuilding b)
                 }
             }
         }
-        string status = GD.fmt(K.a.jr(), new object[]{state, present, b.staff.Count});
+        string status = GD.fmt(K.jr(), new object[]{state, present, b.staff.Count});
         // A status message is sent only when state, present count or staff count changes.
         if (status != b.prod_status)
         {
@@ -659,13 +659,13 @@ public void _update_production(SimBuilding b)
     
 public static GDict prod_msg(SimBuilding b)
     {
-        return new GDict { { K.a.cX(), K.a.jS() }, { K.a.db(), b.id }, { K.a.js(), GD.S(b.prod_status).get_slice(K.a.bh(), 0L) }, { K.a.jT(), b.prod_present }, { K.a.jt(), (long)b.staff.Count }, { K.a.jU(), GD.I(GD.Dn(b.def.@get(
-            K.a.Bn(),
+        return new GDict { { K.cX(), K.jS() }, { K.db(), b.id }, { K.js(), GD.S(b.prod_status).get_slice(K.bh(), 0L) }, { K.jT(), b.prod_present }, { K.jt(), (long)b.staff.Count }, { K.jU(), GD.I(GD.Dn(b.def.@get(
+            K.Bn(),
             GDict.Empty
         )).@get(
-            K.a.jN(),
+            K.jN(),
             1L
-        )) }, { K.a.cx(), _staff_ids(b) } };
+        )) }, { K.cx(), _staff_ids(b) } };
     }
     
 public void _auto_staff()
@@ -677,12 +677,12 @@ public void _auto_staff()
             {
                 continue;
             }
-            if (!b.def.has(K.a.Bn()))
+            if (!b.def.has(K.Bn()))
             {
                 continue;
             }
-            long need = GD.I(GD.D(b.def[K.a.Bn()]).@get(
-                K.a.jN(),
+            long need = GD.I(GD.D(b.def[K.Bn()]).@get(
+                K.jN(),
                 1L
             )) - b.staff.Count;
             // Each pass picks the nearest idle owned worker inside the staff radius that is not
@@ -724,14 +724,14 @@ public void _emit_stock()
             SimPlayer pl = w.players[i];
             GDict st = new GDict();
             GDict gs = new GDict();
-            string sig = K.a.f();
+            string sig = K.f();
             for (int j = 0; j < _extra_res.Count; j++)
             {
                 string k = _extra_res[j];
                 st[k] = GD.I(pl.res[k]);
                 // The signature concatenates every stock value in a fixed order, so a message is
                 // sent only when some value changes after rounding to whole numbers.
-                sig += GD.fmt(K.a.ju(), new object[]{st[k]});
+                sig += GD.fmt(K.ju(), new object[]{st[k]});
             }
             foreach (object kk in w.data.goods.keys())
             {
@@ -739,17 +739,17 @@ public void _emit_stock()
                     kk,
                     0.0
                 ));
-                sig += GD.fmt(K.a.ju(), new object[]{gs[kk]});
+                sig += GD.fmt(K.ju(), new object[]{gs[kk]});
             }
             if (sig == GD.S(_stock_sig.@get(
                 pl.slot,
-                K.a.f()
+                K.f()
             )))
             {
                 continue;
             }
             _stock_sig[pl.slot] = sig;
-            w.emit_slot(pl.slot, new GDict { { K.a.cX(), K.a.jV() }, { K.a.hx(), st }, { K.a.jv(), gs } });
+            w.emit_slot(pl.slot, new GDict { { K.cX(), K.jV() }, { K.hx(), st }, { K.jv(), gs } });
         }
     }
     
@@ -769,7 +769,7 @@ public GDict stock_msg(SimPlayer p)
                 0.0
             ));
         }
-        return new GDict { { K.a.cX(), K.a.jV() }, { K.a.hx(), st }, { K.a.jv(), gs } };
+        return new GDict { { K.cX(), K.jV() }, { K.hx(), st }, { K.jv(), gs } };
     }
     
     public bool suppressed(SimBuilding b)
@@ -789,7 +789,7 @@ public bool _suppressed(SimBuilding b)
         {
             SimEntity e = (SimEntity)ids[j];
             double sr = GD.F(e.def.@get(
-                K.a.jW(),
+                K.jW(),
                 0.0
             ));
             if (sr > 0.0 && e.alive && e.pos.distance_to(b.pos) <= sr)
@@ -810,35 +810,35 @@ public static GDict queue_msg(SimBuilding b)
         GArr arr = new GArr();
         for (int i = 0; i < b.queue.Count; i++)
         {
-            arr.append(GD.D(b.queue[i])[K.a.en()]);
+            arr.append(GD.D(b.queue[i])[K.en()]);
         }
-        GDict m = new GDict { { K.a.cX(), K.a.jw() }, { K.a.db(), b.id }, { K.a.jX(), arr }, { K.a.EV(), b.research_age } };
-        if (b.research_tech != K.a.f())
+        GDict m = new GDict { { K.cX(), K.jw() }, { K.db(), b.id }, { K.jX(), arr }, { K.EV(), b.research_age } };
+        if (b.research_tech != K.f())
         {
-            m[K.a.jI()] = b.research_tech;
+            m[K.jI()] = b.research_tech;
         }
         if (!b.research_queue.is_empty())
         {
             GArr rq = new GArr();
             for (int i = 0; i < b.research_queue.Count; i++)
             {
-                rq.append(GD.D(b.research_queue[i])[K.a.jI()]);
+                rq.append(GD.D(b.research_queue[i])[K.jI()]);
             }
-            m[K.a.jx()] = rq;
+            m[K.jx()] = rq;
         }
         if (b.tier_total > 0.0)
         {
             // Tiers are sent one-based to clients.
-            m[K.a.jY()] = b.tier + 1L;
+            m[K.jY()] = b.tier + 1L;
         }
         if (b.rally.x >= 0.0)
         {
-            m[K.a.jy()] = b.rally.x;
-            m[K.a.jZ()] = b.rally.y;
+            m[K.jy()] = b.rally.x;
+            m[K.jZ()] = b.rally.y;
         }
         if (b.prio_id != 0L)
         {
-            m[K.a.jz()] = b.prio_id;
+            m[K.jz()] = b.prio_id;
         }
         return m;
     }
@@ -849,7 +849,7 @@ public static double work_progress(SimBuilding b)
         {
             return b.progress;
         }
-        if ((b.research_age > 0L || b.research_tech != K.a.f()) && b.research_total > 0.0)
+        if ((b.research_age > 0L || b.research_tech != K.f()) && b.research_total > 0.0)
         {
             return 1.0 - b.research_remaining / b.research_total;
         }
@@ -860,7 +860,7 @@ public static double work_progress(SimBuilding b)
         if (!b.queue.is_empty())
         {
             GDict jb = GD.D(b.queue[0]);
-            return 1.0 - GD.F(jb[K.a.jH()]) / GD.maxf(GD.F(jb[K.a.KA()]), 0.01);
+            return 1.0 - GD.F(jb[K.jH()]) / GD.maxf(GD.F(jb[K.KA()]), 0.01);
         }
         if (b.prod_progress > 0.0)
         {

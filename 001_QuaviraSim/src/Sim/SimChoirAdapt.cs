@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Quavira.Sim.Godot;
 using static ait.akl;
+using G = Quavira.Sim.Godot.G;
 
 namespace Quavira.Sim.Sim
 {

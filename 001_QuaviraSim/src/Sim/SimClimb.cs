@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Quavira.Sim.Godot;
 using Quavira.Sim.Scenario;
+using S = Quavira.Sim.Scenario.S;
 using GA = Quavira.Sim.Godot.GdArray;
 using static Quavira.Sim.Godot.G;
 namespace Quavira.Sim.Sim

@@ -82,14 +82,14 @@ public partial class SimCommands
                 d2[ait.akl.mu()] = _int(d.Get(ait.akl.mu(), null), 0L, 4095L);
                 d2[ait.akl.mV()] = _int(d.Get(ait.akl.mV(), null), 0L, 4095L);
                 if (d.Has(ait.akl.mv())) { d2[ait.akl.mv()] = _int(d.Get(ait.akl.mv(), null), 0L, 3L); }
-                _trigger(d2, d, maxUnits);
+                _put_units(d2, d, maxUnits);
                 break;
             case var _ when kind == ait.akl.BK():
                 d2[ait.akl.db()] = _key(d.Get(ait.akl.db(), null));
                 foreach (var k in new[] { ait.akl.mW(), ait.akl.mw(), ait.akl.mX(), ait.akl.mx() })
                     d2[k] = _int(d.Get(k, null), 0L, 4095L);
                 if (d.Has(ait.akl.mY())) { d2[ait.akl.mY()] = _int(d.Get(ait.akl.mY(), null), 0L, 1L); }
-                _trigger(d2, d, maxUnits);
+                _put_units(d2, d, maxUnits);
                 break;
             case var _ when kind == ait.akl.MY():
                 d2[ait.akl.db()] = _id(d.Get(ait.akl.db(), null));
@@ -146,12 +146,12 @@ public partial class SimCommands
             case var _ when kind == ait.akl.mc():
                 d2[ait.akl.db()] = _id(d.Get(ait.akl.db(), null));
                 if (d.Has(ait.akl.my())) { d2[ait.akl.my()] = _ids(d.Get(ait.akl.my(), null), maxUnits); }
-                _trigger(d2, d, maxUnits);
+                _put_units(d2, d, maxUnits);
                 break;
             case var _ when kind == ait.akl.mD():
             case var _ when kind == ait.akl.md():
                 d2[ait.akl.db()] = _id(d.Get(ait.akl.db(), null));
-                _trigger(d2, d, maxUnits);
+                _put_units(d2, d, maxUnits);
                 break;
             case var _ when kind == ait.akl.ER():
                 d2[ait.akl.kj()] = _ids(d.Get(ait.akl.kj(), null), maxUnits);
@@ -414,4 +414,7 @@ public partial class SimCommands
         }
         return d2;
     }
+
+    // A rejected payload carries its reason under "_err"; hosts drop such a command unqueued.
+    static GdDict _err(string reason) => new GdDict { { "_err", reason } };
 }

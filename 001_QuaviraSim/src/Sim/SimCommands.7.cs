@@ -7,8 +7,6 @@ namespace Quavira.Sim.Sim;
 /// Building and gathering orders, and the placement checks they share.
 public partial class SimCommands
 {
-    public const long MAX_WALL_CELLS = 64;
-
     // --- gather -----------------------------------------------------------
 
     /// Gather order. With a node id the idle units go to that node (or the

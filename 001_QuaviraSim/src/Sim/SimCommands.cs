@@ -19,14 +19,13 @@ namespace Quavira.Sim.Sim
 		public const string SERVER_ABANDON	= "_abandon";
 		public const string SERVER_AI_TAKEOVER	= "_ai_takeover";
 		
-		public const double MAX_COORD = 4096.0;
-		/// <summary>
-		/// Equals the largest signed 32-bit integer.
-		/// </summary>
-		public const long MAX_ID = 2147483647;
-		public const long MAX_WALL_CELLS = 64;
 		public const int GATE_MIN_SEGMENTS = 2;
-		public const double WALL_CONVERT_MAX_PROGRESS = 0.95;
 		public const double SPREAD_RADIUS = 48.0;
+
+		// Result codes the houses return: ERR_OK is the success code of every command, ERR_BLOCKED
+		// the occupied-cell code of _placement_ok.
+		public static string ERR_OK => ait.akl.f();
+		public static string ERR_BLOCKED => ait.akl.Nu();
+		public const string ERR_NO_FOREST = "no_forest";
     }
 }

@@ -9,6 +9,17 @@ namespace Quavira.Sim.Sim;
 /// <summary>A one-off reinforcement column that rides in when the Pale King nearly wins or falls.</summary>
 public class SimDawnRide
 {
+    // Keys: config (winter block, dawn_ride block, its fields and triggers), unit and def keys, and
+    // the fields and kinds of the ride's events.
+    const string _winter = "winter", _dawn_ride = "dawn_ride", _enabled = "enabled", _triggers = "triggers", _wounded = "wounded",
+        _defeated = "defeated", _victory = "victory", _only_below_hp = "only_below_hp", _only_within = "only_within",
+        _final_delay = "final_delay", _distance = "distance", _high_r = "high_r", _troops = "troops", _speed = "speed", _fade = "fade",
+        _per_house_min = "per_house_min", _per_house_max = "per_house_max", _composition = "composition", _pike = "pike",
+        _arbalest = "arbalest", _hp_mult = "hp_mult", _pop = "pop", _duration = "duration", _radius = "radius",
+        _fear_duration = "fear_duration", _chorus_within = "chorus_within";
+    const string _kind = "kind", _winter_dawn = "winter_dawn", _winter_ride_end = "winter_ride_end", _x = "x", _y = "y", _nx = "nx",
+        _ny = "ny", _units = "units", _slots = "slots", _delay = "delay", _pts = "pts", _why = "why", _ids = "ids", _resync = "resync";
+    const string Str_empty = "";
     public SimWorld w = null;
     public GdDict cfg = new GdDict();
     public bool enabled = false;

@@ -10,7 +10,7 @@ namespace Quavira.Sim.Sim
 		/// <summary>
 		/// The key is stored encoded with a seed, and every write makes a new seed.
 		/// </summary>
-		public string type_key { get => A.A.akr(_type_key); set { _type_key_seed = A.A.akr(_type_key_seed); _type_key = A.A.akr(value, _type_key_seed); } } ulong _type_key_seed; string _type_key = A.A.akr(ait.akl.f(), 1ul); public long kind;
+		public string type_key { get => Obfuscation.Scrambler.Decode(_type_key); set { _type_key_seed = Obfuscation.Scrambler.Next(_type_key_seed); _type_key = Obfuscation.Scrambler.Encode(value, _type_key_seed); } } ulong _type_key_seed; string _type_key = Obfuscation.Scrambler.Encode(ait.akl.f(), 1ul); public long kind;
 		public static class Kind { public const long UNIT = 0, BUILDING = 1, PROJECTILE = 2; }
 		public long type_id;
 		public long owner;

@@ -1,5 +1,5 @@
 namespace Quavira.Sim.Sim;
-using ait=Quavira.Sim.Data.If;
+using ait=global::ait;
 using Quavira.Sim.Godot;
 
 /// Great walls and great towers — mechanics driven from the "fortress" blocks of the stats data.

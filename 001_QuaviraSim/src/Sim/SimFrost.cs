@@ -1,6 +1,6 @@
 namespace Quavira.Sim.Sim;
 using System.Collections.Generic;
-using ait=Quavira.Sim.Data.If;
+using ait=global::ait;
 using Quavira.Sim.Godot;
 
 /// Ice-nova expansion — sector freeze states, origin freezes, circle replication, revenant cadence.

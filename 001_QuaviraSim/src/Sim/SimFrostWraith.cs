@@ -1,12 +1,19 @@
 using System.Collections.Generic;
 using Quavira.Sim.Godot;
 using static ait.akl;
+using G = Quavira.Sim.Godot.G;
 
 namespace Quavira.Sim.Sim;
 
 // vars: latched targets by unit id; frozen targets by building id; current wraith heading.
 public class SimFrostWraith
 {
+    // Keys: the wraith's stats block and its fields, the tower classes, the blocker's visual height,
+    // and the freeze / thaw events.
+    const string r_stats = "stats", r_towers = "towers", r_swarmer_targets = "swarmer_targets", r_visual = "visual";
+    const string k_fz_btake = "fz_btake", k_fz_range = "fz_range", k_fz_choke_penalty = "fz_choke_penalty", k_fz_climb = "fz_climb",
+        k_fz_glide_penalty = "fz_glide_penalty", k_fz_hold = "fz_hold", k_sh = "sh";
+    const string k_ev = "ev", k_fr_freeze = "fr_freeze", k_fr_thaw = "fr_thaw", k_dst = "dst", k_u = "u", k_o = "o", k_x = "x", k_y = "y";
     public SimWorld w = null;
     public List<SimUnit> wraiths = new List<SimUnit>();
     public GdDict latched = new GdDict(); // unit_id -> tower_id

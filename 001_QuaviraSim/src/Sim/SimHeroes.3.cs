@@ -511,5 +511,23 @@ namespace Quavira.Sim.Sim
             }
             return false;
         }
+
+        /// <summary>The readable keys this file reads as akl.*: config, damage, event, hero, house
+        /// and class keys. f() and rt() are the string table's own codes.</summary>
+        static class akl
+        {
+            public static string f() => ait.akl.f();
+            public static string rt() => ait.akl.rt();
+            public const string attack = "attack", aura_radius = "aura_radius", base_mult = "base_mult", beacon_bearer = "beacon_bearer",
+                bonus = "bonus", burn_dps = "burn_dps", burn_s = "burn_s", company_keeper = "company_keeper", cost_mult = "cost_mult",
+                dmg = "dmg", dmg_type = "dmg_type", dps = "dps", emberline = "emberline", fired = "fired", flat = "flat", forge = "forge",
+                forge_beacon = "forge_beacon", friendly_mult = "friendly_mult", fx = "fx", heal_radius = "heal_radius", hero = "hero",
+                high = "high", hooked = "hooked", ignite = "ignite", infantry = "infantry", key = "key", knock = "knock", lodge = "lodge",
+                owner = "owner", ox = "ox", oy = "oy", pct = "pct", pos = "pos", radiant = "radiant", radius = "radius", range = "range",
+                ranged = "ranged", revenant_ban = "revenant_ban", rise = "rise", root = "root", siege = "siege", skirm = "skirm",
+                slot = "slot", slow_aura = "slow_aura", slow_mult = "slow_mult", src = "src", src_id = "src_id", steady = "steady",
+                tgt = "tgt", type = "type", until = "until", wing_spear = "wing_spear", wolf_mult = "wolf_mult", x = "x", y = "y",
+                zone_friendly = "zone_friendly";
+        }
     }
 }

@@ -1,14 +1,11 @@
 namespace Quavira.Sim.Sim;
 
 using ait;
-using ait.Core;
 using Quavira.Sim.Godot;
 
 /// Heroes (talking units). Hosts the leave-the-wall step-off + the nobles'
 /// own-wall walk-in.
 public partial class SimHeroes {
-	public SimWorld w;
-
 	public void _hs_step_off(SimUnit u, SimBuilding cur, GdDict st, Vec2 exit) {
 		cur.garrison.erase(u.id);
 		w.wallwalk.unclaim(u);

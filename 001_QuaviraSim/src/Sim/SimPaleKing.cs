@@ -4,6 +4,7 @@ using System.Linq;
 using Quavira.Sim;
 using Quavira.Sim.Godot;
 using static ait.akl;
+using G = Quavira.Sim.Godot.G;
 
 namespace Quavira.Sim.Sim
 {

@@ -43,8 +43,16 @@ public class SimPlayer
         { "envoys", 0L },
         { "buffs_given", new GdDict() }, { "me_buffs_lost", new GdDict() }, { "me_buffs_received", new GdDict() },
         { "stuns_dealt", new GdArray() },
+        // Counters the tick code adds to through the indexer, so they must exist from the start.
+        { ait.akl.fZ(), 0L }, { ait.akl.GI(), 0L }, { ait.akl.Gi(), 0L }, { R._UNITS_TRAINED, 0L },
+        { ai.ss.army_peak, 0L }, { ai.ss.armory_uses, 0L }, { ai.ss.garrison_pop_cur, 0L },
+        { ai.ss.troop_psec, 0d }, { ai.ss.garrison_psec, 0d }, { ai.ss.border_psec, 0d },
+        { ait.akl.GK(), new GdDict() }, { ait.akl.Gh(), new GdDict() }, { ait.akl.Gk(), new GdArray() },
+        { ai.ss.stock, new GdDict() }, { "delivered", new GdDict() }, { "arrived", new GdDict() },
     };
     public GdArray buffs = new();
+    /// <summary>Tag of a player's self-cast ability buff (one held at a time).</summary>
+    public const string PAT_SELF_BUFF = "self_buff";
     public long ability_ready_tick = 0;
     public GdArray timeline = new();
     public long last_alert_tick = -100000;

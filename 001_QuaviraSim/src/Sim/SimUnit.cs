@@ -10,6 +10,8 @@ namespace Quavira.Sim.Sim
     public class SimUnit : SimEntity
     {
         public const long MAX_ORDER_QUEUE = 16L;
+        /// <summary>The attack dict's range key (as SimAir.attack_range reads it).</summary>
+        public const string AK_RANGE = "range";
         private ObfVec2 _goal;
         private ObfVec2 _prev_pos;
         public double radius = 0.4d;
@@ -191,6 +193,10 @@ namespace Quavira.Sim.Sim
         public long kb_until = 0L;
         public long gate_hold = 0L;
         public bool gate_braced = false;
+        /// <summary>Named combat stance; the gather order leaves out units in the excluded one.</summary>
+        public string combat_stance = ait.akl.f();
+        /// <summary>The unit's key as the wall garrison tables index it (SimClimb).</summary>
+        public string cls => type_key;
 
         public SimUnit()
         {
@@ -410,6 +416,16 @@ namespace Quavira.Sim.Sim
         {
             public const long AGGRESSIVE = 0L;
             public const long HOLD = 1L;
+        }
+
+        /// <summary>
+        /// SimTrade's cart codes: the cart order (HAUL, so logistics.update_cart drives it) and the
+        /// walking / stopped-at-the-store activities.
+        /// </summary>
+        public static class T
+        {
+            public const long SIMPLE = Order.HAUL;
+            public const long WALK = 1L, MELEE = 2L;
         }
 
         public static class Deploy

@@ -317,7 +317,7 @@ public class SimUnitAI {
 		u.clear_path();
 	}
 
-	public void order_move(SimUnit u, Vec2 goal, bool attack_move, double group_speed) {
+	public void order_move(SimUnit u, Vec2 goal, bool attack_move = false, double group_speed = 0.0) {
 		reset_order(u);
 		u.unreach_until = 0L;
 		u.order = attack_move ? 2L : 1L;
@@ -835,7 +835,7 @@ public class SimUnitAI {
 		_set_auto_target(u, bb);
 	}
 
-	public bool follow(SimUnit u, Vec2 goal, double arrive) {
+	public bool follow(SimUnit u, Vec2 goal, double arrive = 0.0) {
 		if (u.pos.distance_to(goal) <= arrive) return true;
 		if (!u.deploy_def.is_empty() && !_can_move(u)) return false;
 		SimBuilding gate_build = null;

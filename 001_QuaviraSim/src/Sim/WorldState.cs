@@ -15,6 +15,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Quavira.Sim.Godot;
 using Quavira.Sim.Shared;
+using ByteBuffer = Quavira.Sim.Content.BlobBuilder;
 
 namespace Quavira.Sim.Sim;
 
@@ -32,7 +33,7 @@ public static class WorldState
     private const string OpaqueNamespace = "System.Runtime.InteropServices";
     private const string OpaqueNamespacePrefix = "System";
 
-    private static readonly TypeCache<Type, TypePlan> Plans = new();
+    private static readonly Quavira.Sim.Content.BlobCache<Type, TypePlan> Plans = new();
     private static readonly ConditionalWeakTable<MapData, RootIndex> RootIndexes = new();
 
     private static readonly Dictionary<string, MethodInfo> FillMethods = new()
@@ -50,7 +51,7 @@ public static class WorldState
     private static readonly MethodInfo StructMethod =
         ((MethodCallExpression)((Expression<Func<Cloner, int, int>>)((c, v) => c.Struct(v))).Body).Method.GetGenericMethodDefinition();
 
-    private static TypePlan PlanFor(Type type) => Plans.GetOrAdd(type, BuildPlan);
+    private static TypePlan PlanFor(Type type) => Plans.Get(type, BuildPlan);
 
     private static TypePlan BuildPlan(Type type)
     {
@@ -134,7 +135,7 @@ public static class WorldState
         if (!type.IsValueType
             || (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Nullable<>) && !IsPlain(type.GetGenericArguments()[0])))
             return false;
-        return !TypeTraits.ContainsReferences(type);
+        return !Quavira.Sim.Content.BlobUtil.ContainsReferences(type);
     }
 
     private static FieldInfo[] FieldsOf(Type type)

@@ -335,7 +335,7 @@ public class SimKnockback
 	/// Knockback from an effect template `k` (dist, lift, min_s, wall_min_s, stagger):
 	/// moves `v` away from `from` with strength `s`, as in hit.
 	/// </summary>
-	public bool knock(SimUnit v, Vec2 from, double s, GdDict k, long killer, long src_id)
+	public bool knock(SimUnit v, Vec2 from, double s, GdDict k, long killer = -1, long src_id = 0)
 	{
 		if (k.is_empty() || v == null || !v.alive || v.is_air)
 			return false;

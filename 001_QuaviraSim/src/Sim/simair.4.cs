@@ -28,12 +28,12 @@ public partial class SimAir
         // A choir returning to a sector resumes with its remembered health fraction plus a
         // recovery bonus, capped at full. The entry is consumed so it applies once.
         if (this.memory.has(mem_key)) {
-            u.hp = G.minf(hp, (G.F(this.memory[mem_key]) + this._fl(u, ait.akl.hm(), 0.3)) * hp);
+            u.hp = G.minf(hp, (G.F(this.memory[mem_key]) + _fl(u, ait.akl.hm(), 0.3)) * hp);
             this.memory.erase(mem_key);
         }
         u.air[ait.akl.gS()] = at;
         u.flight_phase = 7;
-        u.phase_t = this._fl(u, ait.akl.hN(), 15.0);
+        u.phase_t = _fl(u, ait.akl.hN(), 15.0);
         this.w.emit_public(new GdDict { [ait.akl.cX()] = ait.akl.hn(), [ait.akl.F()] = u.id, [ait.akl.bV()] = u.winter_sector, [ait.akl.bQ()] = key, [ait.akl.bx()] = at.x, [ait.akl.gn()] = at.y, [ait.akl.bC()] = G.snappedf(u.hp / u.max_hp, 0.01) });
         return u;
     }
@@ -61,7 +61,7 @@ public partial class SimAir
         u.winter_sector = sector;
         u.facing = side < 0 ? Math.PI / 2d : -Math.PI / 2d;
         u.air[ait.akl.gS()] = p;
-        u.air[ait.akl.gs()] = this.w.tick + G.I(this._fl(u, ait.akl.gT(), 110.0) * this.w.tick_rate);
+        u.air[ait.akl.gs()] = this.w.tick + G.I(_fl(u, ait.akl.gT(), 110.0) * this.w.tick_rate);
         this.w.emit_public(new GdDict { [ait.akl.cX()] = ait.akl.hO(), [ait.akl.F()] = u.id, [ait.akl.bV()] = sector, [ait.akl.bQ()] = key, [ait.akl.bx()] = p.x, [ait.akl.gn()] = p.y });
         return u;
     }
@@ -100,14 +100,14 @@ public partial class SimAir
                 away = Vec2.RIGHT;
             }
             this._fly(u, aim + DetMath.rotated(away.normalized(), 0.7) * 6.0, this._speed(u), true);
-            this._climb(u, this._fl(u, ait.akl.gB(), 5.0) + 2.0);
+            this._climb(u, _fl(u, ait.akl.gB(), 5.0) + 2.0);
             return;
         }
         this._fly(u, aim, this._speed(u), true);
         // The swarm flies low only when it has a live target within 8 units; otherwise it keeps
         // cruise height.
         bool fighting = tgt != null && u.pos.distance_to(aim) < 8.0;
-        this._climb(u, fighting ? this._fl(u, ait.akl.hP(), 2.2) : this._fl(u, ait.akl.gB(), 5.0));
+        this._climb(u, fighting ? _fl(u, ait.akl.hP(), 2.2) : _fl(u, ait.akl.gB(), 5.0));
         if (tgt != null && u.cooldown <= 0 && tgt.edge_distance(u.pos) <= G.F(u.attack.get(ait.akl.bE(), 1.2)) + u.radius) {
             u.cooldown = G.F(u.attack.get(ait.akl.gq(), 1.0));
             u.activity = 2;
@@ -381,14 +381,14 @@ public partial class SimAir
             double r = this._bell_r + u.radius;
             // The safety margin grows with speed over turn rate, the minimum room needed to turn
             // away. The turn rate is floored at 0.1 rad/s to avoid dividing by near zero.
-            double slack = 2.0 * this._speed(u) / G.maxf(G.deg_to_rad(this._fl(u, ait.akl.gr(), 90.0)), 0.1) + 2.0;
+            double slack = 2.0 * this._speed(u) / G.maxf(G.deg_to_rad(_fl(u, ait.akl.gr(), 90.0)), 0.1) + 2.0;
             Vec2 rel = u.pos - c;
             if (rel.length_squared() < 0.01) {
                 rel = Vec2.RIGHT;
             }
             // The bell is ignored unless the unit is already near it or the path to the point
             // passes within the radius plus margin.
-            if (rel.length() >= r + slack && this.seg_dist(c, u.pos, point) >= r + slack) {
+            if (rel.length() >= r + slack && seg_dist(c, u.pos, point) >= r + slack) {
                 continue;
             }
             double cz = rel.cross(DetMath.dir(u.facing));
@@ -412,7 +412,7 @@ public partial class SimAir
             // An attack order is dropped if the target is dead, not hostile, or not visible. It is
             // also dropped if the target can be neither duelled nor hit and damaged, or if an
             // auto-target chase has gone past the leash.
-            if (tgt == null || !tgt.alive || !this.w.is_enemy(u.team, tgt.team) || !this.w.visible_to_team(u.team, tgt) || !(this.can_duel(u, tgt) || this.can_hit(u.attack, tgt) && SimWorld.can_damage(u.attack, tgt)) || (u.auto_target && u.pos.distance_to(u.leash_origin) > this._leash)) {
+            if (tgt == null || !tgt.alive || !this.w.is_enemy(u.team, tgt.team) || !this.w.visible_to_team(u.team, tgt) || !(can_duel(u, tgt) || can_hit(u.attack, tgt) && SimWorld.can_damage(u.attack, tgt)) || (u.auto_target && u.pos.distance_to(u.leash_origin) > this._leash)) {
                 tgt = null;
                 this._drop(u);
             }
@@ -421,7 +421,7 @@ public partial class SimAir
         // target. The -100000 default places "never hit" far outside the window.
         if ((u.order == 0 || u.order == 2 || u.order == 3 && u.auto_target) && this.w.tick - G.I(u.air.get(ait.akl.hH(), -100000L)) <= this._retaliate_ticks && G.I(u.air.get(ait.akl.hg(), 0L)) != u.target_id) {
             SimEntity atk = this.w.entities.get(G.I(u.air.get(ait.akl.hg(), 0L)), null) as SimEntity;
-            if (atk != null && this.can_duel(u, atk) && this.w.is_enemy(u.team, atk.team) && this.w.visible_to_team(u.team, atk)) {
+            if (atk != null && can_duel(u, atk) && this.w.is_enemy(u.team, atk.team) && this.w.visible_to_team(u.team, atk)) {
                 // The order and leash origin are saved only when not already attacking, so a chain
                 // of retaliations returns to the first origin.
                 if (u.order != 3) {
@@ -450,7 +450,7 @@ public partial class SimAir
             }
         }
         if (tgt != null) {
-            if (this.can_duel(u, tgt)) {
+            if (can_duel(u, tgt)) {
                 this._dogfight(u, tgt as SimUnit);
             }
             else if (!this._air_breath_left(u)) {
@@ -468,7 +468,7 @@ public partial class SimAir
                 this._attack_run(u, u.pos + DetMath.dir(u.facing) * 10.0, true);
             }
             else if (u.order == 1 || u.order == 2) {
-                this._climb(u, this._fl(u, ait.akl.gB(), 12.0));
+                this._climb(u, _fl(u, ait.akl.gB(), 12.0));
                 u.activity = 1;
                 if (u.pos.distance_to(u.goal) <= 3.0) {
                     u.order = 0;
@@ -479,7 +479,7 @@ public partial class SimAir
                 }
             }
             else {
-                this._climb(u, this._fl(u, ait.akl.gB(), 12.0));
+                this._climb(u, _fl(u, ait.akl.gB(), 12.0));
                 u.activity = 0;
                 Vec2 away = u.pos - u.goal;
                 if (away.length_squared() < 1.0) {
@@ -512,7 +512,7 @@ public partial class SimAir
         // duelled, they fall back to the nearest damageable enemy.
         if (!G.Dn(u.def.get(ait.akl.gd(), GdDict.Empty)).is_empty()) {
             SimUnit g = this.nearest_airborne_enemy(u, u.vision * this._aggro);
-            if (g != null && this.can_duel(u, g)) {
+            if (g != null && can_duel(u, g)) {
                 return g;
             }
         }
