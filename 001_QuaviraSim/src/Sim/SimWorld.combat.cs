@@ -198,7 +198,7 @@ public partial class SimWorld
         if (fogs.is_empty()) return m;
         FogGrid f = (FogGrid)fogs[teams[0]];
         long cx = I(e.pos.x / f.cell), cz = I(e.pos.y / f.cell);
-        if (cx >= 0 && cz >= 0 && cx < f.w && cz < f.h) m |= vis_bits[(int)(cz * f.w + cx)];
+        if (cx >= 0 && cz >= 0 && cx < f.w && cz < f.h) m |= (uint)vis_bits[(int)(cz * f.w + cx)];
         return m;
     }
 

@@ -173,7 +173,8 @@ public partial class SimWorld
 
     /// <summary>
     /// The lockstep digest: players, entities, nodes and every subsystem's own fingerprint, all
-    /// deterministic content (no timings), SHA-256 as lower-case hex.
+    /// deterministic content (no timings), SHA-256 cut to 16 lower-case hex chars (the length the
+    /// save header keeps).
     /// </summary>
     public string state_hash()
     {
@@ -198,6 +199,6 @@ public partial class SimWorld
         SimLegend.hash_into(this, f); SimTowerTiers.hash_into(this, f); SimFortress.hash_into(this, f); SimRoofMounts.hash_into(this, f);
         var bytes = new byte[f.Count * 8];
         for (int i = 0; i < f.Count; i++) System.Buffers.Binary.BinaryPrimitives.WriteDoubleLittleEndian(System.MemoryExtensions.AsSpan(bytes, i * 8), f[i]);
-        return System.Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(bytes));
+        return System.Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(bytes)).Substring(0, 16);
     }
 }

@@ -91,12 +91,16 @@ public partial class SimWorld
             nodes[id] = nd;
             if (nav.occupant(c) == 0) nav.set_cell(c, -id, true);
         }
+        // Live sites: the map's entry plus id, position, holding and capturing team (-1 none),
+        // charge and capture radius under the keys the snapshots and match rules read, and the
+        // plain names trade reads.
         for (int i = 0; i < map.sites.Count; i++)
         {
             GdDict sd = map.sites[i].Duplicate(true);
             Vec2 at = map.cell_center((Vec2i)sd[ait.akl.bM()]);
             sd[ait.akl.F()] = (long)i; sd[ait.akl.bu()] = at; sd[ait.akl.Ep()] = -1L; sd[ait.akl.ZY()] = -1L; sd[ait.akl.wZ()] = 0.0;
             sd["id"] = (long)i; sd["kind"] = sd[ait.akl.bq()]; sd["pos"] = at; sd["team"] = -1L;
+            sd["radius"] = F(Dn(rules.get("capture", null)).get("radius", 8.0));
             sites.Add(sd);
         }
 
