@@ -1,4 +1,7 @@
+using Quavira.Sim.Godot;
 using Quavira.Sim.Shared;
+using Quavira.Sim.Sim;
+using Xunit;
 
 /// The checkout's folders and the shipped data, found from the test binary's location.
 static class Repo
@@ -13,5 +16,25 @@ static class Repo
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "Quavira.sln"))) dir = dir.Parent;
         return dir.FullName;
+    }
+}
+
+/// Match setups as a lobby hands them to the host, and worlds built from them.
+static class Match
+{
+    /// A two-player "1v1" on the shipped map.
+    public static GdDict Setup(long seed = 5) => new()
+    {
+        ["mode"] = "1v1", ["map"] = "schussfeld", ["seed"] = seed,
+        ["players"] = GdArray.Of(
+            new GdDict { ["slot"] = 0L, ["team"] = 0L, ["house"] = ait.akl.Uc() },
+            new GdDict { ["slot"] = 1L, ["team"] = 1L, ["house"] = ait.akl.UD() }),
+    };
+
+    public static SimWorld World(GdDict setup = null)
+    {
+        var (w, err) = LockstepSetup.build_world(Repo.Data, setup ?? Setup());
+        Assert.Equal("", err);
+        return w;
     }
 }

@@ -28,7 +28,7 @@ namespace Quavira.Sim.Sim {
             // built from.
             var sr = setup.Get("start_resources", null) as GdDict; w.start_resources = sr != null ? sr.Duplicate(true) : new GdDict();
             var mr = setup.Get("map_resources", null) as GdDict; w.map_resources = mr != null ? mr.Duplicate(true) : new GdDict();
-            var hr = setup.Get("human_resources", null) as GdArray; var human_res = hr != null ? hr.Duplicate(true) : new GdArray();
+            var hr = setup.Get("players", null) as GdArray; var human_res = hr != null ? hr.Duplicate(true) : new GdArray();
             // The seed defaults to 1 when absent.
             string err = w.setup(data, G.S(setup.Get("map", "")), human_res, G.I(setup.Get("seed", (long)1)));
             if (err != "") {
