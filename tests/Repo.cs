@@ -3,7 +3,7 @@ using Quavira.Sim.Shared;
 using Quavira.Sim.Sim;
 using Xunit;
 
-/// The checkout's folders and the shipped data, found from the test binary's location.
+/// The checkout's folders and the shipped data.
 static class Repo
 {
     public static readonly string Root = Find();
@@ -11,12 +11,9 @@ static class Repo
     static GameData _data;
     public static GameData Data => _data ??= GameData.load_dir(DataDir);
 
-    static string Find()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "Quavira.sln"))) dir = dir.Parent;
-        return dir.FullName;
-    }
+    /// The folder above this source file's folder (the build records the file's path).
+    static string Find([System.Runtime.CompilerServices.CallerFilePath] string self = "") =>
+        Path.GetDirectoryName(Path.GetDirectoryName(self));
 }
 
 /// Match setups as a lobby hands them to the host, and worlds built from them.
