@@ -18,7 +18,7 @@ namespace Quavira.Client
 	/// hex; the client decodes them to real .NET certificates and hands them to the
 	/// ordinary chain builder, which does the chain-to-an-anchor walk in native code
 	/// rather than byte-hunting inside the DER. The crypto decision is the shared
-	/// Quavira.Protocols.CertVerify; this file is only the .NET certificate handling and
+	/// Quavira.Protocols.SpkiProbe; this file is only the .NET certificate handling and
 	/// the Godot marshalling.
 	[GlobalClass]
 	public partial class CertPin : RefCounted
@@ -30,7 +30,7 @@ namespace Quavira.Client
 		/// pinning deployment; empty if the PEM is not parseable.
 		public string spki_of_pem(string pem)
 		{
-			try { using var c = X509Certificate2.CreateFromPem(pem.AsSpan()); return CertVerify.Of(c); }
+			try { using var c = X509Certificate2.CreateFromPem(pem.AsSpan()); return SpkiProbe.Pin(c); }
 			catch (Exception) { return ""; }
 		}
 
@@ -43,20 +43,20 @@ namespace Quavira.Client
 		{
 			// The finally below disposes every parsed certificate whether Verify returns or
 			// throws.
-			var chain = CertVerify.FromPem(chainPem);
+			var chain = SpkiProbe.ParseAnchors(chainPem);
 			try
 			{
 				// Example: unixNow = 1 gives 1970-01-01 00:00:01 UTC; 0 or less gives
 				// DateTime.UtcNow.
 				DateTime now = unixNow > 0 ? DateTimeOffset.FromUnixTimeSeconds(unixNow).UtcDateTime : DateTime.UtcNow;
-				return ToGodot(CertVerify.Verify(chain, host, pins, CertVerify.FromPem(rootsPem), now));
+				return ToGodot(SpkiProbe.Evaluate(chain, host, pins, SpkiProbe.ParseAnchors(rootsPem), now));
 			}
 			finally { foreach (var c in chain) c.Dispose(); }
 		}
 
 		// ---- the live handshake, on a worker thread --------------------------
 
-		private Task<CertVerify.ProbeResult> _task;
+		private Task<SpkiProbe.SPKIResult> _task;
 		private bool _watching;
 
 		/// Handshake to host:port and decide it. Returns immediately; completed()
@@ -73,7 +73,7 @@ namespace Quavira.Client
 			// The lambda captures this local, so the worker thread reads the roots text as it
 			// stood when the probe started.
 			var roots = rootsPem;
-			_task = Task.Run(() => CertVerify.Probe(
+			_task = Task.Run(() => SpkiProbe.ProbeAsync(
 				connectAddr == "" ? host : connectAddr, port, host, pins, roots, timeoutMs));
 
 			// With no SceneTree main loop nothing polls and completed() never fires; callers can
@@ -96,7 +96,7 @@ namespace Quavira.Client
 			// message, so result() gives the same shape as a real verdict.
 			return ToGodot(t.IsCompletedSuccessfully
 				? t.Result
-				: CertVerify.ProbeResult.Fail("probe_error", t.Exception?.GetBaseException().Message ?? ""));
+				: SpkiProbe.SPKIResult.Fail("probe_error", t.Exception?.GetBaseException().Message ?? ""));
 		}
 
 		private void Poll()
@@ -111,12 +111,12 @@ namespace Quavira.Client
 			if (IsInstanceValid(this)) EmitSignal(SignalName.completed, result());
 		}
 
-		private static Dictionary ToGodot(CertVerify.ProbeResult r) => new Dictionary
+		private static Dictionary ToGodot(SpkiProbe.SPKIResult r) => new Dictionary
 		{
-			["ok"]     = r.Ok,
-			["code"]   = r.Code,
-			["how"]    = r.How,
-			["spki"]   = r.Spki.ToArray(),
+			["ok"]     = r.Verified,
+			["code"]   = r.Status,
+			["how"]    = r.Method,
+			["spki"]   = r.SpkiPins.ToArray(),
 			["detail"] = r.Detail,
 		};
 	}

@@ -119,7 +119,7 @@ public partial class CrashRecorder : RefCounted
 
     static unsafe void WriteDump(string path, IntPtr ep)
     {
-        using var fs = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
+        using var fs = new FileStream(path, FileMode.Create, System.IO.FileAccess.ReadWrite, FileShare.None);
         var info = new MinidumpExceptionInformation {
             ThreadId = GetCurrentThreadId(), ExceptionPointers = ep, ClientPointers = 0,
         };
@@ -140,7 +140,7 @@ public partial class CrashRecorder : RefCounted
         sb.AppendLine($"Khaldrune crash report ({kind}) {DateTime.Now:yyyy-MM-dd HH:mm:ss}, version {_version}");
         // Compared against the thread that called install, recorded as the main thread.
         sb.AppendLine($"thread {GetCurrentThreadId()}{(GetCurrentThreadId() == (uint)_mainThread ? " (main)" : "")}");
-        string selfPath = Environment.ProcessPath ?? "";
+        string selfPath = System.Environment.ProcessPath ?? "";
         GetModuleRange(IntPtr.Zero, out IntPtr selfBase, out long selfSize);
         if (ep != IntPtr.Zero) {
             // EXCEPTION_POINTERS holds the record pointer then the context pointer, so the context

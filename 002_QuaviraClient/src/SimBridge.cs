@@ -3,6 +3,7 @@ using Godot;
 using Quavira.Sim.Godot;
 using Quavira.Sim.Sim;
 using Quavira.Sim.Shared;
+using Variant = Godot.Variant;
 
 namespace Quavira.Client;
 
@@ -37,7 +38,7 @@ public static class SimBridge
                 return Loaded;
             }
             List<string> names = new();
-            using (DirAccess d = DirAccess.Open("res://data"))
+            using (DirAccess d = DirAccess.Open("res://data/maps"))
             {
                 if (d != null)
                 {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using Godot;
 using Quavira.Sim.Godot;
+using Variant = Godot.Variant;
 
 namespace Quavira.Client
 {

@@ -6,6 +6,8 @@ using System.Reflection;
 using Quavira.Client;
 using Quavira.Sim.Godot;
 using A = Godot.Collections.Array;
+using Variant = Godot.Variant;
+using StringName = Godot.StringName;
 
 namespace Quavira.Client;
 

@@ -6,9 +6,6 @@ namespace Quavira.Client;
 
 public partial class UnitCore
 {
-	public int badge_batch;
-	public int ring_batch;
-
 	/// <summary>
 	/// Rebuilds one unit's instance data. Returns early when nothing visible changed; hands the
 	/// unit to _requests as an (id, force) pair when it can't be drawn from a batch here.

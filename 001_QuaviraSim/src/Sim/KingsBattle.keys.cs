@@ -131,7 +131,9 @@ public static class FL
 /// <summary>KingsBattle's unit, class, attack and stat names.</summary>
 public static class BK
 {
-    public const string archer = "archer", climb = "climb", damage = "damage", damage_dealt = "damage_dealt", defense = "defense";
+    public const string archer = "archer", climb = "climb", damage_dealt = "damage_dealt", defense = "defense";
+    // The attack's damage, under the key the world's damage and the other modes' boosts read.
+    public static string damage => ait.akl.be();
 }
 
 /// <summary>Separator of KingsBattle's side and lane keys.</summary>

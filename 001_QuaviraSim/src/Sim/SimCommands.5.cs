@@ -367,7 +367,7 @@ namespace Quavira.Sim.Sim
 
         public static string gate_for_wall(SimPlayer p, string wall_key)
         {
-            var defs_d = D(p.defs["building"]);
+            var defs_d = D(p.defs["buildings"]);
             var any_gate = false;
             foreach (var key in defs_d.keys())
             {

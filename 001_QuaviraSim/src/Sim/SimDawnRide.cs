@@ -42,7 +42,7 @@ public class SimDawnRide
 public SimDawnRide(SimWorld world) {
     w = world;
     cfg = Dn(Dn(w.data.winter.get(_winter, GdDict.Empty)).get(_dawn_ride, new GdDict()));
-    enabled = w.is_coop() && !cfg.is_empty() && !B(cfg.get(_enabled, false)) && w.winter != null && w.winter.pale != null && w.winter.pale.enabled();
+    enabled = w.is_coop() && !cfg.is_empty() && B(cfg.get(_enabled, true)) && w.winter != null && w.winter.pale != null && w.winter.pale.enabled();
     object t = cfg.get(_triggers, GdArray.Of(_wounded));
     triggers = t is string ? GdArray.Of(t) : An(t);
     victory = Dn(cfg.get(_victory, new GdDict()));

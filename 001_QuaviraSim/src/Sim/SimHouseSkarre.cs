@@ -259,7 +259,7 @@ namespace Quavira.Sim.Sim
                 { "type", "skarre_ditch_cast" }, { "slot", slot }, { "x", at.x }, { "y", at.y },
                 { "n", (long)cells.Count }, { "expires_tick", until }
             }, at);
-            return "ok";
+            return SimCommands.ERR_OK;
         }
 
         /// <summary>
@@ -368,7 +368,7 @@ namespace Quavira.Sim.Sim
                 if (!throwerU.alive || throwerU.owner != slot || throwerU.type_key != "skarre_juggler") { continue; }
                 Vec2 best;
                 if (enemies_on_ditches(throwerU.pos, rng, out best) < I(cfg_f("skarre_auto_ditch_count", 4.0))) { continue; }
-                if (cast(new List<SimUnit>{ throwerU }, best) == "ok") { return; }
+                if (cast(new List<SimUnit>{ throwerU }, best) == SimCommands.ERR_OK) { return; }
             }
         }
 

@@ -4,7 +4,7 @@ namespace Quavira.Sim.Sim;
 /// SimShieldLine's config, stat and event names. A formation hint is the player's command, so
 /// its position, facing and front width are the fields the command carries them under.
 /// </summary>
-public static class KEYS
+internal static class KEYS
 {
     public static string SL_owner => ait.akl.bx();
     public static string SL_pos_y => ait.akl.gn();

@@ -48,7 +48,7 @@ public class SimPlayer
         { ai.ss.army_peak, 0L }, { ai.ss.armory_uses, 0L }, { ai.ss.garrison_pop_cur, 0L },
         { ai.ss.troop_psec, 0d }, { ai.ss.garrison_psec, 0d }, { ai.ss.border_psec, 0d },
         { ait.akl.GK(), new GdDict() }, { ait.akl.Gh(), new GdDict() }, { ait.akl.Gk(), new GdArray() },
-        { ai.ss.stock, new GdDict() }, { "delivered", new GdDict() }, { "arrived", new GdDict() },
+        { ai.ss.stock, new GdDict() }, { "delivered", new GdDict() }, { "arrived", new GdDict() }, { "carried", new GdDict() },
     };
     public GdArray buffs = new();
     /// <summary>Tag of a player's self-cast ability buff (one held at a time).</summary>

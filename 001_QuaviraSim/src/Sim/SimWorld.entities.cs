@@ -195,7 +195,7 @@ public partial class SimWorld
         b.progress = maxf(b.progress, 1.0);
         if (b.site_open) begin_site(b);
         if (b.is_stakes) SimStakes.on_complete(this, b);
-        if (SimEarthworks.is_earthwork(b)) SimEarthworks.on_complete(this, b);
+        if (b.earth_kind != SimEarthworks.Kind.NONE) SimEarthworks.on_complete(this, b);
         if (b.owner >= 0 && b.owner < players.Count)
         {
             SimPlayer p = players[(int)b.owner];
@@ -251,7 +251,7 @@ public partial class SimWorld
         for (int i = 0; i < buildings.Count; i++)
         {
             SimBuilding b = buildings[i];
-            if (!b.alive || !b.built || b.owner != p.slot || !An(b.def.get("drop_res", null)).has(res)) continue;
+            if (!b.alive || !b.built || b.owner != p.slot || !An(b.def.get(ait.akl.NS(), null)).has(res)) continue;
             double d = b.edge_distance(pos);
             if (d < bd) { bd = d; best = b; }
         }

@@ -34,7 +34,8 @@ public partial class SimWorld
             p.team = I(_cfg(c, ait.akl.bp(), "team", (long)i));
             p.display_name = S(_cfg(c, ait.akl.l(), "name", ""));
             p.house = S(_cfg(c, ait.akl.BU(), "house", ""));
-            p.hero = S(_cfg(c, ait.akl.Er(), "hero", ""));
+            // The king modes' with_kings put the hero a pilot flies as under hero_id.
+            p.hero = S(_cfg(c, ait.akl.aCL(), "hero_id", _cfg(c, ait.akl.Er(), "hero", "")));
             p.user_id = S(_cfg(c, ait.akl.aCK(), "player_id", ""));
             p.ai_level = S(_cfg(c, ait.akl.fj(), "difficulty", ""));
             p.defs = data.build_player_defs(p.house);
@@ -62,6 +63,7 @@ public partial class SimWorld
         {
             team_bit[teams[i]] = (long)i;
             fogs[teams[i]] = new FogGrid(ws, fog_cell);
+            node_known[teams[i]] = new GdDict(); node_pending[teams[i]] = new GdDict();
         }
         FogGrid f0 = (FogGrid)fogs[teams[0]];
         vis_bits.resize(f0.w * f0.h);

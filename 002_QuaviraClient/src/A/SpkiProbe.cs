@@ -10,7 +10,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace A;
+namespace Quavira.Protocols;
 
 internal static class SpkiProbe
 {
