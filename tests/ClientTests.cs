@@ -107,7 +107,7 @@ public class ClientTests
         Assert.Equal(0L, end["info"].AsGodotDictionary()["winner_team"].AsInt64());
         Assert.True(host.is_ended());
 
-        // With prediction the local command is played ahead of any confirmed frame.
+        // With prediction the world is played ahead of the confirmed frames, local commands folded in.
         var pred = new LocalSimHost();
         Assert.Equal("", pred.start(Lobby(), 0, 0, 5, true, false));
         pred.push_local(1, 1, [Cmd("crown")]);
