@@ -7,7 +7,6 @@ using Quavira.Client;
 using Dictionary = Godot.Collections.Dictionary;
 using Array = Godot.Collections.Array;
 
-Console.WriteLine("res:// = " + ProjectSettings.GlobalizePath("res://"));
 var sim = new CsSim();
 // The houses are placeholder tokens of the hidden string table (see the README).
 var setup = new Dictionary
@@ -20,14 +19,12 @@ var setup = new Dictionary
     },
 };
 string err = sim.setup(setup);
-Console.WriteLine($"setup: \"{err}\", tick rate {sim.tick_rate()}, data hash {sim.data_hash()}");
+Console.WriteLine($"setup: \"{err}\"");
 if (err != "") return 1;
 
-Console.WriteLine("units: " + Show(sim.get_value("units")));
-// A trusted command (the host's own) and a wire command that the sim's checks refuse; command
-// fields are read through the hidden string table too, so they are its placeholder tokens.
+// Player 0 sends its first two units (ids 2 and 3) to (40, 60). Command fields are read through
+// the hidden string table too, so they are its placeholder tokens.
 sim.queue_command(0, new Dictionary { ["Ia"] = "move", ["kj"] = new Array { 2, 3 }, ["5"] = 40.0, ["gn"] = 60.0, ["Mg"] = "loose", ["mr"] = false });
-Console.WriteLine("queue_raw: \"" + sim.queue_raw(1, new Dictionary { ["Ia"] = "fly" }) + "\"");
 for (int i = 0; i < 40; i++) sim.step();
 byte[] snap = sim.snapshot_for(0);
 var dec = Quavira.Sim.Shared.Protocol.decode_snapshot(snap);

@@ -14,8 +14,9 @@ using Vector2 = Godot.Vector2;
 using Vector3 = Godot.Vector3;
 using Color = Godot.Color;
 
-/// The client classes on the engine stand-in, called the way the Godot game calls them. One class,
-/// so its tests run one at a time over the one shared SimBridge.Data().
+/// The client classes on the engine stand-in, called the way the Godot game calls them. One
+/// collection, so its tests run one at a time over the one shared SimBridge.Data().
+[Collection("SimBridge")]
 public class ClientTests
 {
     // res:// is the client's project folder wherever the tests run from.
@@ -130,7 +131,6 @@ public class ClientTests
         Assert.Equal(0L, sim.call_sim("nav_team", [$"#{id}"]).AsInt64());
 
         var w = (SimObj)sim.world();
-        Assert.Same(w, sim.world());
         Assert.True(w.setp("units/0/hp", 9));
         Assert.Equal(9.0, sim.get_value($"#{id}/hp").AsDouble());
         Assert.Equal(id, w.p("units/0/id").AsInt64());

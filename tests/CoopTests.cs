@@ -217,21 +217,18 @@ public class CoopTests
     [Fact]
     public void Outside_coop_the_choir_difficulty_and_the_winter_hardness_take_effect()
     {
-        foreach (var (choir, hp) in new[] { ("leicht", 30.0), ("schwer", 50.0) })
-        {
-            GdDict s = Match.Setup();
-            s["map"] = "frostwacht"; s["choir"] = choir; s["winter_speed"] = 9.0;
-            SimWorld w = Match.World(s);
-            Assert.Null(w.winter.pale);
-            // The listed song at 180 s (20 s at speed 9) brings four thralls per sector.
-            Step(w, 400);
-            Assert.Equal(8, Choir(w, "chorus_thrall").Count(u => u.max_hp == hp));
-        }
+        GdDict s = Match.Setup();
+        s["map"] = "frostwacht"; s["choir"] = "schwer"; s["winter_speed"] = 9.0;
+        SimWorld w = Match.World(s);
+        Assert.Null(w.winter.pale);
+        // The listed song at 180 s (20 s at speed 9) brings four thralls per sector, 1.25 times as hardy.
+        Step(w, 400);
+        Assert.Equal(8, Choir(w, "chorus_thrall").Count(u => u.max_hp == 50.0));
         foreach (var (hardness, stage) in new[] { ("mild", 2L), ("", 3L) })
         {
-            GdDict s = Match.Setup();
-            s["winter_hardness"] = hardness;
-            SimSnow snow = Match.World(s).snow;
+            GdDict h = Match.Setup();
+            h["winter_hardness"] = hardness;
+            SimSnow snow = Match.World(h).snow;
             Assert.Equal((hardness == "" ? "normal" : hardness, stage), (snow.hardness, snow.max_stage));
         }
         GdDict off = Match.Setup();

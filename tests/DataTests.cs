@@ -43,10 +43,11 @@ public class DataTests
     [Fact]
     public void MapGenerator_gives_the_same_map_for_the_same_seed()
     {
-        byte[] Gen(long seed) => VariantCodec.Encode(MapGenerator.Generate(Repo.Data, "grauforst", "small", seed, [1, 1]));
-        Assert.Equal(Gen(7), Gen(7));
-        Assert.NotEqual(Gen(7), Gen(8));
-        MapData m = MapData.build(MapGenerator.Generate(Repo.Data, "grauforst", "small", 7, [1, 1]), Repo.Data);
+        GdDict Gen(long seed) => MapGenerator.Generate(Repo.Data, "grauforst", "small", seed, [1, 1]);
+        GdDict map = Gen(7);
+        Assert.Equal(VariantCodec.Encode(map), VariantCodec.Encode(Gen(7)));
+        Assert.NotEqual(VariantCodec.Encode(map), VariantCodec.Encode(Gen(8)));
+        MapData m = MapData.build(map, Repo.Data);
         Assert.Equal(2, m.starts.Count);
         Assert.All(m.starts, kv => Assert.True(m.in_bounds((Vec2i)kv.Value)));
     }

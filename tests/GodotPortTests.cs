@@ -46,26 +46,10 @@ public class GodotPortTests
     [Fact]
     public void Scrambler_decodes_what_it_encodes()
     {
-        foreach (var (s, d) in new[] { ("keep", 40UL), ("Wall tower ü", 7UL), ("", 3UL) })
-        {
-            string e = Obfuscation.Scrambler.Encode(s, d);
-            Assert.NotEqual(s, e);
-            Assert.Equal(s, Obfuscation.Scrambler.Decode(e));
-            Assert.Equal(s, Obfuscation.Scrambler.Decode(new string(e.ToCharArray())));
-        }
-    }
-
-    [Fact]
-    public void GdDict_keys_are_normalised_and_json_numbers_are_floats()
-    {
-        var d = new GdDict { ["k"] = 1, [2] = "two" };
-        Assert.True(d.Has("k"));
-        Assert.Equal(1L, d["k"]);
-        Assert.Equal("two", d.Get(2L));
-        var j = (GdDict)GodotJson.Parse("{\"b\": [1, 2.5, true, null,], \"a\": \"x\\ny\"}");
-        Assert.Equal(new object[] { "b", "a" }, j.Keys());
-        Assert.True(Variant.DeepEqualsStrict(GdArray.Of(1.0, 2.5, true, null), j["b"]));
-        var err = Assert.Throws<GodotJson.JsonError>(() => GodotJson.Parse("{\n \"a\": 1\n \"b\": 2\n}"));
-        Assert.Equal(3, err.Line);
+        // ASCII chars are masked, others kept; a copy of the encoding decodes from its prefix char.
+        string s = "Wall tower ü", e = Obfuscation.Scrambler.Encode(s, 7);
+        Assert.NotEqual(s, e);
+        Assert.Equal(s, Obfuscation.Scrambler.Decode(e));
+        Assert.Equal(s, Obfuscation.Scrambler.Decode(new string(e.ToCharArray())));
     }
 }

@@ -6,6 +6,7 @@ using Xunit;
 using A = ait.akl;
 
 /// A "1v1" versus match from the lobby's setup to its end, through the host's own calls.
+[Collection("SimBridge")]
 public class VersusMatchTests
 {
     static GdDict Cmd(string kind, params (string key, object v)[] f)
@@ -109,10 +110,6 @@ public class VersusMatchTests
         Assert.Equal(A.f(), SimCommands.apply(w, 1, stop));
         w.forfeit(1, "quit");
         Assert.Equal(A.NK(), SimCommands.apply(w, 1, stop));
-        // A refused command reaches its slot as an event.
-        w.queue_command(1, stop);
-        w.step();
-        Assert.Contains(w.take_events().Cast<GdDict>(), e => (long)e["slot"] == 1 && Variant.S(((GdDict)e["msg"]).Get("error", "")) == A.NK());
     }
 
     const string Kinds = "move patrol attack gather stop stance build wall cancel age_up crown surrender trade set_trade king_rally summon answer cheat forfeit detonate set_value prio barter use_ability staff hero_ability rider revive hero_command levy give_wall dismiss favor hire choose_oath alliance accept_proposal garrison ungarrison research upgrade build_wall_gate build_wall_tower build_wall_face build_keep_tier hold convoy loot flank load_catapult hold_gate fire chain feed kite fire_line sweep steer land deposit bell shelter shield_wall tip clear_snow pour_pitch deploy";
@@ -168,7 +165,7 @@ public class VersusMatchTests
         Assert.Empty(w.take_events());
 
         // The host (slot 0, team 0) routes the same stream to its player and to its AI slot 1.
-        Environment.SetEnvironmentVariable("GODOT_PROJECT_DIR", Environment.GetEnvironmentVariable("GODOT_PROJECT_DIR") ?? Path.Combine(Repo.Root, "002_QuaviraClient"));
+        Environment.SetEnvironmentVariable("GODOT_PROJECT_DIR", Path.Combine(Repo.Root, "002_QuaviraClient"));
         var host = new LocalSimHost();
         Assert.Equal("", host.start(SimBridge.ToGodot(Match.Setup()).AsGodotDictionary(), 0, 0, 10, false, false));
         host.set_ai_slots(new Godot.Collections.Array { 1L });

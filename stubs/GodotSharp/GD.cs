@@ -216,9 +216,9 @@ public sealed class FileAccess : RefCounted
 public static class ProjectSettings
 {
     /// res:// is the project folder: $GODOT_PROJECT_DIR if set, else the 002_QuaviraClient folder
-    /// found walking up from the current directory or from the application's folder.
+    /// found walking up from the current directory.
     static string ProjectDir => (Environment.GetEnvironmentVariable("GODOT_PROJECT_DIR")
-        ?? Find(Directory.GetCurrentDirectory()) ?? Find(AppContext.BaseDirectory) ?? Directory.GetCurrentDirectory()).TrimEnd('/', '\\');
+        ?? Find(Directory.GetCurrentDirectory()) ?? Directory.GetCurrentDirectory()).TrimEnd('/', '\\');
 
     static string Find(string dir)
     {

@@ -62,7 +62,7 @@ public static class Cn
     public static class PitchN { public const string T = "pitch"; }
     public static class PostReachN { public const string T = "post_reach"; }
     public static class PosYN { public const string T = "pos_y"; }
-    public static class Q { public const string OK = "", N = "q_n"; }
+    public static class Q { public static string OK => ait.akl.f(); public const string N = "q_n"; }
     public static class RangeN { public const string T = "range"; }
     public static class ReachN { public const string T = "reach"; }
     public static class ResupplyN { public const string T = "resupply"; }

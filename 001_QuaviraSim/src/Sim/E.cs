@@ -42,9 +42,11 @@ public static class E
     // Mode values compared with the m field.
     public const string guard = "guard", light = "light", pack_up = "pack_up";
 
-    // Results: success is the empty string SimCommands.apply compares with akl.f(); none is also the
-    // empty value of carry_res and research_tech.
-    public const string ok = "", none = "", unknown = "unknown", bad = "bad", full = "full", full_hp = "full_hp";
+    // Results: success is akl.f(), the code SimCommands.apply compares with; none is also the empty
+    // value of carry_res and research_tech.
+    public static string ok => ait.akl.f();
+    public static string none => ait.akl.f();
+    public const string unknown = "unknown", bad = "bad", full = "full", full_hp = "full_hp";
     public const string no_unit = "no_unit", no_worker = "no_worker", no_target = "no_target";
     public const string no_infantry = "no_infantry", not_shelter = "not_shelter", quit = "quit";
 

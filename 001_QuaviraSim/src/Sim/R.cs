@@ -2,7 +2,7 @@ namespace Quavira.Sim.Sim;
 
 /// <summary>
 /// SimRopeJump's config, def, record, stat and event names, and its refusal strings (the methods).
-/// _EMPTY is the empty string: no tech needed, and the success result.
+/// _EMPTY is akl.f(): no tech needed, and the success result.
 /// </summary>
 public static class R
 {
@@ -10,7 +10,8 @@ public static class R
     public const string _BID = "bid", _BY = "by", _BY_TYPE = "by_type", _CLIMB_TIME = "climb_time";
     public const string _COOLDOWN = "cooldown", _COST = "cost", _CUT_DMG = "cut_dmg", _CUT_HOLD = "cut_hold";
     public const string _CUT_R_AIR = "cut_r_air", _CUT_R_ROPE = "cut_r_rope", _CUT_STUN = "cut_stun";
-    public const string _DESCEND_AT = "descend_at", _DESCEND_TIME = "descend_time", _EMPTY = "", _EV = "ev";
+    public const string _DESCEND_AT = "descend_at", _DESCEND_TIME = "descend_time", _EV = "ev";
+    public static string _EMPTY => ait.akl.f();
     public const string _EV_HIRE_QUEUE = "hire_queue", _EV_ROPE_CUT = "rope_cut", _EV_ROPE_JUMP = "rope_jump";
     public const string _EV_ROPE_LAND = "rope_land", _EV_ROPE_PULL = "rope_pull";
     public const string _EV_ROPE_STRIKE = "rope_strike", _FINISHED = "finished", _FROM_ALT = "from_alt";

@@ -15,7 +15,7 @@ public partial class SimHeroes
     // The order SimCommands._attack reads: target and unit ids; its result on success.
     public static string ak_target => ait.akl.mT();
     public static string ak_ids => ait.akl.kj();
-    public const string res_ok = "";
+    public static string res_ok => ait.akl.f();
     // Attack fields and attack modes.
     public const string ak_range = "range", ak_cooldown = "cooldown", ak_mode = "mode", ak_ar = "ar";
     public const string am_single = "single", am_entity = "entity", am_per = "per";

@@ -1,6 +1,6 @@
 namespace Quavira.Sim.Sim;
 
-/// <summary>Results of the SimCommands.8 commands; OK is the empty success result.</summary>
+/// <summary>Results of the SimCommands.8 commands; OK is the success result, akl.f().</summary>
 public static class UiText
 {
     public static class T
@@ -11,13 +11,14 @@ public static class UiText
         public const string CROWN_OFF = "crown_off", NEED_HIGHER_TOWER = "need_higher_tower";
         public const string NO_CROWN = "no_crown", NOT_AFFORD = "not_afford";
         public const string NOT_HOME_CASTLE = "not_home_castle", NOTHING_TO_CANCEL = "nothing_to_cancel";
-        public const string OK = "", QUEUE_FULL = "queue_full", TOO_EARLY = "too_early", W_WAIT = "w_wait";
+        public static string OK => ait.akl.f();
+        public const string QUEUE_FULL = "queue_full", TOO_EARLY = "too_early", W_WAIT = "w_wait";
     }
 }
 
 /// <summary>
 /// SimComeback's rules sections, site and unit-def keys and values: the def fields a unit takes
-/// over when it changes type are the ones SimLair reads. OK is the empty success result and the
+/// over when it changes type are the ones SimLair reads. OK (akl.f()) is the success result and the
 /// empty carry.
 /// </summary>
 public static class SimData
@@ -26,7 +27,8 @@ public static class SimData
     public const string CR_POST = "post", KEY_POS = "pos", DEFAULT_UNIT = "soldier";
     public const string RAID_KEY_TARGET = "target_class", TRG_ALL = "ground", TRG_BUILDINGS = "building";
     public const string U_ATTACK = "attack", U_BONUS = "bonus", U_CLASSES = "classes", U_MAX_HP = "max_hp";
-    public const string U_SPEED = "speed", U_VISION = "vision", OK = "";
+    public const string U_SPEED = "speed", U_VISION = "vision";
+    public static string OK => ait.akl.f();
 }
 
 /// <summary>Kinds of SimTrade's route and supply messages.</summary>

@@ -152,7 +152,7 @@ public partial class SimWorld
         pact_accepted[team] = true;
         foreach (object t in pact_teams.keys()) if (!pact_accepted.has(t)) return ait.akl.f();
         GdDict dc = Dn(data.winter.get("diplomacy", null));
-        pact_until = tick + I(F(dc.get("duration", dc.get("window", 180L))) * tick_rate);
+        pact_until = tick + I(F(dc.get("duration", 180L)) * tick_rate);
         pact_offer_until = 0;
         emit_public(new GdDict { { ait.akl.cX(), "pact" }, { "until", pact_until }, { "teams", pact_teams.keys() } });
         return ait.akl.f();

@@ -101,7 +101,7 @@ public partial class SimWorld
             GdDict sd = map.sites[i].Duplicate(true);
             Vec2 at = map.cell_center((Vec2i)sd[ait.akl.bM()]);
             sd[ait.akl.F()] = (long)i; sd[ait.akl.bu()] = at; sd[ait.akl.Ep()] = -1L; sd[ait.akl.ZY()] = -1L; sd[ait.akl.wZ()] = 0.0;
-            sd["id"] = (long)i; sd["kind"] = sd[ait.akl.bq()]; sd["pos"] = at; sd["team"] = -1L;
+            sd["id"] = (long)i; sd["kind"] = sd[ait.akl.bq()]; sd["pos"] = at;
             sd["radius"] = F(Dn(rules.get("capture", null)).get("radius", 8.0));
             sites.Add(sd);
         }
