@@ -89,6 +89,37 @@ public class KingsModesTests
     }
 
     [Fact]
+    public void A_hero_pilot_fields_its_hero_rallies_it_and_gets_it_back_after_a_fall()
+    {
+        GdDict s = KbSetup(2);
+        ((GdDict)((GdArray)s["players"])[1])[KC.K_PILOT_KIND] = KC.K_HERO;
+        SimWorld w = Match.World(s);
+        KingsBattle kb = w.kings;
+        KingsBattle.Pilot pi = kb.pilot_of(1);
+        SimUnit h = kb.pilot_unit(pi);
+        Assert.True(pi.hero);
+        Assert.Equal(("varn", "soldier"), (w.players[1].hero, h.type_key));
+        Assert.Same(h, w.versus.heroes.hero_of(1));
+
+        // A rally puts the hero 4 behind one of A's rams, toward A's keep, at once and starts its cooldown.
+        SimUnit ram = w.spawn_unit(kb.slot_a, "soldier", kb.hero_yard());
+        kb._track(ram, KingsBattle.SIDE_A, 0, KingsBattle.ROLE_RAM);
+        SimEntity pt = kb.rally_points()[0];
+        w.queue_command(1, new GdDict { [E.t] = E.king_rally, [E.tgt] = pt.id });
+        GdDict m = Msg(Step(w), NT.KB_RALLY);
+        Assert.Equal((h.id, pt.id, 1L), (m[NT.id], m[NT.target], pi.rallies));
+        Assert.True(h.pos.distance_to(new Vec2(G.F(m[NT.x]), G.F(m[NT.y]))) < 0.5);
+        Assert.InRange(h.pos.distance_to(ram.pos), 3.0, 5.0);
+        w.queue_command(1, new GdDict { [E.t] = E.king_rally, [E.tgt] = pt.id });
+        Assert.Contains(Step(w), e => G.S(((GdDict)((GdDict)e)["msg"]).get("error", "")) == KT.RALLY_COOLDOWN);
+
+        // A fallen hero is revived at A's keep after the respawn delay.
+        w.kill(h, kb.slot_b);
+        Until(w, () => kb.pilot_unit(pi) is SimUnit r && r != h);
+        Assert.Equal(1L, pi.deaths);
+    }
+
+    [Fact]
     public void Crown_war_seats_two_sides_and_two_kings_and_refuses_a_map_without_its_block()
     {
         // Twelve lobby entries on teams 0, 1 and 2, every one with a hero.

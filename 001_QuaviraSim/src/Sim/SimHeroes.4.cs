@@ -354,11 +354,11 @@ public partial class SimHeroes
         long li = I(r["level"]);
         GdDict nextLevel = li + 1 < levels.Count ? (GdDict)levels[(int)(li + 1)] : null;
         double need = nextLevel == null ? -1.0 : F(nextLevel.get("xp", 0.0));
-        Vec2 rally = (Vec2)r["rally"];
+        Vec2 rally = (Vec2)r["pos"];
         GdDict com = (GdDict)r["mini_company"];
         return new GdDict {
             { "kind", "HERO" }, { "bP", slot },
-            { "F", I(r["id"]) }, { "hero_key", S(r["hero_key"]) }, { "name", S(r["name"]) },
+            { "F", I(r["id"]) }, { "hero_key", S(r["key"]) }, { "name", S(r["name"]) },
             { "level", li + 1 }, { "max_level", (long)levels.Count },
             { "xp", roundi(F(r["xp"])) },
             { "to_next", roundi(F(((GdDict)levels[(int)li]).get("xp", 0.0))) },
@@ -372,7 +372,7 @@ public partial class SimHeroes
             { "perks", ((GdDict)r["perks"]).keys() },
             { "queued", 0L },
             { "flags", _ritual_view(com) },
-            { "ritual", S(r.get("ritual", "idle")) },
+            { "ritual", S(r.get("ritual", (object)"idle")) },
             { "atk", F(level_def(li).get("atk_mult", 1.0)) },
             { "max_hp_mult", F(level_def(li).get("max_hp_mult", 1.0)) },
             { "abilities", _ability_values(slot) },

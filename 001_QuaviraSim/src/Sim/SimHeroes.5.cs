@@ -322,14 +322,14 @@ namespace Quavira.Sim.Sim
             // The revived hero keeps its vocation and stored level, and revives is increased, so
             // the next revive_cost rises.
             SimUnit unit = w.spawn_unit(slot, G.S(r["vocation"]), w.find_spawn_point(home, p.team, w.tick));
-            r["unit"] = unit.id;
+            r["id"] = unit.id;
             r["state"] = "alive";
             r["motion"] = "loose";
             r["ritual"] = new GdDict();
             r["revives"] = G.I(r["revives"]) + 1L;
             r["stamp"] = new GdArray { w.tick, w.tick };
             _by_id[unit.id] = slot;
-            _apply_level(unit, G.I(r["xp_level"]));
+            _apply_level(unit, G.I(r["level"]));
             // The revived hero has at least 1 hp even if revive_hp is 0.
             unit.hp = G.maxf(1.0, unit.max_hp * G.F(_rc().get("revive_hp", 0.5)));
             w.emit_public(new GdDict {
@@ -349,14 +349,14 @@ namespace Quavira.Sim.Sim
             // charging the cost.
             if (((GdDict)r["ritual"]).Count != 0) _cancel_ritual(slot, true);
             SimUnit u = w.spawn_unit(slot, G.S(r["vocation"]), at);
-            r["unit"] = u.id;
+            r["id"] = u.id;
             r["state"] = "alive";
             r["motion"] = "loose";
             r["ritual"] = new GdDict();
             r["revives"] = G.I(r["revives"]) + 1L;
             r["stamp"] = new GdArray { w.tick, w.tick };
             _by_id[u.id] = slot;
-            _apply_level(u, G.I(r["xp_level"]));
+            _apply_level(u, G.I(r["level"]));
             // hp_frac is clamped to 0 to 1, and hp is kept at no less than 1.
             u.hp = G.maxf(1.0, u.max_hp * G.clampf(hp_frac, 0.0, 1.0));
             w.emit_public(new GdDict {

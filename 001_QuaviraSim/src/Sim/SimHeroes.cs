@@ -148,11 +148,13 @@ namespace Quavira.Sim.Sim
             SimUnit u = w.spawn_unit(p.slot, def, at);
             // The record is replaced on every spawn, so XP, level and counters start from zero.
             rec[p.slot] = new GdDict {
-                { "key", p.hero }, { "unit", def }, { "id", u.id }, { "xp", 0.0 },
-                { "level", 0L }, { "state", "alive" }, { "rally_pos", Vec2.ZERO },
+                { "key", p.hero }, { "vocation", def }, { "id", u.id }, { "xp", 0.0 },
+                { "level", 0L }, { "state", "alive" }, { "pos", Vec2.ZERO },
                 { "deaths", 0L }, { "kills", 0L }, { "cooldowns", new GdArray { 0L, 0L } },
-                { "cds", new GdDict() }, { "once", new GdDict() }, { "ritual", new GdDict() }, { "duel", new GdDict() },
-                { "ritual_cd_until", -1L }, { "cast", new GdDict() } };
+                { "cds", new GdDict() }, { "once", new GdDict() }, { "ritual", new GdDict() }, { "hold", new GdDict() },
+                { "ritual_cd_until", -1L }, { "cast", new GdDict() }, { "name", G.S(h.@get("name", "")) }, { "revives", 0L },
+                { "xp_gained", 0L }, { "kill_list", new GdArray { 0L, 0L } }, { "supplies", new GdDict() }, { "perks", new GdDict() },
+                { "mini_company", new GdDict() }, { "intel", new GdDict() }, { "ghost_until", 0L } };
             _by_id[u.id] = p.slot;
             _apply_level(u, 0L);
             w.emit_public(new GdDict { { "type", "hero_arrived" }, { "player", p.slot }, { "key", p.hero }, { "unit", def }, { "x", u.pos.x }, { "y", u.pos.y } });
@@ -279,12 +281,12 @@ namespace Quavira.Sim.Sim
             _by_id.erase(u.id);
             GdDict r = (GdDict)rec[slot];
             _end_duel(slot, -1L);
-            r["id"] = 0L; r["state"] = "dead"; r["rally_pos"] = u.pos; r["last"] = "struck down"; r["deaths"] = G.I(r["deaths"]) + 1L;
+            r["id"] = 0L; r["state"] = "fallen"; r["pos"] = u.pos; r["last"] = "struck down"; r["deaths"] = G.I(r["deaths"]) + 1L;
             // Timed actives are dropped on death, so _expire_actives never sees them for the dead
             // unit.
             r["cds"] = new GdDict();
             if (!((GdDict)r["ritual"]).is_empty()) _cancel_ritual(slot, true);
-            // A defeated player's record is still marked dead, but nothing is announced.
+            // A defeated player's record is still marked fallen, but nothing is announced.
             if (w.players[(int)slot].defeated) return;
             w.emit_public(new GdDict { { "type", "hero_fell" }, { "player", slot }, { "key", G.S(r["key"]) }, { "x", u.pos.x }, { "y", u.pos.y }, { "killer", killer_owner } });
             w.emit_slot(slot, msg(slot));
@@ -307,14 +309,14 @@ namespace Quavira.Sim.Sim
                 GdDict r = (GdDict)rec[p.slot];
                 // Dead heroes only advance a running ritual and skip all the other per-hero
                 // updates.
-                if (G.S(r["state"]) == "dead")
+                if (G.S(r["state"]) == "fallen")
                 {
                     if (!((GdDict)r["ritual"]).is_empty()) _update_ritual(p.slot, r);
                     continue;
                 }
                 SimUnit u = hero_of(p.slot);
                 if (u == null) continue;
-                if (!((GdDict)r["duel"]).is_empty()) _update_duel(p.slot, r, u);
+                if (!((GdDict)r["hold"]).is_empty()) _update_duel(p.slot, r, u);
                 _expire_actives(p.slot, r, u);
                 if (hero_key(p.slot) == "philosopher") _intel(p.slot, r);
             }
