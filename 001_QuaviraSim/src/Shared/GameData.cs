@@ -316,8 +316,8 @@ public sealed class GameData
     {
         // Units and buildings are deep-copied, so the house edits below never touch the shared
         // data.
-        var outd = new GdDict { { "units", units.Duplicate(true) }, { "buildings", buildings.Duplicate(true) }, { "harvest_rates", new GdDict() }, { "ruins", new GdDict() }, { "pop_budget", new GdDict { { "base", 1.0 }, { "per_house", 1.0 } } } };
-        var rates = outd["harvest_rates"].D();
+        var outd = new GdDict { { "units", units.Duplicate(true) }, { "buildings", buildings.Duplicate(true) }, { ait.akl.BS(), new GdDict() }, { "ruins", new GdDict() }, { "pop_budget", new GdDict { { "base", 1.0 }, { "per_house", 1.0 } } } };
+        var rates = outd[ait.akl.BS()].D();
         foreach (string key in resource_keys) rates[key] = 1.0;
         var house = houses.GetDict(houseKey);
         // Other houses' own content is cut.

@@ -63,7 +63,7 @@ namespace Quavira.Sim.Sim {
             // deposit amounts would still hash the same.
             var n_count = 0.0;
             foreach (KeyValuePair<object, object> kv in w.nodes) {
-                n_count += Variant.Float(Variant.D(kv.Value)["deposit"]);
+                n_count += Variant.Float(Variant.D(kv.Value)[ait.akl.CJ()]);
             }
             out_["Nodes"] = A(new List<double>(2) {w.nodes.Count, n_count});
             // Each subsystem fills a cleared list through its own hash_into, giving one
