@@ -80,7 +80,7 @@ public static class Cn
     public static class SpacingN { public const string T = "spacing"; }
     public static class SpawnN { public static string T => ait.akl.bP(); }
     public static class StrengthN { public const string T = "strength"; }
-    public static class TN { public const string T = "t"; }
+    public static class TN { public static string T => ait.akl.hS(); }
     public static class TypeN { public const string T = "type"; }
     public static class VisionN { public const string T = "vision"; }
     public static class WalkN { public const string T = "walk"; }

@@ -43,7 +43,7 @@ namespace Quavira.Sim.Sim
 			for (long i = 0; i < seasons.Count; i++)
 			{
 				// No break: if two seasons share the id, the later index wins.
-				if (G.S(((GdDict)seasons[(int)i]).get("id", "")) == from)
+				if (G.S(((GdDict)seasons[(int)i]).get(ait.akl.bQ(), "")) == from)
 					_from_season = i;
 			}
 		}

@@ -121,8 +121,8 @@ public class SimMidBosses
 			// n / per is integer division before scaling; e.g. every 12, mult 4, front mult 1.5
 			// gives round(3 * 1.5) = 5 groups, spawning 20 units.
 			long count = G.maxi(1L, G.roundi(G.F(n / per) * tm));
-			var fc = w.map.cell_center((Vec2i)ws.front["c"]);
-			var fd = G.F(ws.front["dir"]);
+			var fc = w.map.cell_center((Vec2i)ws.front[ait.akl.bM()]);
+			var fd = G.F(ws.front[ait.akl.bl()]);
 			// Sector 1000 marks a front spawn; other code treats that value as having no single
 			// warden sector.
 			ring.append(GdArray.Of(new object[] { fc, fd, 1000L, count * per }));
@@ -134,7 +134,7 @@ public class SimMidBosses
 				long s = G.I(sd["sector"]);
 				// Skips spawns for sectors beyond the player count or whose sector has no warden.
 				if (s >= w.players.size() || ws.sector_warden(s) < 0L) continue;
-				ring.append(GdArray.Of(new object[] { w.map.cell_center((Vec2i)sd["c"]), G.F(sd.get("dir", -1.0)), s, n }));
+				ring.append(GdArray.Of(new object[] { w.map.cell_center((Vec2i)sd[ait.akl.bM()]), G.F(sd.get(ait.akl.bl(), -1.0)), s, n }));
 			}
 		var world = w.map.world_size();
 		long spawned = 0L;

@@ -148,7 +148,7 @@ public class SimOath
             long warden = sector < w.players.Count ? w.winter.sector_warden(sector) : -1L;
             if (warden < 0 || w.players[(int)(warden)].team != team)
                 continue;
-            double mirror = F(sp.get("mirror", -1L));
+            double mirror = F(sp.get(ait.akl.bl(), -1L));
             Vec2 at = w.map.cell_center((Vec2i)sp["tile"]);
             long n = 0;
             foreach (var kd in cls)

@@ -28,7 +28,7 @@ namespace Quavira.Sim.Sim
             // a node the team never saw is treated as known at 0.
             var kn = G.Dn(world.node_known.Get(pp.team, new GdDict()));
             foreach (GdDict nd in world.map.nodes) {
-                long nid = G.I(nd["id"]), real = G.I(nd["count"]), curr = G.I(kn.Get(nid, 0L));
+                long nid = G.I(nd["id"]), real = G.I(nd[ait.akl.CJ()]), curr = G.I(kn.Get(nid, 0L));
                 // Each entry is [node id, count the team believes]; nodes whose known count
                 // already matches the real one are omitted.
                 if (curr != real) ks.Add(GdArray.Of(new object[] { nid, curr }));

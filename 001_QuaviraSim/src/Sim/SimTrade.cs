@@ -483,7 +483,7 @@ namespace Quavira.Sim.Sim
         public bool post_ok(long post, long team)
         {
             if (post < 0 || post >= w.sites.Count || G.S(w.sites[(int)post]["kind"]) != "merchant_post") return false;
-            long ot = G.I(GdDictExtensions.get(w.sites[(int)post], "team", -1L));
+            long ot = G.I(GdDictExtensions.get(w.sites[(int)post], ait.akl.Ep(), -1L));
             return ot < 0 || !w.is_enemy(team, ot);
         }
         public long market_post(SimBuilding b)

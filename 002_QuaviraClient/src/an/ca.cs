@@ -3,7 +3,7 @@ namespace an
     /// <summary>
     /// String table of SpkiProbe, in ait.akl's pattern: each accessor reads a fixed slice of Data,
     /// decodes it once and serves it from Cache after that. The slices run back to back from
-    /// offset 0; the last one ends at 20.
+    /// offset 0; the last one ends at 21.
     /// </summary>
     internal class ca
     {
@@ -36,18 +36,18 @@ namespace an
         public static string a() => Cache[1] ?? Load(1, 1, 1);
         public static string B() => Cache[2] ?? Load(2, 2, 1);
         public static string b() => Cache[3] ?? Load(3, 3, 1);
-        public static string C() => Cache[4] ?? Load(4, 4, 1);
-        public static string c() => Cache[5] ?? Load(5, 5, 1);
-        public static string D() => Cache[6] ?? Load(6, 6, 1);
-        public static string d() => Cache[7] ?? Load(7, 7, 1);
-        public static string E() => Cache[8] ?? Load(8, 8, 1);
-        public static string e() => Cache[9] ?? Load(9, 9, 1);
-        public static string F() => Cache[10] ?? Load(10, 10, 1);
-        public static string f() => Cache[11] ?? Load(11, 11, 1);
-        public static string G() => Cache[12] ?? Load(12, 12, 1);
-        public static string g() => Cache[13] ?? Load(13, 13, 1);
-        public static string aI() => Cache[14] ?? Load(14, 14, 2);
-        public static string ai() => Cache[15] ?? Load(15, 16, 2);
-        public static string aJ() => Cache[16] ?? Load(16, 18, 2);
+        public static string C() => Cache[4] ?? Load(4, 4, 2);
+        public static string c() => Cache[5] ?? Load(5, 6, 1);
+        public static string D() => Cache[6] ?? Load(6, 7, 1);
+        public static string d() => Cache[7] ?? Load(7, 8, 1);
+        public static string E() => Cache[8] ?? Load(8, 9, 1);
+        public static string e() => Cache[9] ?? Load(9, 10, 1);
+        public static string F() => Cache[10] ?? Load(10, 11, 1);
+        public static string f() => Cache[11] ?? Load(11, 12, 1);
+        public static string G() => Cache[12] ?? Load(12, 13, 1);
+        public static string g() => Cache[13] ?? Load(13, 14, 1);
+        public static string aI() => Cache[14] ?? Load(14, 15, 2);
+        public static string ai() => Cache[15] ?? Load(15, 17, 2);
+        public static string aJ() => Cache[16] ?? Load(16, 19, 2);
     }
 }
