@@ -70,7 +70,7 @@ public class ClientTests
         Assert.NotEqual("", sim.load_state([1, 2, 3]));
         Assert.Equal(hash, sim.state_hash());
 
-        sim.queue_command(1, Cmd("surrender"));
+        sim.queue_command(1, Cmd(Quavira.Sim.Sim.E.surrender));
         sim.step();
         Assert.True(sim.finished());
         GDict end = sim.end_info();
@@ -82,8 +82,11 @@ public class ClientTests
     [Fact]
     public void LocalSimHost_pumps_frames_into_tick_hash_and_end_outputs_and_predicts_local_commands()
     {
+        // A map with resource nodes, whose amounts the hash parts take in.
+        GDict lobby = Lobby();
+        lobby["map"] = "kornfeld";
         var host = new LocalSimHost();
-        Assert.Equal("", host.start(Lobby(), 0, 0, 5, false, false));
+        Assert.Equal("", host.start(lobby, 0, 0, 5, false, false));
         var frames = new GArray();
         for (int i = 0; i < 10; i++) frames.Add(new GArray());
         host.push_frames(1, frames, []);
@@ -95,13 +98,18 @@ public class ClientTests
         host.pump();
         GArray outs = host.poll();
         var sim = new CsSim();
-        sim.setup(Lobby());
+        sim.setup(lobby);
         for (int i = 0; i < 10; i++) sim.step();
         Assert.Equal([5L, 10L], Kind(outs, "hash").Select(d => d["t"].AsInt64()));
         Assert.Equal(sim.state_hash(), Kind(outs, "hash")[1]["h"].AsString());
+        Assert.NotEmpty(sim.World.nodes);
+        GdDict parts = Quavira.Sim.Sim.LockstepDiag.parts(sim.World);
+        GDict sent = Kind(outs, "hash")[1]["parts"].AsGodotDictionary();
+        Assert.Contains("Nodes", parts.Keys());
+        Assert.Equal(parts.Values(), parts.Keys().Select(k => (object)sent[(string)k].AsString()));
         Assert.Equal([6L, 10L], Kind(outs, "tick").Select(d => d["snap"].AsGodotDictionary()["tick"].AsInt64()));
 
-        host.push_frames(11, [new GArray { new GArray { 1, Cmd("surrender") } }], []);
+        host.push_frames(11, [new GArray { new GArray { 1, Cmd(Quavira.Sim.Sim.E.surrender) } }], []);
         host.set_display(11);
         host.pump();
         GDict end = Assert.Single(Kind(host.poll(), "end"));
@@ -116,6 +124,42 @@ public class ClientTests
         pred.pump();
         Assert.Equal((0L, 5L), (pred.confirmed_tick(), pred.shown_tick()));
         Assert.Equal(5L, Assert.Single(Kind(pred.poll(), "tick"))["snap"].AsGodotDictionary()["tick"].AsInt64());
+    }
+
+    [Fact]
+    public void LocalSimHost_delivers_each_event_once_to_its_own_player_with_and_without_prediction()
+    {
+        // Player 1 surrenders at tick 61; player 0's share of the events is what its own world emits
+        // to slot 0, team 0 or everyone (team 1's score rows at tick 50 stay private).
+        const int T = 61;
+        var w = Match.World();
+        var frames = new GArray();
+        var mine = new List<string>();
+        string Text(object m) => Quavira.Sim.Godot.Variant.Str(SimBridge.ToSim(SimBridge.ToGodot(m)));
+        GDict surrender = Cmd(Quavira.Sim.Sim.E.surrender);
+        for (int t = 1; t <= T; t++)
+        {
+            frames.Add(t < T ? new GArray() : new GArray { new GArray { 1, surrender } });
+            if (t == T) w.queue_command(1, (GdDict)SimBridge.ToSim(surrender));
+            w.step();
+            foreach (GdDict e in w.take_events())
+                if ((long)e["slot"] == 0 || ((long)e["slot"] == -1 && (long)e["team"] != 1)) mine.Add(Text(e["msg"]));
+        }
+        Assert.True(w.finished);
+        void Wait(Func<bool> done) { for (var sw = System.Diagnostics.Stopwatch.StartNew(); !done(); Thread.Sleep(2)) Assert.True(sw.ElapsedMilliseconds < 20000); }
+        foreach (bool predict in new[] { false, true })
+        {
+            var host = new LocalSimHost();
+            Assert.Equal("", host.start(Lobby(), 0, 0, 5, predict));
+            // With prediction the host plays ahead to tick 60 before the confirmed frames arrive.
+            host.set_display(predict ? T - 1 : T);
+            if (predict) Wait(() => host.shown_tick() == T - 1);
+            host.push_frames(1, frames, []);
+            Wait(host.is_ended);
+            host.close();
+            var got = Kind(host.poll(), "tick").SelectMany(d => d["evs"].AsGodotArray()).Select(m => Text(SimBridge.ToSim(m)));
+            Assert.Equal(mine.Order(), got.Order());
+        }
     }
 
     [Fact]
@@ -296,6 +340,9 @@ public class ClientTests
         Assert.Equal((false, an.ca.F(), an.ca.g()), (wrongPin["ok"].AsBool(), wrongPin["code"].AsString(), wrongPin["detail"].AsString()));
         GDict wrongHost = pin.verify_pem(chain, "other.test", [rootPin], roots);
         Assert.Equal((false, an.ca.B()), (wrongHost["ok"].AsBool(), wrongHost["code"].AsString()));
+        // Past its validity window the leaf expires, and the verdict names its end date.
+        GDict expired = pin.verify_pem(chain, "game.test", [rootPin], roots, new DateTimeOffset(leaf.NotAfter.AddDays(1)).ToUnixTimeSeconds());
+        Assert.Equal((false, an.ca.b(), leaf.NotAfter.ToUniversalTime().ToString(an.ca.C())), (expired["ok"].AsBool(), expired["code"].AsString(), expired["detail"].AsString()));
 
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -1,5 +1,6 @@
 using Quavira.Sim.Godot;
 using Quavira.Sim.Shared;
+using Quavira.Sim.Sim;
 using Xunit;
 
 public class DataTests
@@ -50,6 +51,38 @@ public class DataTests
         MapData m = MapData.build(map, Repo.Data);
         Assert.Equal(2, m.starts.Count);
         Assert.All(m.starts, kv => Assert.True(m.in_bounds((Vec2i)kv.Value)));
+    }
+
+    [Fact]
+    public void The_lobby_lists_the_shipped_maps_for_their_player_counts()
+    {
+        Assert.Equal(["schussfeld", "frostwacht", "hain", "kornfeld"], MatchMode.skirmish_maps(Repo.Data, 2));
+        Assert.Equal(["vierfeld"], MatchMode.skirmish_maps(Repo.Data, 4));
+    }
+
+    [Fact]
+    public void A_lobby_resource_setting_reaches_the_nodes_of_a_fixed_map()
+    {
+        GdDict s = Match.Setup();
+        s["map"] = "kornfeld";
+        s["map_resources"] = new GdDict { ["food"] = new GdDict { [Keys.AMOUNT] = 300L } };
+        var food = Match.World(s).nodes.Values().Cast<GdDict>().Where(n => G.S(n[ait.akl.Bh()]) == "food").ToList();
+        Assert.NotEmpty(food);
+        Assert.All(food, n => Assert.Equal(300L, n[Keys.AMOUNT]));
+    }
+
+    [Fact]
+    public void A_generated_map_id_gives_a_1v1_on_a_map_that_passes_its_own_evaluation()
+    {
+        // World events stay off: they read a site's kind under a name no site carries with the
+        // placeholder pool (README, SimWorldEvents.cs:59).
+        string id = ait.akl.h() + ":grauforst:small:7";
+        var w = new SimWorld { mode = "1v1", world_events_enabled = false };
+        Assert.Equal("", w.setup(Repo.Data, id, (GdArray)Match.Setup()["players"], 1));
+        for (int i = 0; i < 10; i++) w.step();
+        Assert.Equal("", MapGenerator.Validate(Repo.Data, Repo.Data.map_def(id), 2));
+        Assert.NotEmpty(w.nodes.Values());
+        Assert.All(w.nodes.Values().Cast<GdDict>(), n => Assert.True(G.I(n[Keys.AMOUNT]) > 0 && G.S(n[ait.akl.Et()]) != ""));
     }
 
     [Fact]

@@ -152,6 +152,52 @@ public class KingsModesTests
     }
 
     [Fact]
+    public void Crown_war_sends_waves_along_its_lane_takes_set_ai_and_ends_with_its_result()
+    {
+        // Schussfeld with a Crown War block of its own: both keeps' cells and one lane between them.
+        var data = Quavira.Sim.Shared.GameData.load_dir(Repo.DataDir);
+        GdDict Keep(long x) => new() { [ait.akl.Ct()] = GdArray.Of(x, 32L) };
+        ((GdDict)data.maps["schussfeld"])[ait.akl.fc()] = new GdDict {
+            [ait.akl.aeT()] = new GdDict { [ait.akl.dB()] = Keep(8), [ait.akl.db()] = Keep(56) },
+            [ait.akl.es()] = GdArray.Of(new GdDict { [ait.akl.aC()] = GdArray.Of(GdArray.Of(14L, 32L), GdArray.Of(50L, 32L)) }) };
+        GdDict s = Match.Setup(); s["mode"] = ait.akl.fc();
+        ((GdDict)((GdArray)s["players"])[1])[ait.akl.bp()] = 1L;
+        var (w, err) = LockstepSetup.build_world(data, s);
+        Assert.Equal("", err);
+        CrownWar cw = w.crown;
+        // One pilot a side on its dragon, and each side's king out before its keep.
+        Assert.Equal((1, 0L, 1L), (cw.lanes.Count, cw.side_of(0), cw.side_of(1)));
+        Assert.All(cw.pilots, pi => Assert.Equal("dragon", cw.dragon_of(pi).type_key));
+        Assert.Equal(("king", "king"), (cw.king_unit(0).type_key, cw.king_unit(1).type_key));
+
+        // The first wave: two soldiers a side march the lane toward each other.
+        GdArray ev = Until(w, () => cw.waves_sent > 0);
+        Assert.Contains(ev, e => G.S(((GdDict)((GdDict)e)["msg"]).get(ait.akl.cX(), "")) == ait.akl.aEn());
+        Step(w, 100);
+        Assert.Equal((2L, 2L, 4), (cw.spawned[0], cw.spawned[1], cw.tracks.Count));
+        Assert.All(cw.tracks, t => Assert.True(cw.lane_t(cw.lanes[0], ((SimUnit)w.entities[t.id]).pos) is double at && (t.side == 0 ? at > 0.2 : at < 0.8)));
+
+        // The AI toggle takes seat 0 over: its pilot turns bot at the default level and works the lane;
+        // handed back, the human seat drops the level again.
+        w.queue_command(0, new GdDict { [E.t] = ait.akl.Nj(), [ait.akl.ib()] = true });
+        Step(w, 20);
+        CrownWar.Pilot p0 = cw.pilot_of(0);
+        Assert.Equal((true, ait.akl.Fv(), true), (p0.ai, p0.ai_level, w.players[0].ai_takeover));
+        Assert.True(cw.ai_states[CrownWar.AI_LANE] > 0);
+        w.queue_command(0, new GdDict { [E.t] = ait.akl.Nj(), [ait.akl.ib()] = false });
+        Step(w);
+        Assert.Equal((false, ""), (p0.ai, p0.ai_level));
+
+        // B's king falls: the victory check ends the match for side A, and the result tells it.
+        w.kill(cw.king_unit(CrownWar.SIDE_B), 0);
+        Step(w);
+        GdDict r = cw.result();
+        Assert.Equal((true, 0L, ait.akl.aEz()), (w.finished, r[ait.akl.acL()], r[ait.akl.aCq()]));
+        Assert.Equal((1L, 2), (r[ait.akl.Sb()], ((GdArray)r[ait.akl.aeC()]).Count));
+        Assert.Equal(new object[] { 2L, 2L }, (GdArray)r[ait.akl.aeE()]);
+    }
+
+    [Fact]
     public void The_lobby_rules_for_the_king_modes_agree_with_the_world()
     {
         GdDict s = KbSetup(6);
@@ -210,5 +256,17 @@ public class KingsModesTests
         Assert.Equal((0L, 1L), (kb.calls_answered, kb.calls_held));
         Assert.Equal(0.0, kb.morale());
         Assert.Equal(1, w.prog.level_of(0));
+    }
+
+    [Fact]
+    public void A_hero_pilot_rallies_to_a_tower_of_the_shipped_waves()
+    {
+        GdDict s = KbSetup(2);
+        ((GdDict)((GdArray)s["players"])[1])[KC.K_PILOT_KIND] = KC.K_HERO;
+        SimWorld w = Match.World(s);
+        KingsBattle kb = w.kings;
+        Until(w, () => kb.rally_points().Count > 0);
+        w.queue_command(1, new GdDict { [E.t] = E.king_rally, [E.tgt] = kb.rally_points()[0].id });
+        Assert.NotNull(Msg(Step(w), NT.KB_RALLY));
     }
 }

@@ -70,8 +70,7 @@ public class VersusMatchTests
         SimUnit gatherer = w.units[0], builder = w.units[1], soldier = w.units[2], foe = w.units[3];
 
         // Gather: a worker back with a full load, sent to a node, first drops the load at the
-        // keep and the stock grows. It is stopped before the node: harvesting there needs the
-        // real string pool (README).
+        // keep and the stock grows. It is stopped before the node (harvesting: EconomyTests).
         gatherer.carry = 10; gatherer.carry_res = "food";
         w.queue_command(0, Cmd(E.gather, (E.ids, GdArray.Of(gatherer.id)), (A.mt(), 2L)));
         w.queue_command(0, Cmd(E.build, (E.ids, GdArray.Of(builder.id)), (A.db(), "house"), (A.mu(), 10L), (A.mV(), 25L)));
@@ -112,14 +111,12 @@ public class VersusMatchTests
         Assert.Equal(A.NK(), SimCommands.apply(w, 1, stop));
     }
 
-    const string Kinds = "move patrol attack gather stop stance build wall cancel age_up crown surrender trade set_trade king_rally summon answer cheat forfeit detonate set_value prio barter use_ability staff hero_ability rider revive hero_command levy give_wall dismiss favor hire choose_oath alliance accept_proposal garrison ungarrison research upgrade build_wall_gate build_wall_tower build_wall_face build_keep_tier hold convoy loot flank load_catapult hold_gate fire chain feed kite fire_line sweep steer land deposit bell shelter shield_wall tip clear_snow pour_pitch deploy";
-
-    /// Every kind _dispatch knows but train (its queue entry needs the real string pool, see
-    /// README), sent once to a fresh match with the fields its handler reads.
+    /// Every wire kind but train's (its queue entry needs the real string pool, see README), queued
+    /// the trusted way to a fresh match with the fields its handler reads, reaches its handler.
     [Fact]
-    public void Every_dispatched_kind_returns_ok_or_its_own_code_and_the_match_steps_on()
+    public void Every_wire_kind_returns_ok_or_its_own_code_and_the_match_steps_on()
     {
-        foreach (string kind in Kinds.Split(' '))
+        foreach (string kind in SimCommands.TYPES.Where(k => k != E.train))
         {
             SimWorld w = Match.World();
             long keep = w.players[0].keep_id;
@@ -127,14 +124,85 @@ public class VersusMatchTests
                 (E.tgt, w.units[5].id), (E.m, "guard"), (E.on, true), (E.at, 0L), (E.pid, 1L), (E.n, 1L), (E.src, keep),
                 (E.dst, keep), (E.flag, true), (E.sell, "food"), (E.@out, "gold"), (E.dir, 0.0), (E.kind, "x"),
                 (A.Mg(), "loose"), (A.mr(), false), (A.mt(), 1L), (A.Na(), 1L), (A.mu(), 10L), (A.mV(), 25L), ("id", keep), ("bid", keep),
-                ("unit_ids", GdArray.Of(w.units[0].id)), ("tech", "tools"), (SimWorld.k_verb, SimWorld.verb_dig),
+                ("unit_ids", GdArray.Of(w.units[0].id)), ("tech", "tools"), ("unit", "worker"), (SimWorld.k_verb, SimWorld.verb_dig),
                 ("ax", 10L), ("ay", 25L), ("bx", 12L), ("by", 25L));
             if (kind == E.trade) c[E.n] = new GdDict { ["food"] = 50L };
             if (kind == E.build || kind == E.wall) c[A.db()] = "house";
-            string r = SimCommands.apply(w, 0, c);
-            Assert.True(r != E.unknown, kind);
+            w.queue_command(0, c);
             w.step();
+            Assert.False(w.take_events().Cast<GdDict>().Any(e => ((GdDict)e["msg"]).get("error", "") is E.unknown), kind);
         }
+    }
+
+    [Fact]
+    public void A_unit_standing_where_a_site_begins_walks_on_to_its_goal()
+    {
+        SimWorld w = Kornfeld();
+        SimUnit builder = w.units[1], soldier = w.units[2];
+        w.queue_command(0, Move(soldier, 21, 51));
+        Run(w, 100, () => soldier.pos.distance_to(new Vec2(21, 51)) < 1);
+        Vec2i cell = w.nav.to_cell(soldier.pos);
+        w.queue_command(0, Cmd(E.build, (E.ids, GdArray.Of(builder.id)), (A.db(), "house"), (A.mu(), cell.x), (A.mV(), cell.y)));
+        Run(w, 100, () => w.buildings.Any(b => b.type_key == "house" && !b.site_open));
+        w.queue_command(0, Move(soldier, 40, 40));
+        Run(w, 300, () => soldier.pos.distance_to(new Vec2(40, 40)) < 1);
+    }
+
+    [Fact]
+    public void A_dragon_rider_mounts_by_its_ability_and_the_cooldown_holds()
+    {
+        SimWorld w = Match.World();
+        SimPlayer me = w.players[0];
+        // A rider vocation with the mount ability, and a dragon of the player's lair to mount.
+        GdDict units = (GdDict)me.defs["units"], dragonDef = (GdDict)units["dragon"];
+        units["rider"] = new GdDict { ["max_hp"] = 100, ["passenger"] = new GdDict {
+            ["abilities"] = GdArray.Of(new GdDict { ["key"] = "mount", ["name"] = "mount", ["cd"] = 10.0 }) } };
+        dragonDef["armor"] = 300.0; dragonDef["attack"] = new GdDict();
+        w.spawn_unit(0, "rider", w.units[2].pos);
+        SimUnit dragon = w.spawn_unit(0, "dragon", w.units[2].pos);
+        w.air.lair.on_hatched(dragon, (SimBuilding)w.entities[me.keep_id]);
+        GdDict ride = Cmd(E.rider, (E.slot, 1L));
+        Assert.Equal(E.ok, SimCommands.apply(w, 0, ride));
+        Assert.Same(dragon, w.versus.heroes.mounted_dragon(0));
+        Assert.Equal(300 * 1.25, dragon.max_hp);
+        Assert.Equal("cooldown", SimCommands.apply(w, 0, ride));
+        for (int i = 0; i < 10 * w.tick_rate; i++) w.step();
+        Assert.Same(dragon, w.versus.heroes.mounted_dragon(0));
+        Assert.Equal(E.ok, SimCommands.apply(w, 0, ride));
+        Assert.Null(w.versus.heroes.mounted_dragon(0));
+    }
+
+    [Fact]
+    public void A_site_is_taken_the_crown_claimed_and_food_sold_at_the_default_multipliers()
+    {
+        // The crown site and a market of slot 0's on the map, with the rules they need.
+        GameData data = GameData.load_dir(Repo.DataDir);
+        GdDict map = (GdDict)data.maps["kornfeld"];
+        map[A.u()] = GdArray.Of(new GdDict { [A.bQ()] = "crown", [A.bq()] = "hill", [A.bM()] = GdArray.Of(20L, 40L) });
+        map["buildings"] = GdArray.Of(new GdDict { ["kind"] = "market", ["pos"] = GdArray.Of(14L, 36L), ["team"] = 0L });
+        data.buildings["market"] = new GdDict { [A.by()] = GdArray.Of(2L, 2L), ["max_hp"] = 100, ["market"] = true };
+        data.rules["site_help"] = new GdDict();
+        data.rules["prestige"] = new GdDict { ["site"] = 0.0 };
+        data.rules["market"] = new GdDict { ["prices"] = new GdDict { ["food"] = new GdDict() } };
+        // World events off: their relic eyes read a site's kind as the real string pool names it (README).
+        data.world_events[Strs.t51dec8e027254be3b77eec12226cec66()] = false;
+        GdDict setup = Match.Setup();
+        setup["map"] = "kornfeld";
+        SimWorld w = LockstepSetup.build_world(data, setup).Item1;
+        SimPlayer me = w.players[0];
+        GdDict site = w.site("crown");
+
+        // The soldier alone on the site takes it for its team.
+        w.queue_command(0, Move(w.units[2], 41, 81));
+        Run(w, 600, () => (long)site[A.Ep()] == 0);
+        // The claim costs the rules' 100 gold, the hold lasts the rules' 60 s, and 100 food sell
+        // for 75 gold: no multiplier changes them.
+        Assert.Equal(E.ok, SimCommands.apply(w, 0, Cmd(E.crown)));
+        Assert.Equal(0.0, (double)me.res["gold"]);
+        Assert.Equal(w.tick + 60 * w.tick_rate, (long)w.match_rules.crown["due"]);
+        Assert.Equal("", SimCommands.apply(w, 0, Cmd(E.barter, (E.sell, "food"), (E.@out, "gold"))));
+        Assert.Equal(75.0, (double)me.res["gold"]);
+        w.step();
     }
 
     [Fact]
@@ -145,8 +213,9 @@ public class VersusMatchTests
         GdDict big = Cmd(E.move);
         for (int i = 0; i < 10; i++) big["f" + i] = (long)i;
         Assert.Equal(A.MU(), SimCommands.canonicalize(big, cap)["_err"]);
-        // Only the wire kinds pass: a kind the world dispatches is not one of them.
-        Assert.Equal(A.Mu(), SimCommands.canonicalize(Cmd(E.gather), cap)["_err"]);
+        // Only the wire kinds pass, each as the kind the world dispatches.
+        Assert.Equal(A.Mu(), SimCommands.canonicalize(Cmd(E.cheat), cap)["_err"]);
+        Assert.Equal(E.age_up, SimCommands.canonicalize(Cmd(E.age_up), cap)[E.t]);
         // A queue flag that is not a bool fails its field.
         GdDict move = Cmd(E.move, (A.kj(), GdArray.Of(5L)), (A.bx(), 10.0), (A.gn(), 10.0), (A.Mg(), "loose"), (A.mr(), false), (A.jX(), 3L));
         Assert.Equal(A.Nh() + A.jX(), SimCommands.canonicalize(move, cap)["_err"]);

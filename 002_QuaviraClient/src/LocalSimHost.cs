@@ -427,7 +427,9 @@ public partial class LocalSimHost : RefCounted
                     foreach (GArr pair in frame) _p.queue_command(G.I(pair[0]), (GDic)pair[1]);
                     _p.step();
                     PredSteps++;
-                    DeliverEvents(_p.take_events(), _p.tick, true, evs);
+                    var msgs = new GArr();
+                    foreach (GDic e in _p.take_events()) if (Routed(e, _slot, _team)) msgs.Add(e["msg"]);
+                    DeliverEvents(msgs, _p.tick, true, evs);
                 }
                 // Events from the final predicted step are still pending after the loop and are
                 // discarded.
@@ -452,7 +454,7 @@ public partial class LocalSimHost : RefCounted
                 if (evs.Count > 0 || nodes.Count > 0) Emit(new Godot.Collections.Dictionary { { "k", "tick" }, { "t", Volatile.Read(ref _shown) }, { "evs", evs }, { "nodes", nodes } });
             }
         }
-        else if (!_predict)
+        else if (!_ended)
         {
             Show(w, _bw, evs, nodes);
         }
@@ -496,9 +498,9 @@ public partial class LocalSimHost : RefCounted
         if (w.finished && !_ended)
         {
             _ended = true;
-            // Without prediction the final state is shown at once, since no later display tick
-            // would trigger it.
-            if (!_predict) Show(w, _bw, evs, nodes);   // observers/watch: no trailing display tick
+            // The final state is shown at once, since once the match has ended neither the
+            // prediction pass nor the trailing show runs.
+            Show(w, _bw, evs, nodes);
             Emit(new Godot.Collections.Dictionary { { "k", "end" }, { "info", SimBridge.ToGodot(EndInfo(w)) } });
         }
     }

@@ -316,7 +316,7 @@ public sealed class GameData
     {
         // Units and buildings are deep-copied, so the house edits below never touch the shared
         // data.
-        var outd = new GdDict { { "units", units.Duplicate(true) }, { "buildings", buildings.Duplicate(true) }, { ait.akl.BS(), new GdDict() }, { "ruins", new GdDict() }, { "pop_budget", new GdDict { { "base", 1.0 }, { "per_house", 1.0 } } } };
+        var outd = new GdDict { { "units", units.Duplicate(true) }, { "buildings", buildings.Duplicate(true) }, { ait.akl.BS(), new GdDict() }, { "ruins", new GdDict() }, { "pop_budget", new GdDict { { "base", 1.0 }, { "per_house", 1.0 } } }, { "keep", new GdDict() }, { "tech_rates", new GdDict() } };
         var rates = outd[ait.akl.BS()].D();
         foreach (string key in resource_keys) rates[key] = 1.0;
         var house = houses.GetDict(houseKey);
@@ -342,9 +342,9 @@ public sealed class GameData
             double fa = fold.GetF("add", 0);
             if (fstat.StartsWith("produces_", StringComparison.Ordinal))
             { string res = fstat.Substring(9); rates[res] = rates.GetF(res, 1) * fv; continue; }
-            // A pop_budget effect multiplies first and then adds. For example, base 1.0 with value
-            // 1.5 and add 2 gives 3.5.
-            if (fold.GetS("target", "") == "pop_budget") { GdDict pb = outd["pop_budget"].D(); pb[fstat] = pb.GetF(fstat, 1) * fv + fa; continue; }
+            // An effect on a bag of multipliers (pop_budget, keep, tech_rates) multiplies first and
+            // then adds. For example, base 1.0 with value 1.5 and add 2 gives 3.5.
+            if (fold.GetS("target", "") is "pop_budget" or "keep" or "tech_rates") { GdDict pb = outd[fold.GetS("target", "")].D(); pb[fstat] = pb.GetF(fstat, 1) * fv + fa; continue; }
             foreach (var sec in new[] { "units", "buildings" })
             {
                 GdDict secd = outd[sec].D();
@@ -564,15 +564,15 @@ public sealed class GameData
             string pin = mapId + ":" + sig;
             if (!variants.ContainsKey(pin))
             {
-                // This is a shallow copy: only assets is replaced, and every other field is shared
-                // with the base map.
+                // This is a shallow copy: only the resource setting, under the key MapData reads it
+                // by, is replaced, and every other field is shared with the base map.
                 var variant = maps[mapId].D().Duplicate(false);
-                variant["assets"] = MapResources.compact(mapRes, this);
+                variant[ait.akl.bg()] = MapResources.compact(mapRes, this);
                 variants[pin] = variant;
             }
             return variants[pin];
         }
-        if (!mapId.StartsWith("generated:", StringComparison.Ordinal)) return new GdDict();
+        if (MapGenerator.ParseId(this, mapId).IsEmpty) return new GdDict();
         // The roster sets the teams only when its size equals players; otherwise default teams are
         // used.
         var teams = (roster.Count == players && players > 0) ? MapGenerator.TeamsOf(roster) : MapGenerator.DefaultTeams(players);

@@ -6,24 +6,25 @@ namespace Quavira.Sim.Sim;
 /// </summary>
 public static class E
 {
-    // Command kinds, matched against the command's kind field.
-    public const string move = "move", patrol = "patrol", attack = "attack", gather = "gather", stop = "stop";
-    public const string stance = "stance", build = "build", wall = "wall", train = "train", cancel = "cancel";
-    public const string age_up = "age_up", crown = "crown", surrender = "surrender", trade = "trade";
-    public const string set_trade = "set_trade", king_rally = "king_rally", summon = "summon", answer = "answer";
-    public const string cheat = "cheat", forfeit = "forfeit", detonate = "detonate", set_value = "set_value";
-    public const string prio = "prio", barter = "barter", use_ability = "use_ability", staff = "staff";
-    public const string hero_ability = "hero_ability", rider = "rider", revive = "revive", hero_command = "hero_command";
-    public const string levy = "levy", give_wall = "give_wall", dismiss = "dismiss", favor = "favor", hire = "hire";
-    public const string choose_oath = "choose_oath", alliance = "alliance", accept_proposal = "accept_proposal";
-    public const string garrison = "garrison", ungarrison = "ungarrison", research = "research", upgrade = "upgrade";
-    public const string build_wall_gate = "build_wall_gate", build_wall_tower = "build_wall_tower";
-    public const string build_wall_face = "build_wall_face", build_keep_tier = "build_keep_tier", hold = "hold";
-    public const string convoy = "convoy", loot = "loot", flank = "flank", load_catapult = "load_catapult";
-    public const string hold_gate = "hold_gate", fire = "fire", chain = "chain", feed = "feed", kite = "kite";
-    public const string fire_line = "fire_line", sweep = "sweep", steer = "steer", land = "land", deposit = "deposit";
-    public const string bell = "bell", shelter = "shelter", shield_wall = "shield_wall", tip = "tip";
-    public const string clear_snow = "clear_snow", pour_pitch = "pour_pitch", deploy = "deploy";
+    // Command kinds: the wire names of SimCommands.TYPES (cheat has none), matched against the
+    // command's kind field.
+    public const string move = "move", patrol = "patrol", attack = "attack_move", gather = "thorp_job", stop = "stop";
+    public const string stance = "set_orders", build = "build", wall = "wall_line_goal", train = "recruit", cancel = "cancel";
+    public const string age_up = "advance_age", crown = "crown", surrender = "retreat", trade = "payload";
+    public const string set_trade = "cancel_recruit", king_rally = "regroup", summon = "let_walk", answer = "payload_answer";
+    public const string cheat = "cheat", forfeit = "lobby", detonate = "kill", set_value = "rally";
+    public const string prio = "repair", barter = "sell", use_ability = "refocus", staff = "edict";
+    public const string hero_ability = "relic", rider = "slam", revive = "retrain", hero_command = "deep_action";
+    public const string levy = "sortie", give_wall = "convert_order", dismiss = "disband_unit", favor = "relic_verb", hire = "company_action";
+    public const string choose_oath = "oath", alliance = "diplo", accept_proposal = "revert_faction";
+    public const string garrison = "garrison", ungarrison = "ungarrison", research = "study", upgrade = "transform";
+    public const string build_wall_gate = "convert", build_wall_tower = "converter";
+    public const string build_wall_face = "wall_face", build_keep_tier = "build_at", hold = "hold";
+    public const string convoy = "cart_mode", loot = "auto_raid", flank = "set_beacon", load_catapult = "siege";
+    public const string hold_gate = "toggle_gate", fire = "triggers", chain = "auto_repair", feed = "disengage", kite = "follow";
+    public const string fire_line = "aim", sweep = "position", steer = "escort", land = "lift", deposit = "march";
+    public const string bell = "ping", shelter = "burrow", shield_wall = "line_face", tip = "repair_watch";
+    public const string clear_snow = "bridge_order", pour_pitch = "disguise", deploy = "deploy";
 
     // Command fields. The kind, unit ids, coordinates, building, target and facing are the keys
     // SimCommands.canonicalize writes and SimCommands.apply reads; a queued entry carries its

@@ -283,7 +283,7 @@ public partial class SimCommands
                     }
                     var sheltering = new List<SimUnit>();
                     foreach (var u in _own_units(w, p, G.A(c[E.ids])))
-                        if (SimShelter.allowed(u, target?.def ?? new GdDict { [E.shelter] = new GdDict { [E.st] = new GdArray { "shelter" } } }))
+                        if (SimShelter.allowed(u, target?.def ?? new GdDict { [ait.akl.FM()] = new GdDict { [E.st] = new GdArray { "shelter" } } }))
                             sheltering.append(u);
                     if (sheltering.is_empty()) return E.no_unit;
                     // If units qualified but none could be placed, the result is E.full rather

@@ -479,7 +479,7 @@ public partial class SimCommands
         if (p.age < G.I(crown["min_age"])) return UiText.T.TOO_EARLY;
         var site = w.site(G.S(crown["site"]));
         // The crown site must exist and be held by the player's team.
-        if (site.is_empty() || G.I(site["team"]) != p.team) return UiText.T.NOT_HOME_CASTLE;
+        if (site.is_empty() || G.I(site[ait.akl.Ep()]) != p.team) return UiText.T.NOT_HOME_CASTLE;
         if (!w.match_rules.crown.is_empty()) return UiText.T.CROWN_CHANGING;
         var cost = new Godot.GdDict();
         foreach (object k in G.D(crown["cost"]).keys())

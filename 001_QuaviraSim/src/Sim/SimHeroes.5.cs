@@ -442,8 +442,8 @@ namespace Quavira.Sim.Sim
         public SimUnit mounted_dragon(long slot)
         {
             GdDict r = _rider_rec(slot);
-            if (r.Count == 0 || G.I(r.get("mount", 0L)) == 0) return null;
-            SimUnit u = w.entities.get(G.I(r["mount"]), null) as SimUnit;
+            if (r.Count == 0 || G.I(r.get("mounted", 0L)) == 0) return null;
+            SimUnit u = w.entities.get(G.I(r["mounted"]), null) as SimUnit;
             return u != null && u.alive ? u : null;
         }
 
@@ -456,7 +456,7 @@ namespace Quavira.Sim.Sim
         {
             if (u.owner < 0 || u.owner >= w.players.Count) return;
             riders[u.owner] = new GdDict {
-                {"unit", u.id}, {"vocation", u.type_key}, {"mount", 0L}, {"pending", 0L},
+                {"unit", u.id}, {"vocation", u.type_key}, {"mounted", 0L}, {"pending_mount", 0L},
                 {"stamp", new GdArray { 0L, 0L }}
             };
             w.emit_slot(u.owner, rider_msg(u.owner));
@@ -477,8 +477,8 @@ namespace Quavira.Sim.Sim
                     u.pos = drg.pos; u.prev_pos = drg.pos;
                     _rider_hp_sync(slot, r, u, drg);
                 }
-                else if (G.I(r["mount"]) != 0L) _dismount(slot, true);
-                if (G.I(r["pending"]) != 0L) _try_pending_mount(slot, r, u);
+                else if (G.I(r["mounted"]) != 0L) _dismount(slot, true);
+                if (G.I(r["pending_mount"]) != 0L) _try_pending_mount(slot, r, u);
             }
         }
     }

@@ -16,9 +16,9 @@ namespace Quavira.Sim.Sim
 			GdDict a = rider_ability(p.slot, idx);
 			if (a.is_empty()) return "bad_ability";
 			string key = G.S(a.get("key", ""));
-			// Each ability index has its own cooldown slot in R["cd"]; the array holds two
+			// Each ability index has its own cooldown slot in R["stamp"]; the array holds two
 			// entries, so idx must be 0 or 1.
-			if (w.tick < G.I(((GdArray)R["cd"])[(int)idx])) return "cooldown";
+			if (w.tick < G.I(((GdArray)R["stamp"])[(int)idx])) return "cooldown";
 			if (G.B(a.get("needs_mount", false)) && mounted_dragon(p.slot) == null) return "need_mount";
 			string err;
 			switch (key)
@@ -29,7 +29,7 @@ namespace Quavira.Sim.Sim
 			}
 			// Cooldown and broadcast happen only on success, so a failed use costs nothing.
 			if (err != "") return err;
-			((GdArray)R["cd"])[(int)idx] = w.tick + G.I(G.F(a.get("cd", 60.0)) * w.renown.cooldown_mult(p.slot) * w.tick_rate);
+			((GdArray)R["stamp"])[(int)idx] = w.tick + G.I(G.F(a.get("cd", 60.0)) * w.renown.cooldown_mult(p.slot) * w.tick_rate);
 			// Read after the ability runs, so a mount shows the effect at the dragon and a
 			// dismount at the hero.
 			SimUnit m0 = mounted_dragon(p.slot);
@@ -150,7 +150,7 @@ namespace Quavira.Sim.Sim
 			// Clamped to at least 1 so a low-HP dragon is not left at zero by the rescale.
 			d.hp = G.maxf(1.0, ratio * d.max_hp);
 			w.emit_public(new GdDict { ["cmd"] = "rider_mounted", ["owner"] = slot,
-				["dragon"] = d.id, ["by"] = u.id, ["name"] = G.S(r["name"]), ["visual"] = true });
+				["dragon"] = d.id, ["by"] = u.id, ["name"] = G.S(r["vocation"]), ["visual"] = true });
 			// Resets the stored HP code so the sync below always emits at least once after
 			// mounting.
 			r["pending_steer"] = -1L;
@@ -182,7 +182,7 @@ namespace Quavira.Sim.Sim
 			// Cleared before any other work so re-entry through kill or steer handlers sees the
 			// dragon as unmounted.
 			r["mounted"] = 0L;
-			SimUnit u = w.entities.get(G.I(r["u"]), null) as SimUnit;
+			SimUnit u = w.entities.get(G.I(r["unit"]), null) as SimUnit;
 			SimUnit d = w.entities.get(did, null) as SimUnit;
 			if (d != null && d.alive)
 			{
@@ -213,7 +213,7 @@ namespace Quavira.Sim.Sim
 				u.order = (int)OrderType.None;
 			}
 			w.emit_public(new GdDict { ["cmd"] = "rider_mounted", ["owner"] = slot, ["dragon"] = did,
-				["by"] = G.I(r["u"]), ["name"] = G.S(r["name"]), ["visual"] = false });
+				["by"] = G.I(r["unit"]), ["name"] = G.S(r["vocation"]), ["visual"] = false });
 			w.emit_slot(slot, rider_msg(slot));
 		}
 
@@ -278,7 +278,7 @@ namespace Quavira.Sim.Sim
 						["owner"] = slot, ["x"] = d.pos.x, ["y"] = d.pos.y,
 						["soak_mult"] = 0.0, ["u"] = d.id });
 				}
-				r["u"] = 0L; r["pending_mount"] = 0L;
+				r["unit"] = 0L; r["pending_mount"] = 0L;
 				w.emit_slot(slot, rider_msg(slot));
 			}
 			else
@@ -308,9 +308,9 @@ namespace Quavira.Sim.Sim
 			if (r.is_empty())
 				return new GdDict { ["cmd"] = "rider", ["owner"] = slot, ["u"] = 0L, ["name"] = "",
 					["mounted"] = 0L, ["cd"] = new GdArray { 0L, 0L } };
-			return new GdDict { ["cmd"] = "rider", ["owner"] = slot, ["u"] = G.I(r["u"]),
-				["name"] = G.S(r["name"]), ["mounted"] = G.I(r["mounted"]),
-				["pending"] = G.I(r["pending_mount"]), ["cd"] = ((GdArray)r["cd"]).Duplicate(false) };
+			return new GdDict { ["cmd"] = "rider", ["owner"] = slot, ["u"] = G.I(r["unit"]),
+				["name"] = G.S(r["vocation"]), ["mounted"] = G.I(r["mounted"]),
+				["pending"] = G.I(r["pending_mount"]), ["cd"] = ((GdArray)r["stamp"]).Duplicate(false) };
 		}
 
 		public void _rider_resync(long slot, GdArray @out)
@@ -323,7 +323,7 @@ namespace Quavira.Sim.Sim
 				var r = (GdDict)riders[k];
 				if (G.I(r.get("mounted", 0L)) == 0L) continue;
 				@out.append<object>(new GdDict { ["cmd"] = "rider_mounted", ["owner"] = k,
-					["dragon"] = G.I(r["mounted"]), ["by"] = G.I(r["u"]), ["name"] = G.S(r["name"]), ["visual"] = true });
+					["dragon"] = G.I(r["mounted"]), ["by"] = G.I(r["unit"]), ["name"] = G.S(r["vocation"]), ["visual"] = true });
 				SimUnit h = rider_of(G.I(k));
 				SimUnit d = mounted_dragon(G.I(k));
 				if (h != null && d != null) @out.append<object>(rider_hp_msg(G.I(k), h, d));
@@ -337,10 +337,10 @@ namespace Quavira.Sim.Sim
 				var r = (GdDict)riders[k];
 				// Field order matters for the sync hash; every peer must append in the same order.
 				f.append<double>(G.F(k));
-				f.append<double>(G.I(r["u"]));
+				f.append<double>(G.I(r["unit"]));
 				f.append<double>(G.I(r["mounted"]));
-				f.append<double>(G.I(((GdArray)r["cd"])[0]));
-				f.append<double>(G.I(((GdArray)r["cd"])[1]));
+				f.append<double>(G.I(((GdArray)r["stamp"])[0]));
+				f.append<double>(G.I(((GdArray)r["stamp"])[1]));
 			}
 		}
 

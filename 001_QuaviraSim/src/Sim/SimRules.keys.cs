@@ -51,7 +51,7 @@ namespace Quavira.Sim.Sim.ai
 
     public static class u
     {
-        public const string BUFF = "buff";
+        public const string BUFF = "pop_budget";
     }
 
     public static class kg

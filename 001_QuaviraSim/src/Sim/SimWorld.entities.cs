@@ -180,6 +180,13 @@ public partial class SimWorld
         if (!b.site_open) return;
         b.site_open = false;
         _mark_cells(b);
+        // Whoever stands on it is moved to the nearest open cell, as builders are.
+        foreach (SimUnit u in units)
+        {
+            if (!u.alive || u.is_air || u.garrison_id != 0 || nav.occupant(nav.to_cell(u.pos)) != b.id || !nav.blocked(nav_team(u), u.pos)) continue;
+            Vec2i open = nav.nearest_open(nav_team(u), nav.to_cell(u.pos), 6L);
+            if (open.x >= 0L) { u.pos = nav.cell_center(open); u.prev_pos = u.pos; u.clear_path(); }
+        }
     }
 
     public long _housing(SimBuilding b)

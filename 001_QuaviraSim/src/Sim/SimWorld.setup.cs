@@ -169,6 +169,8 @@ public partial class SimWorld
     /// Each player's keep at its map start, and the start units around it.
     public string _place_starts()
     {
+        // Coop may seat fewer players than the map has starts, as the lobby offers it.
+        if (is_coop() ? players.Count > map.players : !map.supports(players.Count)) return "unsupported_roster";
         string keep = S(rules.get(ait.akl.CG(), ""));
         if (!data.buildings.has(keep)) return "";
         foreach (SimPlayer p in players)
