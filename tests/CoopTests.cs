@@ -88,21 +88,25 @@ public class CoopTests
         Assert.Equal(0.8, wi.support.armor_mult(near));
         Assert.Equal(1.1, wi.support.speed_mult(near));
 
-        // The King's first appearance (song 7): decorate names him with a hidden format string,
-        // so the song is handed to him directly.
+        // The King's first song (song 7), planned as the winter plans its songs, lands and brings him.
         long k = wi.pale.songs.Keys().Select(Variant.Int).Min();
-        wi.pale.on_song(k, SimWinter.coop_wave(wi.coop_cfg, "normal", 2, k, w.match_seed, false));
+        GdDict song = SimWinter.coop_wave(wi.coop_cfg, "normal", 2, k, w.match_seed, false);
+        wi.pale.decorate(song, k);
+        Assert.Equal(1L, ((GdDict)song[aS()])[wi.pale.cfg.Get(en(), Xl())]);
+        wi._send(k, song);
         SimUnit king = wi.pale._unit(wi.pale.king_id);
         Assert.Equal(1600, king.max_hp);
-        Assert.Equal(2, wi.pale.heralds.Count);
+        List<long> heralds = wi.pale.heralds.ToList();
+        Assert.Equal(2, heralds.Count);
         // Felled before his final song he withdraws, and his heralds go with him.
         w.kill(king, 0);
         Step(w, w.tick + 1);
         Assert.Equal(1, wi.pale.retreats);
-        Assert.Empty(Choir(w, "chorus_herald"));
+        Assert.DoesNotContain(Choir(w, "chorus_herald"), u => heralds.Contains(u.id));
 
-        // The mother sings on note 5 (song 4); spawn reads the map's spawns under plain names, so
-        // she is placed as spawn places her. Every 2 s she lays a cocoon that splits into 2 reavers.
+        // The mother sings on note 5 (song 4); her spawn reads the map's spawns' sector under a
+        // plain name (README), so she is placed as spawn places her. Every 2 s she lays a cocoon
+        // that splits into 2 reavers.
         Assert.Equal("chorus_mother", Variant.S(SimMidBosses.song_boss(wi.coop_cfg, "normal", 4)["unit"]));
         Assert.Empty(SimMidBosses.song_boss(wi.coop_cfg, "normal", 3));
         SimUnit mother = w.spawn_unit(SimWorld.CHOIR_OWNER, "chorus_mother", banner.pos);

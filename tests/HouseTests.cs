@@ -39,7 +39,7 @@ public class HouseTests
     }
 
     static GdDict Research(SimWorld w, long slot, string tech) =>
-        new() { [E.t] = E.research, ["bid"] = w.players[(int)slot].keep_id, ["tech"] = tech };
+        new() { [E.t] = E.research, [E.b] = w.players[(int)slot].keep_id, ["tech"] = tech };
 
     [Fact]
     public void Hollin_musters_its_fighting_units_hardier()

@@ -123,7 +123,7 @@ public class VersusMatchTests
             GdDict c = Cmd(kind, (E.ids, GdArray.Of(w.units[0].id, w.units[2].id)), (E.x, 30.0), (E.z, 60.0), (E.b, keep),
                 (E.tgt, w.units[5].id), (E.m, "guard"), (E.on, true), (E.at, 0L), (E.pid, 1L), (E.n, 1L), (E.src, keep),
                 (E.dst, keep), (E.flag, true), (E.sell, "food"), (E.@out, "gold"), (E.dir, 0.0), (E.kind, "x"),
-                (A.Mg(), "loose"), (A.mr(), false), (A.mt(), 1L), (A.Na(), 1L), (A.mu(), 10L), (A.mV(), 25L), ("id", keep), ("bid", keep),
+                (A.Mg(), "loose"), (A.mr(), false), (A.mt(), 1L), (A.Na(), 1L), (A.mu(), 10L), (A.mV(), 25L), ("id", keep),
                 ("unit_ids", GdArray.Of(w.units[0].id)), ("tech", "tools"), ("unit", "worker"), (SimWorld.k_verb, SimWorld.verb_dig),
                 ("ax", 10L), ("ay", 25L), ("bx", 12L), ("by", 25L));
             if (kind == E.trade) c[E.n] = new GdDict { ["food"] = 50L };
@@ -355,7 +355,7 @@ public class VersusMatchTests
     {
         SimWorld w = Match.World();
         long keep = w.players[0].keep_id;
-        w.queue_command(0, Cmd(E.research, ("bid", keep), ("tech", "tools")));
+        w.queue_command(0, Cmd(E.research, (E.b, keep), ("tech", "tools")));
         w.step();
         var (batches, fixes) = SimResync.build(w, 0);
         var first = (GdDict)batches[0];

@@ -15,7 +15,7 @@ namespace Quavira.Sim.Sim
 
         public static string _deposit(SimWorld w, SimPlayer p, GdDict c)
         {
-            var b = _own_building(w, p, I(c["bid"]));
+            var b = _own_building(w, p, I(c[E.b]));
             if (b == null || !b.built
                 || An(b.def.get("drop_res", GdArray.Empty)).is_empty()) return w.INK;
             long sent = 0, no_route = 0;
@@ -27,7 +27,7 @@ namespace Quavira.Sim.Sim
                 // A deferred order counts as sent even when the worker is carrying nothing right
                 // now.
                 if (_defer(w, u, c, new GdDict {
-                    { "type", 9L }, { "target", b.pos }, { "bid", b.id }})) { sent++; continue; }
+                    { "type", 9L }, { "target", b.pos }, { E.b, b.id }})) { sent++; continue; }
                 // only workers carrying a plain resource are sent; the camp must take it
                 if (u.carry <= 0 || u.carry_res == E.none || u.loot_carry) continue;
                 if (!A(b.def["drop_res"]).has(u.carry_res)) { no_route++; continue; }
@@ -42,7 +42,7 @@ namespace Quavira.Sim.Sim
 
         public static string _fill(SimWorld w, SimPlayer p, GdDict c)
         {
-            var trg = w.entities.get(I(c["bid"]), null) as SimEntity;
+            var trg = w.entities.get(I(c[E.b]), null) as SimEntity;
             if (!(trg is SimBuilding) || !SimEarthworks.is_earthwork((SimBuilding)trg) || !trg.alive
                 || !w.visible_to_team(p.team, trg)) return w.INF;
             long sent = 0;
@@ -79,10 +79,10 @@ namespace Quavira.Sim.Sim
 
         public static string _garrison(SimWorld w, SimPlayer p, GdDict c)
         {
-            var b = _own_building(w, p, I(c["bid"]));
+            var b = _own_building(w, p, I(c[E.b]));
             if (b == null)
             {
-                var ent = w.entities.get(I(c["bid"]), null) as SimEntity;
+                var ent = w.entities.get(I(c[E.b]), null) as SimEntity;
                 // Allied buildings of the same team count as one's own. Owner 254 is excluded.
                 if (ent is SimBuilding && ent.alive && ent.owner != 254
                     && w.owner_team(ent.owner) == w.owner_team(p.slot)) b = (SimBuilding)ent;
@@ -122,7 +122,7 @@ namespace Quavira.Sim.Sim
             long sheltered = 0;
             if (c.has("bid"))
             {
-                var b = _own_building(w, p, I(c["bid"]));
+                var b = _own_building(w, p, I(c[E.b]));
                 if (b == null) return w.INK;
                 // Emptying the shelter happens whenever the building has sheltered units, even if
                 // nobody is garrisoned.
@@ -160,7 +160,7 @@ namespace Quavira.Sim.Sim
 
         public static string _research(SimWorld w, SimPlayer p, GdDict c)
         {
-            var b = _own_building(w, p, I(c["bid"]));
+            var b = _own_building(w, p, I(c[E.b]));
             if (b == null || !b.built) return w.INK;
             var tech = S(c["tech"]);
             if (!An(b.def.get("techs", GdArray.Empty)).has(tech) || !w.data.techs.has(tech)) return w.IS;
@@ -216,7 +216,7 @@ namespace Quavira.Sim.Sim
         {
             if (c.has("bids"))
                 return _upgrade_line(w, p, c);
-            var b = _own_building(w, p, I(c["bid"]));
+            var b = _own_building(w, p, I(c[E.b]));
             GdDict ucost; var bad = _upgrade_check(w, p, b, out ucost);
             if (bad != E.ok) return bad;
             if (!p.can_afford(ucost)) return w.INH;
@@ -360,7 +360,7 @@ namespace Quavira.Sim.Sim
         /// <summary>Rebuild a selected wall run as gates.</summary>
         public static string _wall_gate(SimWorld w, SimPlayer p, GdDict c)
         {
-            var wall = _own_building(w, p, I(c["bid"]));
+            var wall = _own_building(w, p, I(c[E.b]));
             if (wall == null) return w.INK;
             return _wall_convert(w, p, c, gate_for_wall(p, wall.type_key), w.INN);
         }
@@ -416,7 +416,7 @@ namespace Quavira.Sim.Sim
         /// <summary>Rebuild a selected wall run as towers.</summary>
         public static string _wall_tower(SimWorld w, SimPlayer p, GdDict c)
         {
-            var b = _own_building(w, p, I(c["bid"]));
+            var b = _own_building(w, p, I(c[E.b]));
             if (b == null) return w.INK;
             return _wall_convert(w, p, c, S(WALL_TOWER.get(b.type_key, E.none)), w.INM);
         }
@@ -424,7 +424,7 @@ namespace Quavira.Sim.Sim
         /// <summary>Convert the wall run around the given wall to the target kind.</summary>
         public static string _wall_convert(SimWorld w, SimPlayer p, GdDict c, string key, string no_room)
         {
-            var b = _own_building(w, p, I(c["bid"]));
+            var b = _own_building(w, p, I(c[E.b]));
             if (b == null || key == E.none || !b.is_wall || b.is_gate || b.is_eid) return w.INK;
             var def = p.building_def(key);
             var bad = _check_unlocked(p, def);
