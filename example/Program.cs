@@ -30,8 +30,8 @@ byte[] snap = sim.snapshot_for(0);
 var dec = Quavira.Sim.Shared.Protocol.decode_snapshot(snap);
 Console.WriteLine($"snapshot_for(0): {snap.Length} bytes: " + Quavira.Sim.Godot.Variant.Str(dec));
 Console.WriteLine("take_events: " + Show(sim.take_events()));
-// Player 1 gives up: the match ends.
-sim.queue_command(1, new Dictionary { ["Ia"] = "surrender" });
+// Player 1 gives up (the wire kind "retreat"): the match ends.
+sim.queue_command(1, new Dictionary { ["Ia"] = "retreat" });
 sim.step();
 Console.WriteLine("end_info: " + Show(sim.end_info()));
 return 0;
