@@ -76,11 +76,15 @@ public class DataTests
     {
         // World events stay off: they read a site's kind under a name no site carries with the
         // placeholder pool (README, SimWorldEvents.cs:59).
+        GameData data = GameData.load_dir(Repo.DataDir);
+        data.world_events[Strs.t51dec8e027254be3b77eec12226cec66()] = false;
         string id = ait.akl.h() + ":grauforst:small:7";
-        var w = new SimWorld { mode = "1v1", world_events_enabled = false };
-        Assert.Equal("", w.setup(Repo.Data, id, (GdArray)Match.Setup()["players"], 1));
+        GdDict setup = Match.Setup();
+        setup["map"] = id;
+        var (w, err) = LockstepSetup.build_world(data, setup);
+        Assert.Equal("", err);
         for (int i = 0; i < 10; i++) w.step();
-        Assert.Equal("", MapGenerator.Validate(Repo.Data, Repo.Data.map_def(id), 2));
+        Assert.Equal("", MapGenerator.Validate(data, data.map_def(id), 2));
         Assert.NotEmpty(w.nodes.Values());
         Assert.All(w.nodes.Values().Cast<GdDict>(), n => Assert.True(G.I(n[Keys.AMOUNT]) > 0 && G.S(n[ait.akl.Et()]) != ""));
     }

@@ -101,15 +101,15 @@ public class KingsModesTests
         Assert.Equal(("varn", "soldier"), (w.players[1].hero, h.type_key));
         Assert.Same(h, w.versus.heroes.hero_of(1));
 
-        // A rally puts the hero 4 behind one of A's rams, toward A's keep, at once and starts its cooldown.
-        SimUnit ram = w.spawn_unit(kb.slot_a, "soldier", kb.hero_yard());
-        kb._track(ram, KingsBattle.SIDE_A, 0, KingsBattle.ROLE_RAM);
+        // A rally puts the hero 4 behind one of A's towers in the shipped waves, toward A's keep, at
+        // once and starts its cooldown.
+        Until(w, () => kb.rally_points().Count > 0);
         SimEntity pt = kb.rally_points()[0];
         w.queue_command(1, new GdDict { [E.t] = E.king_rally, [E.tgt] = pt.id });
         GdDict m = Msg(Step(w), NT.KB_RALLY);
         Assert.Equal((h.id, pt.id, 1L), (m[NT.id], m[NT.target], pi.rallies));
         Assert.True(h.pos.distance_to(new Vec2(G.F(m[NT.x]), G.F(m[NT.y]))) < 0.5);
-        Assert.InRange(h.pos.distance_to(ram.pos), 3.0, 5.0);
+        Assert.InRange(h.pos.distance_to(pt.pos), 3.0, 5.0);
         w.queue_command(1, new GdDict { [E.t] = E.king_rally, [E.tgt] = pt.id });
         Assert.Contains(Step(w), e => G.S(((GdDict)((GdDict)e)["msg"]).get("error", "")) == KT.RALLY_COOLDOWN);
 
@@ -256,17 +256,5 @@ public class KingsModesTests
         Assert.Equal((0L, 1L), (kb.calls_answered, kb.calls_held));
         Assert.Equal(0.0, kb.morale());
         Assert.Equal(1, w.prog.level_of(0));
-    }
-
-    [Fact]
-    public void A_hero_pilot_rallies_to_a_tower_of_the_shipped_waves()
-    {
-        GdDict s = KbSetup(2);
-        ((GdDict)((GdArray)s["players"])[1])[KC.K_PILOT_KIND] = KC.K_HERO;
-        SimWorld w = Match.World(s);
-        KingsBattle kb = w.kings;
-        Until(w, () => kb.rally_points().Count > 0);
-        w.queue_command(1, new GdDict { [E.t] = E.king_rally, [E.tgt] = kb.rally_points()[0].id });
-        Assert.NotNull(Msg(Step(w), NT.KB_RALLY));
     }
 }
