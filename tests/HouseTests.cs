@@ -154,6 +154,10 @@ public class HouseTests
         Assert.Equal(1.2, s.speed_buff, 6);
         Assert.Equal(K.gq(), Run(w, muster(r)));
         Assert.Equal(K.agw(), Run(w, muster(s)));
+        // A tech finishes into the house's hook, and the match steps on.
+        Assert.Equal("", Run(w, Research(w, 0, "tools")));
+        Until(w, () => p.techs.has("tools"));
+        for (int i = 0; i < 20; i++) w.step();
     }
 
     [Fact]

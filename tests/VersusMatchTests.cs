@@ -111,6 +111,20 @@ public class VersusMatchTests
         Assert.Equal(A.NK(), SimCommands.apply(w, 1, stop));
     }
 
+    [Fact]
+    public void An_ungarrison_naming_only_its_building_empties_it_and_one_of_another_player_is_refused()
+    {
+        SimWorld w = Match.World();
+        var keep = (SimBuilding)w.entities[w.players[0].keep_id];
+        SimUnit a = w.units[0], b = w.units[1];
+        w.shelter.enter(a, keep); w.shelter.enter(b, keep);
+        Assert.Equal(w.INK, SimCommands.apply(w, 1, Cmd(E.ungarrison, (E.b, keep.id))));
+        Assert.Equal(2, keep.sheltered.Count);
+        Assert.Equal(E.ok, SimCommands.apply(w, 0, Cmd(E.ungarrison, (E.b, keep.id))));
+        Assert.True(keep.sheltered.is_empty());
+        Assert.Equal((0L, 0L), (a.shelter_id, b.shelter_id));
+    }
+
     /// Every wire kind but train's (its queue entry needs the real string pool, see README), queued
     /// the trusted way to a fresh match with the fields its handler reads, reaches its handler.
     [Fact]

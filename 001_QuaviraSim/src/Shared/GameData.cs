@@ -316,7 +316,7 @@ public sealed class GameData
     {
         // Units and buildings are deep-copied, so the house edits below never touch the shared
         // data.
-        var outd = new GdDict { { "units", units.Duplicate(true) }, { "buildings", buildings.Duplicate(true) }, { ait.akl.BS(), new GdDict() }, { "ruins", new GdDict() }, { "pop_budget", new GdDict { { "base", 1.0 }, { "per_house", 1.0 } } }, { "keep", new GdDict() }, { "tech_rates", new GdDict() } };
+        var outd = new GdDict { { "units", units.Duplicate(true) }, { "buildings", buildings.Duplicate(true) }, { ait.akl.BS(), new GdDict() }, { "ruins", new GdDict() }, { "pop_budget", new GdDict { { "base", 1.0 }, { "per_house", 1.0 } } }, { "keep", new GdDict() }, { "tech_rates", new GdDict() }, { ait.akl.Bs(), new GdDict() } };
         var rates = outd[ait.akl.BS()].D();
         foreach (string key in resource_keys) rates[key] = 1.0;
         var house = houses.GetDict(houseKey);

@@ -107,7 +107,7 @@ namespace Quavira.Sim.Sim
                 var u = cnus[_gi];
                 if (!w.wallwalk.can_walk(u)) continue;
                 if (_defer(w, u, c, new GdDict {
-                    { "type", 6L }, { "target", b.pos }, { "bid", b.id }})) deferred++;
+                    { "type", 6L }, { "target", b.pos }, { E.b, b.id }})) deferred++;
                 else members.Add(u);
             }
             // When every unit was deferred, the order still succeeds.
@@ -120,7 +120,7 @@ namespace Quavira.Sim.Sim
         {
             var members = new List<SimUnit>();
             long sheltered = 0;
-            if (c.has("bid"))
+            if (c.has(E.b))
             {
                 var b = _own_building(w, p, I(c[E.b]));
                 if (b == null) return w.INK;
