@@ -304,6 +304,18 @@ public static class Variant
                     Array.Copy(x, r, x.Length);
                     return r;
                 }
+            case Vec3[] x:
+                {
+                    var r = new Vec3[x.Length];
+                    Array.Copy(x, r, x.Length);
+                    return r;
+                }
+            case GdColor[] x:
+                {
+                    var r = new GdColor[x.Length];
+                    Array.Copy(x, r, x.Length);
+                    return r;
+                }
             default:
                 // null, scalars and other reference values come back as the same object, so only
                 // the cases above yield new storage.
