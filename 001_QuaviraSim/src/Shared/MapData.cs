@@ -1584,7 +1584,7 @@ public sealed class MapData
 			Vec2i p1 = new Vec2i((image & 1) != 0 ? width - 1 - to.x : to.x, (image & 2) != 0 ? height - 1 - to.y : to.y);
 			// On a segment symmetric about a mirror axis the images coincide; skipping repeats
 			// stops the hill being raised twice.
-			if (done.Contains((p0, p1)))
+			if (done.Contains((p0, p1)) || done.Contains((p1, p0)))
 				continue;
 			done.Add((p0, p1));
 			long sx = p1.x - p0.x;
