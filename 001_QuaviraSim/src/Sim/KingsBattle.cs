@@ -150,7 +150,7 @@ public class KingsBattle:IProgressionHost
 				// spots.
 				if(u==null)continue;
 				string k=G.S(key);
-				_track(u,SIDE_B,c.lane,k==KC.K_RAM?ROLE_RAM:unit_key(k)==unit_key(KC.K_STONE)?ROLE_TOWER:role);
+				_track(u,SIDE_B,c.lane,k==KC.K_RAM?ROLE_RAM:k==KC.K_STONE?ROLE_TOWER:role);
 				// _track always appends, so the last entry is the track just made for u.
 				Track t=tracks[tracks.Count-1];
 				t.wp=_wp_toward_a(c.lane,at);
