@@ -909,7 +909,7 @@ public class NavGrid
 			pts.append(this.cell_center(ids[(int)(i)]));
 		}
 		// When the real end is reached the last cell center is replaced by the exact target point.
-		if ((ids.Count > 0 && ids[(int)(ids.Count - 1)] == end && !g.is_point_solid(end)))
+		if ((ids.Count > 0 && ids[(int)(ids.Count - 1)] == end && !g.is_point_solid(this.to_cell(to))))
 		{
 			if ((pts).is_empty())
 			{
@@ -920,7 +920,7 @@ public class NavGrid
 				pts[(int)(pts.Count - 1)] = to;
 			}
 		}
-		else if ((ids.Count <= 1 && !g.is_point_solid(end)))
+		else if ((ids.Count <= 1 && !g.is_point_solid(this.to_cell(to))))
 		{
 			pts.append(to);
 		}
