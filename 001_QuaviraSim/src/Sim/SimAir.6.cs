@@ -135,9 +135,9 @@ public partial class SimAir
 		{
 			for (int i = 0; i < w.buildings.Count; i++) {
 				SimBuilding b = w.buildings[i];
-				// Each tick deals half the burn rate with no pierce, credited to the burner; the
-				// full burn_dps per second therefore holds only at two ticks per second.
-				if ((b.alive && b.burn_until > w.tick)) { w.deal_damage(b, new GdDict {{"kind", (object)ait.akl.It()}, {"amount", (object)(b.burn_dps * 0.5)}, {"pierce", (object)0.0}}, new GdDict(), b.burn_owner); }
+				// Run every fifth tick, each call deals five ticks' worth of the burn rate with no
+				// pierce, credited to the burner; the full burn_dps per second holds at any tick rate.
+				if ((b.alive && b.burn_until > w.tick)) { w.deal_damage(b, new GdDict {{"kind", (object)ait.akl.It()}, {"amount", (object)(b.burn_dps * 5.0 * w.dt)}, {"pierce", (object)0.0}}, new GdDict(), b.burn_owner); }
 			}
 		}
 		// a building's overlay-affecting state (iced or cracked, beacon lit/doused, chain mode,
