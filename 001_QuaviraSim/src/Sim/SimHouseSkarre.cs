@@ -136,7 +136,7 @@ namespace Quavira.Sim.Sim
             SimUnit u = w.entities.get(attacker_id, null) as SimUnit;
             if (u == null) { return amount; }
             if (u.type_key == "skarre_archer") { _light(b, burn_s, cfg_f("skarre_fire_dps", 4.0), 0L); }
-            else if ((u.type_key == "skarre_catapult" || u.type_key == "skarre_jugglers") && has_tech("skarre_sulfur"))
+            else if ((u.type_key == "skarre_catapult" || u.type_key == "skarre_juggler") && has_tech("skarre_sulfur"))
             {
                 _light(b, cfg_f("skarre_sulfur_burn_s", 6.0), cfg_f("skarre_fire_dps", 4.0), 0L);
             }
