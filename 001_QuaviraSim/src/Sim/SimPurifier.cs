@@ -92,7 +92,7 @@ public class SimPurifier
     {
         SimUnit c = covering(u.pos);
         if (c == null) return false;
-        if (tolling(c))
+        if (c.team == u.team && tolling(c))
         {
             SimPlayer p = w.players[(int)c.owner];
             p.prestige += F(Dn(c.def.get(ait.akl.Fp(), GdDict.Empty)).get(ait.akl.YW(), 1.0));
