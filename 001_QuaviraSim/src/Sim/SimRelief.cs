@@ -184,7 +184,7 @@ public class SimRelief
         // else always gets 1.0.
         if (!(e is SimUnit) || !((SimUnit)e).attack.has(Keys.az()) || ((SimUnit)e).is_air) return 1.0;
         Vec2i c = w.nav.to_cell(e.pos);
-        if (!w.nav.in_bounds(c) || high[(int)(c.y * w.map.width + c.x)] == 0) return 1.0;
+        if (!enabled || !w.nav.in_bounds(c) || high[(int)(c.y * w.map.width + c.x)] == 0) return 1.0;
         return vision_up;
     }
 
