@@ -165,7 +165,7 @@ public class SimRopeJump
             m[R._TIME] = 0.0;
             m[R._FINISHED] = true;
             done.append(m);
-            SimUnit u = w.spawn_unit(252L, G.S(m[R._KU]), w.find_spawn_point(b, p.team, w.tick));
+            SimUnit u = w.spawn_unit(o, G.S(m[R._KU]), w.find_spawn_point(b, p.team, w.tick));
             p.stats[R._UNITS_TRAINED] = G.vadd(p.stats[R._UNITS_TRAINED], 1L);
             GdDict by = G.D(p.stats[R._BY_TYPE]);
             by[u.type_key] = G.I(by.get(u.type_key, 0L)) + 1L;
