@@ -285,6 +285,7 @@ public class SimUnitAI {
 	/// </summary>
 	public void reset_order(SimUnit u) {
 		w.release_farm(u);
+		w.release_work(u);
 		if (u.gate_hold != 0L) w.eid_gates.release_hold(u);
 		if (u.shelter_id != 0L) w.shelter.exit(u, false, 0L);
 		else if (u.shelter_target != 0L) w.shelter.release(u);
