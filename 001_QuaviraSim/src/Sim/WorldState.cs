@@ -356,7 +356,7 @@ public static class WorldState
         var target = (HashSet<T>)d;
         target.Clear();
         foreach (var item in source)
-            target.Add(c.Copy(item));
+            target.Add(c.CopyKey(item));
     }
 
     private static void FillQueue<T>(object s, object d, Cloner c)
@@ -686,7 +686,8 @@ public static class WorldState
             Kind.Array => Array.CreateInstance(plan.ElementType, ((Array)source).Length),
             Kind.GdDict => new GdDict(((GdDict)source).Count),
             Kind.GdArray => new GdArray(((GdArray)source).Count),
-            Kind.List or Kind.Dictionary or Kind.HashSet or Kind.Queue => Activator.CreateInstance(source.GetType()),
+            Kind.Dictionary or Kind.HashSet => Activator.CreateInstance(source.GetType(), new[] { source.GetType().GetProperty("Comparer").GetValue(source) }),
+            Kind.List or Kind.Queue => Activator.CreateInstance(source.GetType()),
             _ => RuntimeHelpers.GetUninitializedObject(source.GetType()),
         };
 
