@@ -441,7 +441,7 @@ public partial class SimAir
                 SimEntity picked = this._scan(u);
                 if (picked != null) {
                     u.resume_order = ((long)u.order);
-                    if (u.order == 0) u.leash_origin = u.pos;
+                    if (u.order == 0 || u.order == 2) u.leash_origin = u.pos;
                     u.order = 3;
                     u.target_id = picked.id;
                     u.auto_target = true;
