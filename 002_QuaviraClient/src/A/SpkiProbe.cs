@@ -76,9 +76,9 @@ internal static class SpkiProbe
             return new SPKIResult(true, an.ca.c(), an.ca.D(), spkis, an.ca.a());
         }
 
-        // With only the leaf and no matching pin there is no intermediate or root to pin against,
-        // so the probe fails before building a chain.
-        if (certs.Count == 1)
+        // With only the leaf, no matching pin and no anchors there is no intermediate or root to
+        // pin against, so the probe fails before building a chain.
+        if (certs.Count == 1 && anchors.Count == 0)
         {
             return SPKIResult.Fail(an.ca.d(), an.ca.E(), spkis);
         }
