@@ -126,7 +126,7 @@ public partial class CrashRecorder : RefCounted
         // WithThreadInfo | WithPrivateReadWriteMemory | WithUnloadedModules | WithHandleData:
         // the writable memory is in, so the .txt's stack harvest works against the dump too.
         MiniDumpWriteDump(GetCurrentProcess(), GetCurrentProcessId(),
-            fs.SafeFileHandle.DangerousGetHandle(), 0x1000 | 0x0100 | 0x0040 | 0x0020,
+            fs.SafeFileHandle.DangerousGetHandle(), 0x1000 | 0x0200 | 0x0020 | 0x0004,
             ep == IntPtr.Zero ? IntPtr.Zero : (IntPtr)(&info), IntPtr.Zero, IntPtr.Zero);
     }
 
