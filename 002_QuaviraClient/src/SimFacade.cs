@@ -100,14 +100,17 @@ namespace Quavira.Client
 		}
 
 		/// <summary>Write a value from the spawned client back into the sim.</summary>
-		public static bool Set(Sim.Sim.SimWorld w, string path, Variant value)
+		public static bool Set(Sim.Sim.SimWorld w, string path, Variant value) => Put(w, path, SimBridge.ToSim(value));
+
+		/// <summary>Store an already-converted value at a path; a struct parent reached by
+		/// reflection is a boxed copy, so it is stored back into its own parent in turn.</summary>
+		static bool Put(Sim.Sim.SimWorld w, string path, object v)
 		{
 			int k = path.LastIndexOf('/');
 			// A path without a slash names a member of the world itself.
 			object parent = k < 0 ? w : Resolve(w, path[..k]);
 			string last = k < 0 ? path : path[(k + 1)..];
 			if (parent == null) return false;
-			var v = SimBridge.ToSim(value);
 			// A numeric last segment writes a long key, matching how Step looks dictionary entries
 			// up, so "3" and 3 never become separate entries.
 			if (parent is GdDict d) { d[long.TryParse(last, out long n) ? n : (object)last] = v; return true; }
@@ -116,7 +119,7 @@ namespace Quavira.Client
 			var f = parent.GetType().GetField(last, FJ);
 			if (f == null) return false;
 			f.SetValue(parent, Coerce(v, f.FieldType));
-			return true;
+			return !parent.GetType().IsValueType || k < 0 || Put(w, path[..k], parent);
 		}
 
 		/// <summary>Invoke a method on the target; parameters are supplied in order and
