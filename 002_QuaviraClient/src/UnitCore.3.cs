@@ -210,6 +210,7 @@ namespace Quavira.Client
 			}
 			int o = b.n++ * STRIDE;
 			float[] buf = b.buf;
+			b.dirty = true;
 			Vector3 c0 = basis.Column0;
 			Vector3 c1 = basis.Column1;
 			Vector3 c2 = basis.Column2;
