@@ -171,6 +171,9 @@ public class ClientTests
         Assert.True(sim.set_value($"#{id}/base_speed", 5));
         Assert.Equal(5.0, sim.get_value("units/0/base_speed").AsDouble());
         Assert.False(sim.set_value("nowhere/base_speed", 5));
+        // A field of a struct member lands in the sim, not in a boxed copy.
+        Assert.True(sim.set_value($"#{id}/path_goal/fx", 12.5));
+        Assert.Equal(12.5, sim.get_value("units/0/path_goal/x").AsDouble());
         Assert.Equal(1L, sim.call_sim("owner_team", [1]).AsInt64());
         Assert.Equal(0L, sim.call_sim("nav_team", [$"#{id}"]).AsInt64());
 

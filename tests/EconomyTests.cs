@@ -82,5 +82,11 @@ public class EconomyTests
         Assert.True(stock.Count >= 3);
         Assert.Equal(stock.Select((s, i) => 2L * i), stock.Select(s => s.cloth));
         Assert.Equal(0, stock[0].tick % w.bsys._stock_interval);
+        // The same work order again keeps one place; any other order gives the place up.
+        var worker = (SimUnit)w.entities[house.staff[0]];
+        w.ai.order_work(worker, house);
+        Assert.Single(house.staff);
+        w.ai.order_move(worker, worker.pos);
+        Assert.Empty(house.staff);
     }
 }

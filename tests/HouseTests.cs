@@ -222,6 +222,14 @@ public class HouseTests
         Assert.Equal("ditch_cooling", Run(w, jugs(jug)));
         for (int i = 0; i < 10; i++) w.step();
         Assert.True(foe.hp < foe.max_hp);
+        // With sulfur a juggler's blow lights timber too, and the fire takes its dps each second.
+        w.players[0].techs["skarre_sulfur"] = true;
+        SimBuilding hc = w.place_building(1, "house", new Vec2i(40, 20), true);
+        w.deal_damage(hc, new GdDict { [K.be()] = 10.0 }, null, 0, jug.id);
+        Assert.True(hc.burn_until > w.tick);
+        double hp = hc.hp;
+        for (int i = 0; i < w.tick_rate; i++) w.step();
+        Assert.Equal(hc.burn_dps, hp - hc.hp, 6);
     }
 
     [Fact]

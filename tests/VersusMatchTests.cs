@@ -92,6 +92,9 @@ public class VersusMatchTests
         // worker, and fights it to the death.
         Run(w, 300, () => soldier.order == SimUnit.Order.IDLE);
         Assert.True(soldier.pos.distance_to(new Vec2(60, 60)) < 1 && w.visible_to_team(0, foe));
+        // A path to a point inside the enemy keep ends on an open cell beside it.
+        List<Vec2> path = w.nav.find_path(0, soldier.pos, ((SimBuilding)w.entities[w.players[1].keep_id]).pos);
+        Assert.True(w.nav.is_free(w.nav.to_cell(path[^1])));
         w.queue_command(0, Cmd(E.attack, (E.ids, GdArray.Of(soldier.id)), (E.tgt, foe.id)));
         Run(w, 400, () => !foe.alive);
         Assert.True(soldier.alive);
