@@ -1,6 +1,6 @@
 namespace Quavira.Sim.Sim;
 
-/// <summary>The keys and values of the hero steer in SimHeroes.7.</summary>
+/// <summary>The keys and values of the hero steer in SimHeroes.steer.cs.</summary>
 public partial class SimHeroes
 {
     // The steer state SteerCore writes: heading, the two move axes and the ready tick.

@@ -1,6 +1,6 @@
 namespace Quavira.Sim.Sim;
 
-/// <summary>Results of the SimCommands.8 commands; OK is the success result, akl.f().</summary>
+/// <summary>Results of the commands in SimCommands.train_and_cancel.cs; OK is the success result, akl.f().</summary>
 public static class UiText
 {
     public static class T

@@ -30,7 +30,7 @@ public partial class SimWorld
         stone = "stone", timber = "timber", evt_dig_end = "dig_end", evt_field_repair = "field_repair", evt_digging = "digging", verb_dig = "dig";
     public const string MSG_COMEBACK = "comeback";
 
-    // ---- command rejection codes (SimCommands.5) ----
+    // ---- command rejection codes (SimCommands.garrison_and_upgrade.cs) ----
     public string IN => "upgrade_blocked";
     public string INB => "age_too_low";
     public string INC => "already_researched";
