@@ -114,9 +114,9 @@ public class SimAvalanche {
 					// this avalanche itself marks are later cleared.
 					if (!w.nav.in_bounds(c) || w.nav.occupant(c) != 0 || w.map.is_wall_row(y)) continue;
 					w.set_rubble(c, 4L);
-					// The occupant value -2000000001 tags cells this system blocked; _open clears
+					// The occupant value NavGrid.SNOW tags cells this system blocked; _open clears
 					// only cells still holding it.
-					w.nav.set_cell(c, -2000000001L, true);
+					w.nav.set_cell(c, NavGrid.SNOW, true);
 					cells.append(c);
 				}
 			}
@@ -152,7 +152,7 @@ public class SimAvalanche {
 		a[ait.akl.JV()] = 2L;
 		var cells = A(a[ait.akl.cK()]);
 		// A cell taken by something else since impact is kept as it is.
-		for (int i = 0; i < cells.Count; i++) { var c = (Vec2i)cells[i]; if (w.nav.occupant(c) == -2000000001L) w.nav.clear_cell(c); }
+		for (int i = 0; i < cells.Count; i++) { var c = (Vec2i)cells[i]; if (w.nav.occupant(c) == NavGrid.SNOW) w.nav.clear_cell(c); }
 		w.emit_public(new GdDict{ {ait.akl.cX(), ait.akl.JZ()}, {ait.akl.Fd(), I(a[ait.akl.Fd()])}, {ait.akl.JX(), a[ait.akl.JX()]} });
 	}
 

@@ -211,7 +211,7 @@ public partial class SimCommands
         // Only the two end cells need to be in bounds and open to the team; the inner cells are
         // checked in the loop below.
         foreach (var end in new[] { cells[0], cells[cells.Count - 1] })
-            if (!(w.nav.in_bounds(end) && w.nav.occupant(end) != -2000000000L) || w.nav.blocked_cell(p.team, end))
+            if (!(w.nav.in_bounds(end) && w.nav.occupant(end) != NavGrid.WATER) || w.nav.blocked_cell(p.team, end))
                 return UiText.T.BAD_TARGET;
         var fog = (FogGrid)w.fogs[p.team];
         var todo = new List<Vec2i>();
@@ -222,7 +222,7 @@ public partial class SimCommands
             if (!fog.is_explored(w.nav.cell_center(cell))) return UiText.T.W_WAIT;
             // Only cells whose occupant equals this marker get a new building. Other cells on the
             // line are skipped and not charged.
-            if (w.nav.occupant(cell) == -2000000000L) todo.append(cell);
+            if (w.nav.occupant(cell) == NavGrid.WATER) todo.append(cell);
         }
         if (todo.is_empty()) return UiText.T.OK;    // nothing new: nothing charges
         var cost = new Godot.GdDict();

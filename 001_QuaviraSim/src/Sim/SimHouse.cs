@@ -59,10 +59,10 @@ public class SimHouseThornwick : SimHouseMechanic
 		{
 			Vec2i cl = new (c.x + dx, c.y + dy);
 			long o = g.occupant(cl);
-			// Only negative occupants from -1 down to just above -2000000000 are read as resource
+			// Only negative occupants from -1 down to just above NavGrid.WATER are read as resource
 			// nodes, and negating one gives the node key. Zero or above, or that floor and below,
 			// means something else is in the cell.
-			if (o >= 0 || o <= -2000000000)
+			if (o >= 0 || o <= NavGrid.WATER)
 				continue;
 			GdDict nd = w.nodes.get(-o, null) is GdDict d ? d : null;
 			if (nd == null || G.S(nd[SimWorld.k_kind]) != SimWorld.kind_tree || G.F(nd[SimWorld.k_amt]) <= 0)
@@ -155,7 +155,7 @@ public class SimHouseThornwick : SimHouseMechanic
 				long o = g.occupant(cl);
 				// Tend areas of nearby buildings overlap. The regrown set stops a node under two
 				// of them from getting two increments in one pass.
-				if (!(o < 0 && o > -2000000000) || regrown.has(-o))
+				if (!(o < 0 && o > NavGrid.WATER) || regrown.has(-o))
 					continue;
 				GdDict nd = w.nodes.get(-o, null) is GdDict x ? x : null;
 				if (nd == null || G.S(nd[SimWorld.k_kind]) != SimWorld.kind_tree || g.cell_center(cl).distance_squared_to(b.pos) > radius * radius)

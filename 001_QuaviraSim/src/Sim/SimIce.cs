@@ -413,7 +413,7 @@ namespace Quavira.Sim.Sim
             _changed[i] = true;
             // Nav ice is updated only on free cells. Occupied cells get it back through
             // restore_cell.
-            if (w.nav.occupant(cells[(int)i]) == -2000000000L) w.nav.set_ice(cells[(int)i], s);
+            if (w.nav.occupant(cells[(int)i]) == NavGrid.WATER) w.nav.set_ice(cells[(int)i], s);
         }
         public GdArray _packed(GdArray ids)
         {
@@ -450,7 +450,7 @@ namespace Quavira.Sim.Sim
             if (!enabled || u.ice_force || !w.rule_on(ait.akl.uM())) return true;
             var c = w.nav.to_cell(p);
             var i = cell_ix[(int)(c.y * w.nav.w + c.x)];
-            if (i < 0 || !(w.nav.occ[(int)(c.y * w.nav.w + c.x)] == -2000000000L)) return true;
+            if (i < 0 || !(w.nav.occ[(int)(c.y * w.nav.w + c.x)] == NavGrid.WATER)) return true;
             // Ice holds a unit only when its stage is above the unit's weight. Equal stage breaks.
             return stage[(int)i] > weight_of(u);
         }
@@ -488,7 +488,7 @@ namespace Quavira.Sim.Sim
         }
         public void restore_cell(Vec2i c)
         {
-            w.nav.set_cell(c, -2000000000L, true, -1, -1);
+            w.nav.set_cell(c, NavGrid.WATER, true, -1, -1);
             if (!enabled) return;
             var i = cell_ix[(int)(c.y * w.nav.w + c.x)];
             if (i >= 0) w.nav.set_ice(c, stage[(int)i]);
@@ -497,7 +497,7 @@ namespace Quavira.Sim.Sim
         {
             if (!enabled || !w.nav.in_bounds(c)) return false;
             var i = cell_ix[(int)(c.y * w.nav.w + c.x)];
-            return (i >= 0 && stage[(int)i] > 0 && w.nav.occupant(c) == -2000000000L);
+            return (i >= 0 && stage[(int)i] > 0 && w.nav.occupant(c) == NavGrid.WATER);
         }
         public long stage_at(Vec2i c)
         {

@@ -602,7 +602,7 @@ public class SimMidBosses
 			w.set_rubble(cl, 4L);
 			// This marker value is what melt checks before clearing, so other blocks are left
 			// alone.
-			w.nav.set_cell(cl, -2000000001L, true, 254L, -1L);
+			w.nav.set_cell(cl, NavGrid.SNOW, true, 254L, -1L);
 		}
 		for (long i = 0; i < w.units.Count; i++)
 		{
@@ -673,7 +673,7 @@ public class SimMidBosses
 		{
 			Vec2i c = (Vec2i)k;
 			// Only cells still holding this wall's marker and rubble type 4 are cleared.
-			if (w.nav.occupant(c) == -2000000001L) w.nav.clear_cell(c);
+			if (w.nav.occupant(c) == NavGrid.SNOW) w.nav.clear_cell(c);
 			if (w.rubble_at(c) == 4L) w.clear_rubble(c);
 		}
 		w.emit_public(new GdDict { { "t", "melt" }, { "id", G.I(wl["id"]) } });

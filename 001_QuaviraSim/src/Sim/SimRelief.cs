@@ -53,7 +53,7 @@ public class SimRelief
         long n_cells = m.width * m.height;
         if (m.rock.Length == n_cells)
             for (long i = 0; i < n_cells; i++)
-                if (m.rock[(int)(int)i] != 0 && (int)w.nav.occ[(int)(int)i] == 0) w.nav.set_cell(new Vec2i(i % m.width, i / m.width), -2000000002, true, -1, -1);
+                if (m.rock[(int)i] != 0 && (int)w.nav.occ[(int)i] == 0) w.nav.set_cell(new Vec2i(i % m.width, i / m.width), NavGrid.ROCK, true, -1, -1);
         List<byte> blk = new List<byte>();
         if (w.teams.Count > 0) blk = fog_blockers(m, (FogGrid)w.fogs[w.teams[0]]);   // geometry only — team-independent
         if (blk.Count > 0)

@@ -163,9 +163,9 @@ public class SimUnitAI {
 				if (w.rubble[(int)ci] != 0) u.speed_buff *= _rubble_mult;
 				if (w.snow.enabled && w.snow.depth[(int)ci] != 0) u.speed_buff *= w.snow.speed_mult(u, w.snow.depth[(int)ci]);
 				if (w.relief.enabled && w.relief.steep[(int)ci] != 0) u.speed_buff *= w.relief.speed_mult(u);
-				// -2000000000 in nav.occ marks a water cell. When the ice handler takes the unit
+				// NavGrid.WATER in nav.occ marks a water cell. When the ice handler takes the unit
 				// there, its order is not run this tick.
-				if (w.nav.occ[(int)ci] == -2000000000L && w.ice.on_water(u, ci)) {idx++; continue;}
+				if (w.nav.occ[(int)ci] == NavGrid.WATER && w.ice.on_water(u, ci)) {idx++; continue;}
 				if (w.nav.stake_team[(int)ci] >= 0) {
 					SimStakes.on_unit(w, u, ci);
 					// Stakes and earthworks can kill the unit, so aliveness is checked again

@@ -435,7 +435,7 @@ public class SimKnockback
 			return false;
 		Vec2i c = w.nav.to_cell(p);
 		// Cells holding this sentinel in the occupancy grid count as taken.
-		return w.nav.occ[(int)(c.y * w.nav.w + c.x)] != -2000000000L;
+		return w.nav.occ[(int)(c.y * w.nav.w + c.x)] != NavGrid.WATER;
 	}
 
 	/// <summary>Every cell from `a` to `b` passable for a unit of `team`.</summary>
