@@ -103,6 +103,19 @@ public class HouseTests
     }
 
     [Fact]
+    public void A_self_buff_cast_again_replaces_the_one_held()
+    {
+        SimWorld w = Match.World();
+        w.data = Quavira.Sim.Shared.GameData.load_dir(Repo.DataDir);
+        SimPlayer p = w.players[0];
+        w.data.houses[p.house] = new GdDict { [K.NM()] = new GdDict { [K.l()] = "rally", [K.bQ()] = "rally", [K.ga()] = 0.0,
+            [K.nK()] = new GdDict { [K.Bb()] = "infantry", [K.BV()] = K.bc(), [K.Bv()] = 1.2, [K.gA()] = 10.0 } } };
+        Assert.Equal(K.f(), SimCommands._ability(w, p));
+        Assert.Equal(K.f(), SimCommands._ability(w, p));
+        Assert.Single(p.buffs);
+    }
+
+    [Fact]
     public void Ebrecht_chapels_guard_and_their_graveyards_toll()
     {
         SimWorld w = World(K.Ue());

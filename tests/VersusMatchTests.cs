@@ -349,9 +349,13 @@ public class VersusMatchTests
         SimWorld w = Match.World();
         w.queue_command(0, Move(w.units[2], 60, 60));
         for (int t = 0; t < 40; t++) w.step();
+        // Array keys load with their contents, so each finds its value again.
+        w.players[0].stats[GdArray.Of(1L)] = 2L;
+        w.players[0].stats[GdArray.Of(2L)] = 3L;
         byte[] bytes = WorldState.save(w);
         var (loaded, err) = WorldState.load(Match.World(), bytes);
         Assert.Equal("", err);
+        Assert.Equal(3L, loaded.players[0].stats[GdArray.Of(2L)]);
         Assert.Equal((w.tick, w.state_hash()), (loaded.tick, loaded.state_hash()));
         SimWorld clone = WorldState.clone(w);
         foreach (SimWorld x in new[] { w, loaded, clone }) x.queue_command(1, Move(x.units[5], 66, 60));

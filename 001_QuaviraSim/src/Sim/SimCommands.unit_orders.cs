@@ -63,9 +63,9 @@ public partial class SimCommands
             var b = G.D(a[akl.nK()]);
             // Only one self buff is held at a time; a fresh cast replaces the old one rather than
             // stacking.
-            p.buffs = (GdArray)p.buffs.filter(x => G.S(G.A(x)[0]) != SimPlayer.PAT_SELF_BUFF);
+            p.buffs = (GdArray)p.buffs.filter(x => G.S(G.D(x).get("pat", "")) != SimPlayer.PAT_SELF_BUFF);
             p.buffs.append(new GdDict {
-                [akl.Bb()] = b[akl.Bb()], [akl.BV()] = b[akl.BV()],
+                ["pat"] = SimPlayer.PAT_SELF_BUFF, [akl.Bb()] = b[akl.Bb()], [akl.BV()] = b[akl.BV()],
                 [akl.Bv()] = G.F(b.get(akl.Bv(), 1.0)),
                 [akl.BW()] = G.F(b.get(akl.BW(), 0.0)),
                 [akl.fY()] = w.tick + G.I(G.F(b[akl.gA()]) * w.tick_rate) });

@@ -84,13 +84,13 @@ public class SimPlayer
     {
         double m = 1;
         // Expired buffs are skipped but stay in the list; multipliers stack by product.
-        for (int i = 0; i < buffs.Count; i++) { var bb = D(buffs[i]); if (I(bb["expires"]) > tick && S(bb["stat"]) == stat && classes.has(bb["classid"])) m *= F(bb["mult"]); }
+        for (int i = 0; i < buffs.Count; i++) { var bb = D(buffs[i]); if (I(bb["expires"]) > tick && S(bb["stat"]) == stat && classes.has(bb[ait.akl.Bb()])) m *= F(bb["mult"]); }
         return m;
     }
     public double buff_add(GdArray classes, string stat, long tick)
     {
         double a = 0;
-        for (int i = 0; i < buffs.Count; i++) { var bb = D(buffs[i]); if (I(bb["expires"]) > tick && S(bb["stat"]) == stat && classes.has(bb["classid"])) a += F(bb.get("add", 0.0)); }
+        for (int i = 0; i < buffs.Count; i++) { var bb = D(buffs[i]); if (I(bb["expires"]) > tick && S(bb["stat"]) == stat && classes.has(bb[ait.akl.Bb()])) a += F(bb.get("add", 0.0)); }
         return a;
     }
 

@@ -1037,6 +1037,7 @@ public static class WorldState
         private readonly List<Type> types;
         private readonly Queue<(object, TypePlan)> pending;
         private readonly List<(AStarGrid2D, object[])> grids;
+        private readonly List<(OrderedDictionary<object, object>, (object Key, object Value)[])> keyed = new();
 
         public Restorer(SimWorld world, byte[] data)
         {
@@ -1250,11 +1251,16 @@ public static class WorldState
                     {
                         var entries = ((GdDict)node).entries;
                         int count = (int)ReadVarint();
+                        var read = new (object Key, object Value)[count];
                         for (int i = 0; i < count; i++)
-                        {
-                            var key = Read();
-                            entries.Add(key, Read());
-                        }
+                            read[i] = (Read(), Read());
+                        // A collection key is still empty until its own turn in the queue, so its
+                        // dictionary is filled once every node is, and the key hashes as its final self.
+                        if (Array.Exists(read, e => e.Key is GdArray or GdDict))
+                            keyed.Add((entries, read));
+                        else
+                            foreach (var (key, value) in read)
+                                entries.Add(key, value);
                         break;
                     }
                     case Kind.Dictionary:
@@ -1295,6 +1301,11 @@ public static class WorldState
                 }
             }
 
+            // The last filled come first: a dictionary used as a key is filled before the one it keys.
+            for (int i = keyed.Count - 1; i >= 0; i--)
+                foreach (var (key, value) in keyed[i].Item2)
+                    keyed[i].Item1.Add(key, value);
+            keyed.Clear();
             foreach (var (grid, state) in grids)
                 grid.LoadState(state);
             grids.Clear();
