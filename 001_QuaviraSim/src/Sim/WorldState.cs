@@ -1037,7 +1037,7 @@ public static class WorldState
         private readonly List<Type> types;
         private readonly Queue<(object, TypePlan)> pending;
         private readonly List<(AStarGrid2D, object[])> grids;
-        private readonly List<(OrderedDictionary<object, object>, (object Key, object Value)[])> keyed = new();
+        private readonly List<(OrderedDictionary<object, object> Entries, (object Key, object Value)[] Read)> keyed = new();
 
         public Restorer(SimWorld world, byte[] data)
         {
@@ -1303,8 +1303,8 @@ public static class WorldState
 
             // The last filled come first: a dictionary used as a key is filled before the one it keys.
             for (int i = keyed.Count - 1; i >= 0; i--)
-                foreach (var (key, value) in keyed[i].Item2)
-                    keyed[i].Item1.Add(key, value);
+                foreach (var (key, value) in keyed[i].Read)
+                    keyed[i].Entries.Add(key, value);
             keyed.Clear();
             foreach (var (grid, state) in grids)
                 grid.LoadState(state);
